@@ -4,16 +4,6 @@ namespace PokerGameServer
     using System.Diagnostics.CodeAnalysis;
     using System.Globalization;
 
-    public enum FormatingMode
-    {
-        None = 0,
-        SkipDecimalIfZero = 1,
-        RoundBigNumber = 2,
-        DisplayZero = 4,
-        DoNotDisplayFraction = 8,
-        Pad = 16
-    }
-
     public static class Formatting
     {
         #region Public Methods and Operators

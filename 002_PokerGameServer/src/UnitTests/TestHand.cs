@@ -10,15 +10,15 @@ namespace PokerGameServer.UnitTests
         [TestMethod]
         public void TestHandType()
         {
-            // Omaha hand with three board cards and two hole cards; Analyse is expected to rate it
-            // a flush.
+            // Omaha hand with three board cards and two hole cards: only three diamonds, so the best
+            // hand is the pair of fives, not a flush.
             var hand = new Hand(VariantType.OMAHA)
             {
                 PublicCards = { new Card(3, CardSuit.DIAMOND), new Card(5, CardSuit.DIAMOND), new Card(9, CardSuit.CLUB) },
                 PlayerCards = { new Card(10, CardSuit.DIAMOND), new Card(5, CardSuit.HEART) }
             };
             hand.Analyse();
-            Assert.AreEqual(HandType.FLUSH, hand.Type);
+            Assert.AreEqual(HandType.Pair, hand.Type);
         }
     }
 }
