@@ -8,7 +8,11 @@ namespace PokerGameServer
         Undefined,
 		NoLimit,
 		FixedLimit=4,
-		PotLimit=2
+		PotLimit=2,
+
+		None = Undefined,
+		NL = NoLimit,
+		FIXED_LIMIT = FixedLimit,
     };
 
 	/// <summary>
@@ -21,5 +25,17 @@ namespace PokerGameServer
 		Omaha = 1,
 		Omaha5 = 2,
 		SevenStud = 4,
+
+		// Names the callers use for the codes above; the limit is a separate field.
+		HoldEm = TexasHoldEm,
+		TexasHoldem = TexasHoldEm,
+		NoLimitHoldem = TexasHoldEm,
+		FixedLimitHoldem = TexasHoldEm,
+		NO_LIMIT_HOLDEM = TexasHoldEm,
+		OmahaHi = Omaha,
+		PotLimitOmaha = Omaha,
+		OMAHA = Omaha,
+		OmahaHiLo = Omaha5,
+		HoldEmOneCardVisible = SevenStud,
 	};
 }

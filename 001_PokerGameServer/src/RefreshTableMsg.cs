@@ -19,7 +19,29 @@ namespace PokerGameServer
         Seats8 = 64,
         Seats9 = 128,
         Seats10 = 256,
-        SeatsAll = 0
+        SeatsAll = 0,
+
+        // Names the callers use for the codes above.
+        None = SeatsAll,
+        All = SeatsAll,
+        P2 = Seats2,
+        Heads_Up = Seats2,
+        P3 = Seats3,
+        Three = Seats3,
+        P4 = Seats4,
+        Four = Seats4,
+        P5 = Seats5,
+        Five = Seats5,
+        P6 = Seats6,
+        Six = Seats6,
+        P7 = Seats7,
+        Seven = Seats7,
+        P8 = Seats8,
+        Eight = Seats8,
+        P9 = Seats9,
+        Nine = Seats9,
+        P10 = Seats10,
+        Ten = Seats10,
     };
 
     /// <summary>
@@ -77,5 +99,41 @@ namespace PokerGameServer
         /// outside this digit and a new mask.
         /// </summary>
         VariantAny			= 0xf00000,
+
+        // Names the callers use for the bits above. Tournament.cs calls sit-n-gos RING.
+        NoLimitType         = LimitNo,
+        No                  = LimitNo,
+        PotLimit            = LimitPot,
+        Pot                 = LimitPot,
+        FixedLimit          = LimitFixed,
+        Fixed               = LimitFixed,
+        MicroStakes         = StakeMicro,
+        Micro               = StakeMicro,
+        LowStakes           = StakeLow,
+        Low                 = StakeLow,
+        MediumStakes        = StakeMed,
+        Medium              = StakeMed,
+        HighStakes          = StakeHigh,
+        High                = StakeHigh,
+        NoFullTable         = HideFull,
+        Available           = HideFull,
+        NoEmptyTable        = HideEmpty,
+        NeedPassword        = ShowPrivate,
+        PasswordProtected   = ShowPrivate,
+        Ring                = TypeRing,
+        RING                = TypeSitnGo,
+        BuyIn               = TypeSitnGo,
+        MTT                 = TypeTournament,
+        MyTournaments       = TypeTournament,
+        Normal              = SpeedNormal,
+        Regular             = SpeedNormal,
+        Fast                = SpeedFast,
+        VariantHoldEm       = VariantHoldem,
+        HoldemNoLimit       = VariantHoldem,
+        HoldemFixedLimit    = VariantHoldem,
+        Omaha               = VariantOmaha,
+        PLO                 = VariantOmaha,
+        VariantHoldEmDeclare = Variant7Stud,
+        VariantOmahaHiLo    = VariantOmaha5,
     }
 }

@@ -1307,7 +1307,7 @@ namespace PokerGameServer
             var currencySent = memberConnecting.AddBalances(toSend);
             foreach (var currency in Settings.Currencies.Except(currencySent)) // 0 balance currency for the skin
             {
-                toSend.Add(ServerMsg.PlayerBalance(memberConnecting.Id, 0, currency));
+                toSend.Add(ServerMsg.PlayerBalance(memberConnecting.Id, 0, currency, AccountType.CashAvailable));
             }
             memberConnecting.Send(toSend);
             memberConnecting.SendGifts();

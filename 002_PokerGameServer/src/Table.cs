@@ -10,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Caching;
-using PokerGameServer.Database;
 
 namespace PokerGameServer
 {
@@ -2276,7 +2275,7 @@ namespace PokerGameServer
                 {
                     if (!c.IsHidden) continue;
                     c.Number = 0;
-                    c.Suit = CardSuit.Undefined;
+                    c.Suit = (CardSuit)(-1);
                 }
                 else
                     foreach (Card c in p.Cards) c.IsHidden = false;

@@ -44,7 +44,7 @@ namespace PokerGameServer
             {
                 switch (Type)
                 {
-                    case TableType.Tournament:
+                    case TableType.SitnGo:
                         if (_instancesTournament.Values.Count(t => t.Summary.Status == TournamentStatus.Registering) == 0)
                         {
                             int instanceNumber = 1;
@@ -89,7 +89,7 @@ namespace PokerGameServer
             var tournament = new Tournament(this, instance, id);
             {
                 // First instance keep the same name as the template.
-                if (instance > 1 && Type == TableType.Tournament)
+                if (instance > 1 && Type == TableType.SitnGo)
                     tournament.Summary.Name += " #" + instance;
             }
             AddTournamentFromRecovery(tournament);

@@ -6,9 +6,6 @@ using System.Data.SqlClient;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
-using BaseLib;
-using Shared;
-using ServerCommon;
 using Timer = System.Timers.Timer;
 
 namespace PokerGameServer
@@ -230,7 +227,7 @@ namespace PokerGameServer
 
                 // Ring tournaments start the moment the count reaches exactly MinPlayers, not on a
                 // schedule.
-                if (Summary.Type == TableType.Ring && Summary.NbPlayerRegistered == Summary.MinPlayers)
+                if (Summary.Type == TableType.SitnGo && Summary.NbPlayerRegistered == Summary.MinPlayers)
                 {
                     // Number min of player is reach, let's start the tournament now !
                     TournamentStart();
@@ -384,7 +381,7 @@ namespace PokerGameServer
                 else
                 {
                     StartWith(RegisteredPlayers.Values);
-                    if (Summary.Type == TableType.Ring)
+                    if (Summary.Type == TableType.SitnGo)
                     {
                         // Ring tournaments start a new instance at once, so that players can keep
                         // registering.
@@ -658,7 +655,7 @@ namespace PokerGameServer
                     return false; // Not (anymore) required
                 }
 
-                var tables = (from t in GetTables()
+                IEnumerable<Table> tables = (from t in GetTables()
                               where t.Id != table.Id
                               orderby t.NbSeatsWithPlayer, t.Seats.Sum(s => s == null ? 0 : s.MttMoveCollapse)
                               select t);
@@ -877,7 +874,7 @@ namespace PokerGameServer
             if (Summary.HasPassword != filter.HasFlag(RefreshTableOption.PasswordProtected))
                 return false;
 
-            if (Summary.Type == TableType.Ring && !filter.HasFlag(RefreshTableOption.RING))
+            if (Summary.Type == TableType.SitnGo && !filter.HasFlag(RefreshTableOption.RING))
                 return false;
             if (Summary.Type == TableType.Satellite && !filter.HasFlag(RefreshTableOption.MTT))
                 return false;
@@ -915,7 +912,7 @@ namespace PokerGameServer
             if (!Summary.IsFast && !filter.HasFlag(RefreshTableOption.Regular))
                 return false;
 
-            if (filterSeats != NumberOfSeats.All &&Summary.Type == TableType.Ring)
+            if (filterSeats != NumberOfSeats.All &&Summary.Type == TableType.SitnGo)
             {
                 if (Summary.MaxPlayers == 2 && (filterSeats & NumberOfSeats.Heads_Up) != NumberOfSeats.Heads_Up)
                     return false;

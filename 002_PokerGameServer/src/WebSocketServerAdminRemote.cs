@@ -146,7 +146,7 @@ namespace PokerGameServer
                                 {
                                     try
                                     {
-                                        memberHandShakeDone.Send(ServerMsg.AccountSecurityCodeVerified(true));
+                                        memberHandShakeDone.Send(ServerMsg.AccountSecurityCodeVerified(true, null));
                                         PokerEngine.Current.LoginSuccess(memberHandShakeDone);
                                     }
                                     catch (Exception)

@@ -8,7 +8,6 @@ using System.Web;
 using Fleck;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Shared;
 
 namespace PokerGameServer
 {
@@ -67,7 +66,7 @@ namespace PokerGameServer
 
         public void Send(IWebSocketConnection connection, JObject msg)
         {
-            connection.Send(msg.ToString(Formatting.None));
+            connection.Send(msg.ToString(Newtonsoft.Json.Formatting.None));
         }
         #endregion
 
@@ -124,7 +123,7 @@ namespace PokerGameServer
                 protocol.Send(JsonConvert.SerializeObject(ServerMsg.Error(Error.AutoBlocked, null)));
                 return;
             }
-            Member member = Member.Login(usernameOrEmail, password, clientIp, computerNameOrDisplayName, Member.LoginSource.Website, null, out error);
+            Member member = Member.Login(usernameOrEmail, password, clientIp, computerNameOrDisplayName, Member.LoginSource.Website, null, ref error);
             if (member != null)
             {
                 MemberConnection m = MemberConnection.Select(member.Id, protocol);

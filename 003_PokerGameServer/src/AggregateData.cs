@@ -4,7 +4,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Threading.Tasks;
-using Shared;
+using TransactionType = PokerGameServer.TransactionLineType;
 
 namespace PokerGameServer
 {

@@ -6,7 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Newtonsoft.Json;
-using PokerGameServer.Poker;
+using EHandStage = PokerGameServer.GameStatus;
 
 namespace PokerGameServer
 {

@@ -136,7 +136,7 @@ namespace PokerGameServer
             return (double)value;
         }
 
-        public static int DbNullToInt(object value)
+        public static int DbNullToInt(this object value)
         {
             if (value == null) return 0;
             if (value == DBNull.Value) return 0;
@@ -149,7 +149,7 @@ namespace PokerGameServer
             return Int32.Parse(value.ToString());
         }
 
-        public static long DbNullToInt64(object value)
+        public static long DbNullToInt64(this object value)
         {
             if (value == null) return 0;
             if (value == DBNull.Value) return 0;

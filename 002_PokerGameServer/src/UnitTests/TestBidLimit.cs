@@ -1,8 +1,5 @@
 using System;
 using Microsoft.VisualStudio.TestTools.UnitTesting;
-using PocketCommon;
-using PocketCommon.Server.Rules.RulesDefinition;
-using PokerGameServer.Shared;
 
 namespace PokerGameServer.UnitTests
 {

@@ -1,6 +1,5 @@
 using Microsoft.VisualStudio.TestTools.UnitTesting;
 using System.Linq;
-using PocketCommon;
 using PokerGameServer.UnitTests;
 
 namespace PokerGameServer.UnitTests

@@ -1,6 +1,4 @@
 using Microsoft.VisualStudio.TestTools.UnitTesting;
-using PocketCommon;
-using PocketCommon.Server.Rules.RulesDefinition;
 
 namespace PokerGameServer.UnitTests
 {
@@ -14,8 +12,8 @@ namespace PokerGameServer.UnitTests
             // hand is the pair of fives, not a flush.
             var hand = new Hand(VariantType.OMAHA)
             {
-                PublicCards = { new Card(3, CardSuit.DIAMOND), new Card(5, CardSuit.DIAMOND), new Card(9, CardSuit.CLUB) },
-                PlayerCards = { new Card(10, CardSuit.DIAMOND), new Card(5, CardSuit.HEART) }
+                PublicCards = { new Card(3, CardSuit.Diamond), new Card(5, CardSuit.Diamond), new Card(9, CardSuit.Club) },
+                PlayerCards = { new Card(10, CardSuit.Diamond), new Card(5, CardSuit.Heart) }
             };
             hand.Analyse();
             Assert.AreEqual(HandType.Pair, hand.Type);

@@ -1,7 +1,6 @@
 using Microsoft.VisualStudio.TestTools.UnitTesting;
 using System.Linq;
 using System.Collections.Generic;
-using PocketCommon;
 
 namespace PokerGameServer.UnitTests
 {

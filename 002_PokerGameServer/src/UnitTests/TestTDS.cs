@@ -1,7 +1,5 @@
 using Microsoft.VisualStudio.TestTools.UnitTesting;
 using PokerGameServer;
-using PokerGameServer.Billing.Definition;
-using Shared;
 
 namespace PokerGameServer.UnitTests
 {
