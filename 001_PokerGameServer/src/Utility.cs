@@ -2,6 +2,8 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
+using System.Net;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using ProtoBuf;
@@ -16,12 +18,28 @@ namespace PokerGameServer
         /// <summary>Deep copy through BinaryFormatter; the type must be [Serializable].</summary>
         public static T Clone<T>(T source)
         {
-            var formatter = new BinaryFormatter();
+            var selector = new SurrogateSelector();
+            selector.AddSurrogate(typeof(IPAddress), new StreamingContext(StreamingContextStates.All), new IPAddressSurrogate());
+            var formatter = new BinaryFormatter { SurrogateSelector = selector };
             using (var ms = new MemoryStream())
             {
                 formatter.Serialize(ms, source);
                 ms.Position = 0;
                 return (T)formatter.Deserialize(ms);
+            }
+        }
+
+        /// <summary>Mono's IPAddress.Loopback and Any are not serializable: copy an address as its bytes.</summary>
+        private class IPAddressSurrogate : ISerializationSurrogate
+        {
+            public void GetObjectData(object obj, SerializationInfo info, StreamingContext context)
+            {
+                info.AddValue("b", ((IPAddress)obj).GetAddressBytes());
+            }
+
+            public object SetObjectData(object obj, SerializationInfo info, StreamingContext context, ISurrogateSelector selector)
+            {
+                return new IPAddress((byte[])info.GetValue("b", typeof(byte[])));
             }
         }
 
