@@ -949,34 +949,34 @@ namespace PokerGameServer
                     all.Add(kvp.Key, kvp.Value);
             }
 
-            if (!string.IsNullOrWhiteSpace(withSkin2?.Banner1)) all.Add("Banner1", withSkin2.Banner1); else all.Add("Banner1", withSkin.Banner1);
-            if (!string.IsNullOrWhiteSpace(withSkin2?.Banner2)) all.Add("Banner2", withSkin2.Banner2); else all.Add("Banner2", withSkin.Banner2);
-            if (!string.IsNullOrWhiteSpace(withSkin2?.BannerMobile)) all.Add("BannerMobile", withSkin2.BannerMobile); else all.Add("BannerMobile", withSkin.BannerMobile);
-            if (!string.IsNullOrWhiteSpace(withSkin2?.AddText)) all.Add("AddText", withSkin2.AddText); else all.Add("AddText", withSkin.AddText);
-            if (!string.IsNullOrWhiteSpace(withSkin2?.AddLink)) all.Add("AddLink", withSkin2.AddLink); else all.Add("AddLink", withSkin.AddLink);
-            if (!string.IsNullOrWhiteSpace(withSkin2?.AddTextTournaments)) all.Add("AddTextTournaments", withSkin2.AddTextTournaments); else all.Add("AddTextTournaments", withSkin.AddTextTournaments);
-            if(!string.IsNullOrWhiteSpace(withSkin2?.Welcome)) all.Add("Welcome", withSkin2.Welcome); else all.Add("Welcome", withSkin.Welcome);
-            if (!string.IsNullOrWhiteSpace(withSkin2?.UrlLiveChat)) all.Add("UrlLiveChat", withSkin2.UrlLiveChat); else all.Add("UrlLiveChat", withSkin.UrlLiveChat);
-            if (!string.IsNullOrWhiteSpace(withSkin2?.UrlTOS)) all.Add("UrlTOS", withSkin2.UrlTOS); else all.Add("UrlTOS", withSkin.UrlTOS);
-            if (!string.IsNullOrWhiteSpace(withSkin2?.UrlWithdrawal)) all.Add("UrlWithdrawal", withSkin2.UrlWithdrawal); else all.Add("UrlWithdrawal", withSkin.UrlWithdrawal);
-            if (!string.IsNullOrWhiteSpace(withSkin2?.UrlDeposit)) all.Add("UrlDeposit", withSkin2.UrlDeposit); else all.Add("UrlDeposit", withSkin.UrlDeposit);
+            if (!string.IsNullOrWhiteSpace(withSkin2?.Banner1)) all["Banner1"] = withSkin2.Banner1; else all["Banner1"] = withSkin.Banner1;
+            if (!string.IsNullOrWhiteSpace(withSkin2?.Banner2)) all["Banner2"] = withSkin2.Banner2; else all["Banner2"] = withSkin.Banner2;
+            if (!string.IsNullOrWhiteSpace(withSkin2?.BannerMobile)) all["BannerMobile"] = withSkin2.BannerMobile; else all["BannerMobile"] = withSkin.BannerMobile;
+            if (!string.IsNullOrWhiteSpace(withSkin2?.AddText)) all["AddText"] = withSkin2.AddText; else all["AddText"] = withSkin.AddText;
+            if (!string.IsNullOrWhiteSpace(withSkin2?.AddLink)) all["AddLink"] = withSkin2.AddLink; else all["AddLink"] = withSkin.AddLink;
+            if (!string.IsNullOrWhiteSpace(withSkin2?.AddTextTournaments)) all["AddTextTournaments"] = withSkin2.AddTextTournaments; else all["AddTextTournaments"] = withSkin.AddTextTournaments;
+            if(!string.IsNullOrWhiteSpace(withSkin2?.Welcome)) all["Welcome"] = withSkin2.Welcome; else all["Welcome"] = withSkin.Welcome;
+            if (!string.IsNullOrWhiteSpace(withSkin2?.UrlLiveChat)) all["UrlLiveChat"] = withSkin2.UrlLiveChat; else all["UrlLiveChat"] = withSkin.UrlLiveChat;
+            if (!string.IsNullOrWhiteSpace(withSkin2?.UrlTOS)) all["UrlTOS"] = withSkin2.UrlTOS; else all["UrlTOS"] = withSkin.UrlTOS;
+            if (!string.IsNullOrWhiteSpace(withSkin2?.UrlWithdrawal)) all["UrlWithdrawal"] = withSkin2.UrlWithdrawal; else all["UrlWithdrawal"] = withSkin.UrlWithdrawal;
+            if (!string.IsNullOrWhiteSpace(withSkin2?.UrlDeposit)) all["UrlDeposit"] = withSkin2.UrlDeposit; else all["UrlDeposit"] = withSkin.UrlDeposit;
             if (!string.IsNullOrWhiteSpace(withSkin2?.PopupBannerUrl))
             {
-                all.Add("PopupBannerUrl", withSkin2.PopupBannerUrl);
-                all.Add("PopupDescription", withSkin2.PopupDescription);
-                all.Add("PopupTitle", withSkin2.PopupTitle);
-                all.Add("PopupIdTournament", withSkin2.PopupIdTournament.ToString());
-                all.Add("PopupExpiration", withSkin2.PopupExpiration.Ticks.ToString());
-                all.Add("PopupExpirationDate", Utility.DateTimeToUnixTime(withSkin2.PopupExpiration).ToString());
+                all["PopupBannerUrl"] = withSkin2.PopupBannerUrl;
+                all["PopupDescription"] = withSkin2.PopupDescription;
+                all["PopupTitle"] = withSkin2.PopupTitle;
+                all["PopupIdTournament"] = withSkin2.PopupIdTournament.ToString();
+                all["PopupExpiration"] = withSkin2.PopupExpiration.Ticks.ToString();
+                all["PopupExpirationDate"] = Utility.DateTimeToUnixTime(withSkin2.PopupExpiration).ToString();
             }
             else
             {
-                all.Add("PopupBannerUrl", withSkin.PopupBannerUrl);
-                all.Add("PopupDescription", withSkin.PopupDescription);
-                all.Add("PopupTitle", withSkin.PopupTitle);
-                all.Add("PopupIdTournament", withSkin.PopupIdTournament.ToString());
-                all.Add("PopupExpiration", withSkin.PopupExpiration.Ticks.ToString());
-                all.Add("PopupExpirationDate", Utility.DateTimeToUnixTime(withSkin.PopupExpiration).ToString());
+                all["PopupBannerUrl"] = withSkin.PopupBannerUrl;
+                all["PopupDescription"] = withSkin.PopupDescription;
+                all["PopupTitle"] = withSkin.PopupTitle;
+                all["PopupIdTournament"] = withSkin.PopupIdTournament.ToString();
+                all["PopupExpiration"] = withSkin.PopupExpiration.Ticks.ToString();
+                all["PopupExpirationDate"] = Utility.DateTimeToUnixTime(withSkin.PopupExpiration).ToString();
             }
             member.Send(all);
         }

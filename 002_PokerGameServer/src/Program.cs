@@ -23,6 +23,8 @@ namespace PokerGameServer
             }) { IsBackground = true }.Start();
             stop.WaitOne();
             PokerEngine.Current.Stop();
+            // The long polling thread is a foreground thread: end the process here.
+            Environment.Exit(0);
         }
     }
 }

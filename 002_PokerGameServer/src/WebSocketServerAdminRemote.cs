@@ -153,7 +153,7 @@ namespace PokerGameServer
                                     {
                                     }
                                 }
-                                SendReply(formatted, reqId, socket);
+                                SendReply(new { Data = formatted }, reqId, socket);
                             }
                             break;
 
