@@ -77,9 +77,10 @@ namespace PokerGameServer
         return 0;
       }
 
-      var idTransaction = Transaction.Withdraw(member.Id, amount, Currency.Bitcoins, message, "Bitcoin", AccountType.UserCash);
+      var idTransaction = Transaction.Withdraw(member.Id, amount, Currency.Bitcoins, addressToSendTheCoin, "Bitcoin", AccountType.UserCash);
       if (idTransaction > 0)
       {
+        message = null;
         var account = Account.Select(member.Id, Currency.Bitcoins, AccountType.UserCash, true);
         if (account.Amount < 0)
           ExceptionLog.Log("Error withdrawal end with negative value", new System.Exception(), true);
@@ -112,7 +113,7 @@ namespace PokerGameServer
 
         // Validate the transaction against blockchain.info
         var client = new WebClient();
-        var confirmedAmount = Util.StrToInt64(client.DownloadString(string.Format("https://blockchain.info/q/txresult/{0}/{1}", txHash, address)), 0);
+        var confirmedAmount = Util.StrToInt64(client.DownloadString(string.Format("{0}q/txresult/{1}/{2}", Settings.Get("_BlockchainUrl", "https://blockchain.info/"), txHash, address)), 0);
         if (confirmedAmount != amount)
         {
           ExceptionLog.Log("Not confirmed transaction " + address, new System.Exception(), false);
@@ -298,7 +299,7 @@ namespace PokerGameServer
 
     static string MoveFileToFolder(string filename, string folder, bool isDeposit)
     {
-      var dstFilename = (isDeposit ? Settings.BitcoinFolderTransactionsDeposits: Settings.BitcoinFolderTransactionsWithdrawals) + string.Format("{0}\\", folder) + System.IO.Path.GetFileName(filename);
+      var dstFilename = Path.Combine(isDeposit ? Settings.BitcoinFolderTransactionsDeposits: Settings.BitcoinFolderTransactionsWithdrawals, folder, Path.GetFileName(filename));
       Utility.CreateFolderIfNeeded(dstFilename);
       System.IO.File.Move(filename, dstFilename);
 

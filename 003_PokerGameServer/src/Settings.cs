@@ -458,9 +458,7 @@ namespace PokerGameServer
             {
                 if (BitcoinFolderTransactions != null)
                 {
-                    // Appends "deposits\\" directly, so the configured folder must already end
-                    // with a backslash.
-                    return BitcoinFolderTransactions + "deposits\\";
+                    return Path.Combine(BitcoinFolderTransactions, "deposits") + Path.DirectorySeparatorChar;
                 }
                 return null;
             }
@@ -472,7 +470,7 @@ namespace PokerGameServer
             {
                 if (BitcoinFolderTransactions != null)
                 {
-                    return BitcoinFolderTransactions + "withdrawals\\";
+                    return Path.Combine(BitcoinFolderTransactions, "withdrawals") + Path.DirectorySeparatorChar;
                 }
                 return null;
             }

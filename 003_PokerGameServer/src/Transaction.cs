@@ -301,9 +301,7 @@ namespace PokerGameServer
             if (to == null)
                 throw new Exception("Receiver not found");
 
-            // This compares references, so two different objects for the same member pass this
-            // check.
-            if (from == to)
+            if (from.Id == to.Id)
                 throw new Exception("Cannot transfer to yourself");
 
             if (amount < 0)
