@@ -18,9 +18,7 @@ namespace PokerGameServer
         /// <summary>Deep copy through BinaryFormatter; the type must be [Serializable].</summary>
         public static T Clone<T>(T source)
         {
-            var selector = new SurrogateSelector();
-            selector.AddSurrogate(typeof(IPAddress), new StreamingContext(StreamingContextStates.All), new IPAddressSurrogate());
-            var formatter = new BinaryFormatter { SurrogateSelector = selector };
+            var formatter = new BinaryFormatter { SurrogateSelector = new IPAddressSurrogate() };
             using (var ms = new MemoryStream())
             {
                 formatter.Serialize(ms, source);
@@ -30,8 +28,23 @@ namespace PokerGameServer
         }
 
         /// <summary>Mono's IPAddress.Loopback and Any are not serializable: copy an address as its bytes.</summary>
-        private class IPAddressSurrogate : ISerializationSurrogate
+        private class IPAddressSurrogate : ISerializationSurrogate, ISurrogateSelector
         {
+            public void ChainSelector(ISurrogateSelector selector)
+            {
+            }
+
+            public ISurrogateSelector GetNextSelector()
+            {
+                return null;
+            }
+
+            public ISerializationSurrogate GetSurrogate(Type type, StreamingContext context, out ISurrogateSelector selector)
+            {
+                selector = this;
+                return typeof(IPAddress).IsAssignableFrom(type) ? this : null;
+            }
+
             public void GetObjectData(object obj, SerializationInfo info, StreamingContext context)
             {
                 info.AddValue("b", ((IPAddress)obj).GetAddressBytes());
