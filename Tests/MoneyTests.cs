@@ -26,9 +26,20 @@ namespace PokerGameServer.UnitTests
             string error;
             Member m = Member.CreateAccount(new MemberProfile { Username = name, Email = name + "@example.com", Password = "pw" }, ip, out error);
             Assert.IsNotNull(m, error);
-            MemberConnection member = MemberConnection.Select(m.Id, new CommunicationProtocol());
-            PokerEngine.Current.Members[m.Id] = member;
-            return member;
+            return MemberConnection.Select(m.Id, new CommunicationProtocol());
+        }
+
+        /// <summary>An affiliate of the given type and percentage; players created from ip are tracked to it.</summary>
+        static Member NewAffiliate(string ip, MemberType type, decimal percentage)
+        {
+            Member m = NewMember();
+            Sql.ExectSQL("update member set type = {0}, Percentage = {1} where id = {2}", (int)type, percentage, m.Id);
+            if (type == MemberType.Skin)
+                Sql.ExectSQL("insert into skins (id, FirstDepositBonusPercentage, FirstDepositBonusMax, FirstDepositBonusMin) values ({0}, 0.5, 100000, 1000)", m.Id);
+            string error;
+            Tracking.Track(ip, m.Profile.Username, "http://referer.example/", null, out error);
+            Assert.IsNull(error);
+            return Member.Select(m.Id);
         }
 
         static void Fund(Member member, long amount, Currency currency)
@@ -113,6 +124,113 @@ namespace PokerGameServer.UnitTests
             reply = Process(member, new ClientMsg { Type = ClientMsgType.PlayerRequestWithdraw, Value = Settings.BitcoinFee, Value2 = (int)Currency.Bitcoin, Str1 = "x" }, ServerMsgType.WithdrawCompleted);
             Assert.AreEqual(0, reply.Value);
             Assert.AreEqual("Currency not supported for withdraw", Process(member, new ClientMsg { Type = ClientMsgType.PlayerRequestWithdraw, Value = 2000000, Value2 = (int)Currency.USD }, ServerMsgType.WithdrawCompleted).Text);
+        }
+
+        [TestMethod]
+        public void PlayMoneyOnRequestAndAtLogin()
+        {
+            MemberConnection member = NewMember();
+            Process(member, new ClientMsg { Type = ClientMsgType.PlayerRequestPlayMoney }, ServerMsgType.Error);
+            Assert.AreEqual(Settings.PlayMoneyGiven, member.Balance(Currency.PlayMoney));
+            Process(member, new ClientMsg { Type = ClientMsgType.PlayerRequestPlayMoney }, ServerMsgType.Error);
+            Assert.AreEqual(Settings.PlayMoneyGiven, member.Balance(Currency.PlayMoney), "nothing more while the balance is full");
+            Assert.AreEqual("freemoney", DepositAndWithdraw.Find(member.Id, DateTime.MinValue, DateTime.MinValue, Currency.PlayMoney).Single().Gateway);
+
+            MemberConnection login = NewMember();
+            PokerEngine.Current.LoginSuccess(login);
+            Assert.AreEqual(Settings.PlayMoneyGiven, login.Balance(Currency.PlayMoney));
+            Assert.AreEqual("autorefill", DepositAndWithdraw.Find(login.Id, DateTime.MinValue, DateTime.MinValue, Currency.PlayMoney).Single().Gateway);
+        }
+
+        [TestMethod]
+        public void FirstDepositBonusUnlockedAgainstPoints()
+        {
+            Settings.All["PointExchangeRatePoints"] = "100";
+            Settings.All["PointExchangeRateValue"] = "1000";
+            Member skin = NewAffiliate("127.0.2.1", MemberType.Skin, 1);
+            MemberConnection member = NewMember("127.0.2.1");
+            Assert.AreEqual(skin.Id, member.IdParent, "tracked by ip");
+            Assert.AreEqual(skin.Id, member.IdSkin);
+
+            TransferExternal.Deposit(member, 50000, Currency.USD, Guid.NewGuid().ToString("N"), "test");
+            TransferExternal.Deposit(member, 50000, Currency.USD, Guid.NewGuid().ToString("N"), "test");
+            Gift gift = GiftEx.Find(member.Id).Single();
+            Assert.AreEqual(GiftType.FirstDeposit, gift.Type);
+            Assert.AreEqual(25000, gift.AmountTotal);
+
+            Transaction.Deposit(member.Id, 1000, Currency.USD, Guid.NewGuid().ToString("N"), "test", AccountType.Points);
+            Process(member, new ClientMsg { Type = ClientMsgType.PlayerGiftUnlock, Value = gift.Id, Value2 = 5000 }, ServerMsgType.Error);
+            Assert.IsFalse(member._TestMsgArchive.OfType<ServerMsg>().Any(m => m.Type == ServerMsgType.Error));
+            Assert.AreEqual(105000, member.Balance(Currency.USD));
+            Assert.AreEqual(500, member.Balance(Currency.USD, AccountType.Points), "5000 unlocked at 100 points per 1000");
+            Assert.AreEqual(20000, GiftEx.Select(gift.Id).AmountRemaining);
+            Assert.AreEqual(-5000, Account.Select(skin.Id, Currency.USD, AccountType.Affiliate).Amount, "the skin pays the bonus");
+
+            ServerMsg refused = Process(member, new ClientMsg { Type = ClientMsgType.PlayerGiftUnlock, Value = gift.Id, Value2 = 10000 }, ServerMsgType.Error);
+            Assert.AreEqual("You don't have enought points", refused.Text);
+            Assert.AreEqual(20000, GiftEx.Select(gift.Id).AmountRemaining);
+        }
+
+        [TestMethod]
+        public void BitcoinDepositFileCreditedOnceForgedNot()
+        {
+            MemberConnection member = NewMember();
+            string address = member.Profile.Email.Substring(0, member.Profile.Email.IndexOf('@'));
+            Settings.BitcoinFolderTransactions = Path.Combine(Path.GetTempPath(), "money-btc-" + Guid.NewGuid().ToString("N"));
+            string deposits = Settings.BitcoinFolderTransactionsDeposits;
+            Directory.CreateDirectory(deposits);
+            Action<string, string, long, string> file = (name, hash, value, to) => File.WriteAllText(Path.Combine(deposits, name),
+                string.Format("transaction_hash: {0}\nvalue: {1}\naddress: {2}\n", hash, value, to));
+            file("paid.txt", "tx1", 150000, address);
+            file("paid-again.txt", "tx1", 150000, address);
+            file("forged.txt", "tx2", 900000, address);
+            file("unknown.txt", "tx3", 5000, "nobody" + address);
+            File.WriteAllText(Path.Combine(deposits, "short.txt"), "transaction_hash: tx4\n");
+
+            string url = "http://127.0.0.1:" + FreePort() + "/";
+            using (var blockchain = new Blockchain.BlockchainStandIn(url))
+            {
+                blockchain.AddTransaction("tx1", address, 150000);
+                blockchain.AddTransaction("tx2", address, 1000);
+                blockchain.AddTransaction("tx3", "nobody" + address, 5000);
+                Settings.All["_BlockchainUrl"] = url;
+                new Thread(BitcoinManager.StartWatchThread) { IsBackground = true }.Start();
+                Assert.IsTrue(WaitFor(() => Directory.GetFiles(deposits).Length == 0), "every file moved");
+            }
+            Assert.AreEqual(150000, member.Balance(Currency.Bitcoin));
+            Assert.AreEqual(2, Directory.GetFiles(Path.Combine(deposits, "processed")).Length);
+            Assert.IsTrue(File.Exists(Path.Combine(deposits, "forgedtx", "forged.txt")));
+            Assert.IsTrue(File.Exists(Path.Combine(deposits, "notfound", "unknown.txt")));
+            Assert.IsTrue(File.Exists(Path.Combine(deposits, "dataerror", "short.txt")));
+        }
+
+        [TestMethod]
+        public void NetTellerDepositPaidOnlyWhenTheServiceSaysSo()
+        {
+            MemberConnection member = NewMember();
+            string url = "http://127.0.0.1:" + FreePort() + "/netteller/";
+            Settings.All["_NetTellerUrl"] = url;
+            var deposit = new ClientMsg { Type = ClientMsgType.PlayerTeller, Value = 20000, Value2 = 1234, Str1 = "acct", Str2 = "note" };
+            using (var netTeller = new NetTeller.NetTellerStandIn(url))
+            {
+                Assert.AreEqual(-1, Process(member, deposit, ServerMsgType.DepositNetTellerResponse).Value);
+                Assert.AreEqual(0, member.Balance(Settings.RealMoney));
+
+                netTeller.Paid = true;
+                Assert.AreEqual(1, Process(member, deposit, ServerMsgType.DepositNetTellerResponse).Value);
+                Assert.AreEqual("acct", (string)netTeller.LastRequest["AccountId"]);
+            }
+            Assert.AreEqual(20000, member.Balance(Settings.RealMoney));
+            Assert.AreEqual("NetTeller", DepositAndWithdraw.Find(member.Id, DateTime.MinValue, DateTime.MinValue, Settings.RealMoney).Single().Gateway);
+        }
+
+        static int FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
     }
 }
