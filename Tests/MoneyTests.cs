@@ -224,6 +224,74 @@ namespace PokerGameServer.UnitTests
             Assert.AreEqual("NetTeller", DepositAndWithdraw.Find(member.Id, DateTime.MinValue, DateTime.MinValue, Settings.RealMoney).Single().Gateway);
         }
 
+        [TestMethod]
+        public void RingRakeReachesTheAffiliateAndTheBooksSumToZero()
+        {
+            PokerEngine.Current.Status = ServerStatus.Running;
+            Settings.All["_IpNotRestricted"] = "127.0.0.1";
+            RakeSchedule rakes = Settings.Rakes;
+            long oldMax = rakes.StakeMaxMicro, oldCap = rakes.Cap2Micro;
+            double oldRate = rakes.PercentageMicro;
+            rakes.StakeMaxMicro = long.MaxValue;
+            rakes.PercentageMicro = 0.05;
+            rakes.Cap2Micro = 1000000;
+            var members = new List<MemberConnection>();
+            try
+            {
+                Member skin = NewAffiliate("127.0.3.1", MemberType.Skin, 1);
+                var table = new Table(new TableTemplate { IdTemplate = -1, Type = TableType.Regular, Blind = 1000, Currency = Currency.USD, MaxPlayers = 10 }, 1) { __SuspendGameLogic = true };
+                for (int rank = 0; rank < 2; rank++)
+                {
+                    MemberConnection member = NewMember("127.0.3.1");
+                    Fund(member, 200000, Currency.USD);
+                    PokerEngine.Current.Members[member.Id] = member;
+                    table.TakeSeatRing(rank, member, new List<ServerMsg>());
+                    table.Seats[rank].PlayLastRound = true;
+                    Assert.IsTrue(table.BuyChipsRing(table.Seats[rank], 100000, member, TransactionLineType.SitIn));
+                    table.JoinTable(member, null);
+                    members.Add(member);
+                }
+                Action nextRound = () =>
+                {
+                    members[0]._TestMsgArchive.Clear();
+                    table.__SuspendGameLogic = false;
+                    table.CheckGameStatusUpdateNow();
+                    Assert.IsTrue(WaitFor(() => table.IsWaiting && members[0]._TestMsgArchive.ToArray().OfType<ServerMsg>().Any(m => m.Type == ServerMsgType.PlayerTurnChange)));
+                    table.__SuspendGameLogic = true;
+                };
+                // The dealer calls the big blind, the big blind checks, then both check to the showdown.
+                nextRound();
+                long hand = table.HandNumber;
+                table.Bid(members[0], 2000);
+                table.Bid(members[1], 2000);
+                for (int street = 0; street < 3; street++)
+                {
+                    nextRound();
+                    table.Bid(members[1], 0);
+                    table.Bid(members[0], 0);
+                }
+                nextRound();
+
+                string players = members[0].Id + "," + members[1].Id;
+                Func<TransactionLineType, long> booked = type => Sql.DbNullToInt64(Sql.ExecuteScalar(
+                    "select sum(amount) from transactions where data = {0} and type = {1} and idMember in ({2})", hand, (int)type, players));
+                long rake = Account.Select(skin.Id, Currency.USD, AccountType.Affiliate).AmountWithFraction;
+                Assert.AreEqual(200, rake, "5% of the 4000 pot reaches the skin");
+                Assert.AreEqual(rake, booked(TransactionLineType.Rake));
+                Assert.AreEqual(-4000, booked(TransactionLineType.HandBet), "each bettor is debited the whole bet");
+                Assert.AreEqual(4000 - rake, booked(TransactionLineType.HandWon));
+                Assert.AreEqual(-2000, Sql.DbNullToInt64(Sql.ExecuteScalar("select min(amount) from transactions where data = {0} and type = {1} and idMember in ({2})", hand, (int)TransactionLineType.HandBet, players)));
+            }
+            finally
+            {
+                rakes.StakeMaxMicro = oldMax;
+                rakes.PercentageMicro = oldRate;
+                rakes.Cap2Micro = oldCap;
+                MemberConnection removed;
+                members.ForEach(m => PokerEngine.Current.Members.TryRemove(m.Id, out removed));
+            }
+        }
+
         static int FreePort()
         {
             var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
