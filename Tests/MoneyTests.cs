@@ -157,6 +157,7 @@ namespace PokerGameServer.UnitTests
             Gift gift = GiftEx.Find(member.Id).Single();
             Assert.AreEqual(GiftType.FirstDeposit, gift.Type);
             Assert.AreEqual(25000, gift.AmountTotal);
+            Assert.IsTrue(WaitFor(() => AggregateData.Find(AggregateType.GiftValueReceived, Currency.USD, member.Id) == 25000), "a bonus is a gift value");
 
             Transaction.Deposit(member.Id, 1000, Currency.USD, Guid.NewGuid().ToString("N"), "test", AccountType.Points);
             Process(member, new ClientMsg { Type = ClientMsgType.PlayerGiftUnlock, Value = gift.Id, Value2 = 5000 }, ServerMsgType.Error);
@@ -169,6 +170,25 @@ namespace PokerGameServer.UnitTests
             ServerMsg refused = Process(member, new ClientMsg { Type = ClientMsgType.PlayerGiftUnlock, Value = gift.Id, Value2 = 10000 }, ServerMsgType.Error);
             Assert.AreEqual("You don't have enought points", refused.Text);
             Assert.AreEqual(20000, GiftEx.Select(gift.Id).AmountRemaining);
+        }
+
+        [TestMethod]
+        public void SystemGiftUnlockBookedAndCountedOnce()
+        {
+            Settings.All["PointExchangeRatePoints"] = "100";
+            Settings.All["PointExchangeRateValue"] = "1000";
+            MemberConnection member = NewMember();
+            var gift = new Gift { Type = GiftType.SignupBonus, Currency = Currency.USD, AmountTotal = 10000, IdMember = member.Id, Provider = GiftProviderType.System };
+            GiftEx.Create(gift);
+            Transaction.Deposit(member.Id, 1000, Currency.USD, Guid.NewGuid().ToString("N"), "test", AccountType.Points);
+
+            Process(member, new ClientMsg { Type = ClientMsgType.PlayerGiftUnlock, Value = gift.Id, Value2 = 10000 }, ServerMsgType.Error);
+            Assert.AreEqual(10000, member.Balance(Currency.USD));
+            Assert.AreEqual(-10000, member.Balance(Currency.USD, AccountType.GameGift));
+            Assert.AreEqual(0, member.Balance(Currency.USD, AccountType.Points));
+            Assert.IsTrue(WaitFor(() => AggregateData.Find(AggregateType.UnlockBonus, Currency.USD, member.Id) >= 10000));
+            Thread.Sleep(500);
+            Assert.AreEqual(10000, AggregateData.Find(AggregateType.UnlockBonus, Currency.USD, member.Id));
         }
 
         [TestMethod]
@@ -290,6 +310,90 @@ namespace PokerGameServer.UnitTests
                 MemberConnection removed;
                 members.ForEach(m => PokerEngine.Current.Members.TryRemove(m.Id, out removed));
             }
+        }
+
+        [TestMethod]
+        public void TrustDepositsChipsAndWithdrawals()
+        {
+            string oldEnableTrust = Settings.Get("_EnableTrust");
+            Settings.All["_EnableTrust"] = "true";
+            try
+            {
+                Member trustMember = NewMember();
+                Sql.ExectSQL("update member set type = {0}, idTrust = {1} where id = {1}", (int)MemberType.Trust, trustMember.Id);
+                Sql.ExectSQL("insert into trusts (idMember, currency, balance, minRatio, maxRatio) values ({0}, {1}, 0, 25, 40)", trustMember.Id, (int)Currency.USD);
+                Member chips = NewMember();
+                Sql.ExectSQL("update member set type = {0}, idparent = {1}, idTrust = {1} where id = {2}", (int)MemberType.Skin, trustMember.Id, chips.Id);
+
+                Trust.Select(trustMember.Id, Currency.USD).AddDeposits(100000, "wire");
+                Trust trust = Trust.Select(trustMember.Id, Currency.USD);
+                Assert.AreEqual(100000, trust.CashReserveAmt);
+                Assert.AreEqual(100000, trust.DepositsAmt);
+
+                string error;
+                trust.IssueChips(500000, "issue", out error);
+                StringAssert.StartsWith(error, "The ratio must be above 25% after chips are purchase");
+                trust.IssueChips(50000, "issue", out error);
+                Assert.IsNull(error);
+                Assert.AreEqual(50000, chips.Balance(Currency.USD));
+                trust.ReturnedChips(80000, "return", out error);
+                Assert.IsNotNull(error, "more than the chips issued");
+                trust.ReturnedChips(20000, "return", out error);
+                Assert.IsNull(error);
+                Assert.AreEqual(30000, trust.SkinChipsAvailableAmt);
+
+                trust.AddWithdraw(30000, "wire-out");
+                trust = Trust.Select(trustMember.Id, Currency.USD);
+                Assert.AreEqual(70000, trust.CashReserveAmt);
+                Assert.AreEqual(-30000, trust.WithdrawalsAmt);
+                Assert.AreEqual(30000, trust.SkinChipsAvailableAmt);
+                Assert.IsTrue(Trust.Find(Currency.USD).Any(t => t.Id == trustMember.Id));
+            }
+            finally
+            {
+                Settings.All["_EnableTrust"] = oldEnableTrust;
+            }
+        }
+
+        [TestMethod]
+        public void AffiliateTrackedByIp()
+        {
+            Member first = NewAffiliate("127.0.4.1", MemberType.Agent, 0), second = NewAffiliate("127.0.4.2", MemberType.Agent, 0);
+            string error;
+            Tracking.Track("127.0.4.1", second.Profile.Username, null, null, out error);
+            Assert.AreEqual(second.Profile.Username, Tracking.GetReferalOfIfValid("127.0.4.1"), "the last referral wins");
+            Assert.AreEqual(second.Id, NewMember("127.0.4.1").IdParent);
+
+            Tracking.Track("127.0.4.2", "nobody-" + Guid.NewGuid().ToString("N"), null, null, out error);
+            Assert.IsNull(Tracking.GetReferalOfIfValid("127.0.4.2"), "a referral that is no member");
+            Tracking.Track("127.0.0.1", first.Profile.Username, null, null, out error);
+            Assert.IsNull(Tracking.GetReferalOf("127.0.0.1"), "loopback is never referred");
+            Tracking.Track("", first.Profile.Username, null, null, out error);
+            Assert.AreEqual("ipAddress not supplied", error);
+        }
+
+        [TestMethod]
+        public void ReportsReturnTheBookedRows()
+        {
+            Member affiliate = NewAffiliate("127.0.5.1", MemberType.Agent, 0);
+            MemberConnection member = NewMember("127.0.5.1");
+            Fund(member, 70000, Currency.USD);
+            Transaction.Withdraw(member.Id, 20000, Currency.USD, "out", "test");
+            Assert.IsTrue(WaitFor(() => AggregateData.Find(AggregateType.WithdrawalAmt, Currency.USD, member.Id) == 20000
+                && AggregateData.Find(AggregateType.DepositAmt, Currency.USD, member.Id) == 70000));
+
+            Assert.AreEqual(70000, AggregateData.FindRecursive(AggregateType.DepositAmt, Currency.USD, affiliate.Id, 1));
+            Assert.AreEqual(1, AggregateData.FindCountDistinct(Currency.USD, affiliate.Id, null, null, AggregateType.DepositNb, AggregateType.WithdrawalNb));
+            Assert.AreEqual(70000, AggregateData.FindByCustomer(Currency.USD, DateTime.Today.AddDays(-1), DateTime.Today.AddDays(1), AggregateType.DepositAmt)[member.Id]);
+            Assert.AreEqual(70000, AggregateData.GetByDate(AggregateType.DepositAmt, affiliate.Id, Currency.USD).Values.Sum());
+
+            var summary = new AccountSummaryData(Currency.USD, affiliate.Id);
+            StringAssert.Contains(summary.GetDataRow(AggregateType.DepositAmt), "<td>" + Formatting.FormatNumberWithUnit(70000, Currency.USD) + "</td>");
+            StringAssert.Contains(summary.GetDataRow(AggregateType.DepositNb), "<td>1</td>");
+
+            var rows = DepositAndWithdraw.Find(0, DateTime.MinValue, DateTime.MinValue, Currency.USD, 0, affiliate.Id).ToList();
+            CollectionAssert.AreEquivalent(new long[] { 70000, -20000 }, rows.Select(r => r.Amount).ToList());
+            Assert.AreEqual(2, DepositAndWithdraw.Find(Currency.USD).Count(r => r.IdMember == member.Id));
         }
 
         static int FreePort()

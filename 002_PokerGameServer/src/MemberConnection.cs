@@ -415,8 +415,6 @@ namespace PokerGameServer
                         ag = AggregateType.UnlockFreeCoin;
                         break;
                 }
-                // For system gifts this aggregate is added a second time below, so the aggregate
-                // total for a system-provided unlock is twice the amount.
                 AggregateData.Add(Id, ag, amount, g.Currency);
 
                 // For system gifts, the coins credited to WCoins are offset by a single debit on
@@ -433,8 +431,6 @@ namespace PokerGameServer
                     t.Amount = -amount;
                     t.Data = g.Id;
                     tl.Add(t);
-                    // Agregate
-                    AggregateData.Add(Id, ag, amount, g.Currency);
                 }
                 else
                 {

@@ -459,8 +459,7 @@ namespace PokerGameServer
 
             if (r*100 < this.MinRatio)
             {
-                // The message says 10%, but the threshold checked is MinRatio.
-                err = string.Format("The ratio must be above 10% after chips are purchase. Would dropped at {0:p1},", r);
+                err = string.Format("The ratio must be above {1}% after chips are purchase. Would dropped at {0:p1},", r, this.MinRatio);
                 return;
             }
             Transaction.Deposit(this.ChipAccount.Id, nbChips, this.Currency, gateway, gateway, AccountType.Real);

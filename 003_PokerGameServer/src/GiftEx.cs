@@ -56,7 +56,7 @@ namespace PokerGameServer
             }
 
             // The amount is also added to the member's aggregate totals. The counter depends on
-            // the gift type, with TokenValueReceived as the fallback.
+            // the gift type, with GiftValueReceived as the fallback.
             AggregateType agg;
             switch (gift.Type)
             {
@@ -64,10 +64,10 @@ namespace PokerGameServer
                     agg = AggregateType.GiftRakeBackReceived;
                     break;
                 case GiftType.ForTournamentSatellite:
-                    agg = AggregateType.GiftValueReceived;
+                    agg = AggregateType.TokenValueReceived;
                     break;
                 default:
-                    agg = AggregateType.TokenValueReceived;
+                    agg = AggregateType.GiftValueReceived;
                     break;
             }
 
