@@ -300,8 +300,8 @@ create table LogsGeneric (
 );
 
 -- What a start needs: the ports (TCP 9000, WebSocket 9001 and 10100, admin 9002, long polling 9003)
--- and the house (the default affiliate: new players' parent, skin and trust).
+-- and the house (the default affiliate: new players' parent, skin and trust; it takes the whole rake).
 insert into settings ([key], [value]) values ('Port', '9000');
 insert into settings ([key], [value]) values ('_DefaultAffiliate', 'house');
-insert into member (id, username, email, idskin, idTrust, NbReferals, Activation, DateCreate) values (1, 'house', 'house@localhost', 1, 1, 1, 1, CURRENT_TIMESTAMP);
+insert into member (id, username, email, idskin, idTrust, NbReferals, Activation, DateCreate, Percentage) values (1, 'house', 'house@localhost', 1, 1, 1, 1, CURRENT_TIMESTAMP, 1);
 insert into skins (id) values (1);

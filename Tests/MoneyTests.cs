@@ -260,9 +260,11 @@ namespace PokerGameServer.UnitTests
             {
                 Member skin = NewAffiliate("127.0.3.1", MemberType.Skin, 1);
                 var table = new Table(new TableTemplate { IdTemplate = -1, Type = TableType.Regular, Blind = 1000, Currency = Currency.USD, MaxPlayers = 10 }, 1) { __SuspendGameLogic = true };
+                long houseRake = Account.Select(Settings.HouseId, Currency.USD, AccountType.Affiliate).AmountWithFraction;
                 for (int rank = 0; rank < 2; rank++)
                 {
-                    MemberConnection member = NewMember("127.0.3.1");
+                    // One player is the skin's, the other the house's.
+                    MemberConnection member = NewMember(rank == 0 ? "127.0.3.1" : "127.0.0.1");
                     Fund(member, 200000, Currency.USD);
                     PokerEngine.Current.Members[member.Id] = member;
                     table.TakeSeatRing(rank, member, new List<ServerMsg>());
@@ -295,9 +297,10 @@ namespace PokerGameServer.UnitTests
                 string players = members[0].Id + "," + members[1].Id;
                 Func<TransactionLineType, long> booked = type => Sql.DbNullToInt64(Sql.ExecuteScalar(
                     "select sum(amount) from transactions where data = {0} and type = {1} and idMember in ({2})", hand, (int)type, players));
-                long rake = Account.Select(skin.Id, Currency.USD, AccountType.Affiliate).AmountWithFraction;
-                Assert.AreEqual(200, rake, "5% of the 4000 pot reaches the skin");
-                Assert.AreEqual(rake, booked(TransactionLineType.Rake));
+                Assert.AreEqual(100, Account.Select(skin.Id, Currency.USD, AccountType.Affiliate).AmountWithFraction, "5% of its player's 2000");
+                Assert.AreEqual(houseRake + 100, Account.Select(Settings.HouseId, Currency.USD, AccountType.Affiliate).AmountWithFraction);
+                long rake = booked(TransactionLineType.Rake);
+                Assert.AreEqual(200, rake);
                 Assert.AreEqual(-4000, booked(TransactionLineType.HandBet), "each bettor is debited the whole bet");
                 Assert.AreEqual(4000 - rake, booked(TransactionLineType.HandWon));
                 Assert.AreEqual(-2000, Sql.DbNullToInt64(Sql.ExecuteScalar("select min(amount) from transactions where data = {0} and type = {1} and idMember in ({2})", hand, (int)TransactionLineType.HandBet, players)));
