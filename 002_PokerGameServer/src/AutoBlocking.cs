@@ -9,7 +9,7 @@ namespace PokerGameServer
   {
     private static readonly object Lock = new object();
     private const int NumberOfFailedRetriedPerAccount = 3;
-    private const int NumberOfAccountTried = 1;
+    private const int NumberOfAccountTried = 2;
     private const double NumberOfHours = 6;
 
     public enum Vault

@@ -115,6 +115,8 @@ namespace PokerGameServer
                             NoFlop = false;
                         break;
                     case ServerMsgType.Showdown:
+                    case ServerMsgType.MoveMoneyToStake:
+                    case ServerMsgType.MoveMoneyToStakeShared:
                         // note when the hand arrives at 'showdown'
                         NoShowdown = false;
                         break;
@@ -139,6 +141,8 @@ namespace PokerGameServer
                     case ServerMsgType.PlayerBidCall:
                     case ServerMsgType.PlayerBidCheck:
                     case ServerMsgType.PlayerBidRaise:
+                    case ServerMsgType.PlayerBet:
+                    case ServerMsgType.PlayerAllIn:
                         // On the first round of betting and if no money is placed until then, check
                         // the amount of the current bid
                         if (player.MoneyBidTotal == 0 && player.MoneyBid <= firstBid)
@@ -155,7 +159,8 @@ namespace PokerGameServer
                                 FirstBidHigh = true;
                         }
                         player.MoneyBid = msg.Value;
-                        break;
+                        // The log holds no PlayerBid message: each bid is written under its own type.
+                        goto case ServerMsgType.PlayerBid;
                     case ServerMsgType.SmallBlind:
                     case ServerMsgType.PlayerBidFold:
                         player.MoneyBid = msg.Value;

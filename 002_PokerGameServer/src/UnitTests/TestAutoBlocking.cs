@@ -9,10 +9,9 @@ namespace PokerGameServer.UnitTests
         public void TestAutoBlocking1()
         {
             var ip1 = "IpAddress1";
-            // Settings are loaded before the flag is forced on, so the load cannot switch blocking
-            // off again.
-            Settings.LoadAndParse();
-            Settings.AutoBlockingIpWebEnable = true;
+            // The flag is stored as a setting: blocking saves the list with Settings.Update, which
+            // reloads every setting and would switch a flag set only in memory off again.
+            Settings.Update(Settings.AutoBlockingIpWebEnableTag, "True");
 
             // For ip1 the first five reports stay unblocked; the sixth, whatever its text, returns
             // true and later ones stay blocked.
@@ -39,6 +38,7 @@ namespace PokerGameServer.UnitTests
             Assert.IsFalse(AutoBlocking.ReportEntry(AutoBlocking.Vault.IpWeb, ip2, "c"));
             Assert.IsFalse(AutoBlocking.ReportEntry(AutoBlocking.Vault.IpWeb, ip2, "b"));
             Assert.IsTrue (AutoBlocking.ReportEntry(AutoBlocking.Vault.IpWeb, ip2, "b"));
+            Settings.Update(Settings.AutoBlockingIpWebEnableTag, "False");
         }
     }
 }

@@ -8,22 +8,21 @@ namespace PokerGameServer.UnitTests
     public class TestCollusion
     {
         /// <summary>
-        /// Has no [TestMethod] attribute, so MSTest skips it; it uses real member ids and persisted
-        /// groups.
+        /// Runs on members it creates; C referred D and E, so C is their parent and a group holding
+        /// C reaches them.
         /// </summary>
+        [TestMethod]
         public void CollusionCanPlay()
         {
             //arrange
-            var memberA = Member.Cache(3134);
-            var memberB = Member.Cache(3375);
-            var memberC = Member.Cache(3131);
-            var memberD = Member.Cache(12635);
-            var memberE = Member.Cache(12630);
-
-            // Every existing group is deleted first so that stored groups do not change the
-            // expected results.
-            foreach (var collusion in Collusion.Find())
-                collusion.Delete();
+            var memberA = CreateMember("A", null);
+            var memberB = CreateMember("B", null);
+            var memberC = CreateMember("C", null);
+            var ip = "collusion-" + memberC.Id;
+            string error;
+            Tracking.Track(ip, memberC.Profile.Username, null, null, out error);
+            var memberD = CreateMember("D", ip);
+            var memberE = CreateMember("E", ip);
 
 
             Assert.IsTrue(Collusion.CanPlayerSitWith(memberA.Id, new[] { memberB.Id }));
@@ -56,6 +55,13 @@ namespace PokerGameServer.UnitTests
 
    
 
+        private static Member CreateMember(string name, string ip)
+        {
+            string error;
+            var username = "Collusion" + name + System.Guid.NewGuid().ToString("N").Substring(0, 8);
+            return Member.CreateAccount(new MemberProfile { Username = username, Email = username + "@example.com" }, ip, out error);
+        }
+
         /// <summary>
         /// Adds each member's id to a new group and saves it before returning it.
         /// </summary>
@@ -70,9 +76,9 @@ namespace PokerGameServer.UnitTests
 
 
         /// <summary>
-        /// Has no [TestMethod] attribute; it saves once while empty, then again after setting a
-        /// name and players.
+        /// Saves once while empty, then again after setting a name and players.
         /// </summary>
+        [TestMethod]
         public void TestCreateCollusionGroup()
         {
             var g = new Collusion();
