@@ -216,9 +216,15 @@ namespace PokerGameServer.UnitTests
                 Settings.All["_BlockchainUrl"] = url;
                 new Thread(BitcoinManager.StartWatchThread) { IsBackground = true }.Start();
                 Assert.IsTrue(WaitFor(() => Directory.GetFiles(deposits).Length == 0), "every file moved");
+                Assert.AreEqual(150000, member.Balance(Currency.Bitcoin));
+
+                // A file arriving later is seen by the watcher.
+                blockchain.AddTransaction("tx5", address, 20000);
+                Thread.Sleep(2000);
+                file("later.txt", "tx5", 20000, address);
+                Assert.IsTrue(WaitFor(() => member.Balance(Currency.Bitcoin) == 170000), "the later deposit is credited");
             }
-            Assert.AreEqual(150000, member.Balance(Currency.Bitcoin));
-            Assert.AreEqual(2, Directory.GetFiles(Path.Combine(deposits, "processed")).Length);
+            Assert.AreEqual(3, Directory.GetFiles(Path.Combine(deposits, "processed")).Length);
             Assert.IsTrue(File.Exists(Path.Combine(deposits, "forgedtx", "forged.txt")));
             Assert.IsTrue(File.Exists(Path.Combine(deposits, "notfound", "unknown.txt")));
             Assert.IsTrue(File.Exists(Path.Combine(deposits, "dataerror", "short.txt")));
