@@ -22,10 +22,8 @@ namespace PokerGameServer
             lock (this)
             {
                 MemoryStream ms = new MemoryStream();
-                if (this._transform == null)
-                {
-                    this._transform = this._cryptic.CreateEncryptor();
-                }
+                // A new transform for each frame: Mono's DES transform keeps its CBC chain after FlushFinalBlock.
+                this._transform = this._cryptic.CreateEncryptor();
 
                 CryptoStream csEncrypt = new CryptoStream(ms, this._transform, CryptoStreamMode.Write);
                 Serializer.Serialize(csEncrypt, data);

@@ -34,7 +34,7 @@ namespace PokerGameServer
                 sb.AppendLine("Exception occured on " + DateTime.Now.ToString(CultureInfo.InvariantCulture));
                 sb.AppendLine(message);
                 DumpException(sb, ex);
-                Logfile.Log(AppDomain.CurrentDomain.BaseDirectory + LogFileFilename, sb.ToString());
+                Logfile.Log(AppDomain.CurrentDomain.BaseDirectory + LogFileFilename, "{0}", sb.ToString());
                 OnExceptionHandler exceptionListeners = OnException;
                 if (exceptionListeners != null)
                 {

@@ -71,6 +71,11 @@ namespace PokerGameServer
               }
 
             }
+            else
+            {
+              lock (Wait)
+                Monitor.Wait(Wait, TimeSpan.FromMinutes(1));
+            }
           }
           catch (Exception ex)
           {

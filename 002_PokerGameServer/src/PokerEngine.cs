@@ -1074,16 +1074,17 @@ namespace PokerGameServer
             string securityCode;
             if (Member.SetSecurityCode(email, out securityCode))
             {
+                var owner = Member.Select(email);
 				string response;
-                if (!member.Profile.Activation)
+                if (!owner.Profile.Activation)
                 {
-                    if (Email.SendMailActivation(member, securityCode, out response) != SendMailStatus.EmailWillBeSent)
+                    if (Email.SendMailActivation(owner, securityCode, out response) != SendMailStatus.EmailWillBeSent)
                     {
                         member.Send(ServerMsg.Error(Error.MailSendFailed, response));
                     }
                 }
                 else
-                    if (Email.SendMailLostPassword(member, securityCode, out response) != SendMailStatus.EmailWillBeSent)
+                    if (Email.SendMailLostPassword(owner, securityCode, out response) != SendMailStatus.EmailWillBeSent)
                 {
                     member.Send(ServerMsg.Error(Error.MailSendFailed, response));
                 }

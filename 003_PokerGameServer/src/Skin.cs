@@ -48,7 +48,7 @@ namespace PokerGameServer
                     if (dr.Read())
                     {
                         this.Id = id;
-                        this.Welcome = (string)dr["Welcome"];
+                        this.Welcome = Sql.DbNullToString(dr["Welcome"]);
                         this.FirstDepositBonusPercentage = Sql.DbNullToDouble(dr["FirstDepositBonusPercentage"]);
                         this.FirstDepositBonusMax = Sql.DbNullToInt64(dr["FirstDepositBonusMax"]);
                         this.FirstDepositBonusMin = Sql.DbNullToInt64(dr["FirstDepositBonusMin"]);

@@ -94,6 +94,7 @@ namespace PokerGameServer
         {
           SmtpClient client = new SmtpClient(SmtpServer);
           client.Send(message);
+          result = SendMailStatus.Ok;
         }
         catch (Exception ex)
         {
@@ -145,7 +146,7 @@ namespace PokerGameServer
       MailMessage message = new MailMessage();
       WebClient client = new WebClient();
 
-      if (!url.StartsWith("http://", StringComparison.CurrentCultureIgnoreCase))
+      if (!url.StartsWith("http://", StringComparison.CurrentCultureIgnoreCase) && !url.StartsWith("https://", StringComparison.CurrentCultureIgnoreCase))
       {
         url = Settings.EmailTemplates + "/" + url.TrimStart('/');
       }
@@ -204,7 +205,7 @@ namespace PokerGameServer
     {
       body = System.Text.RegularExpressions.Regex.Replace(
         body,
-      @"(src*?[\s]?=[\s\""\'])+([^http].*?)([\""\'])",
+      @"(src*?[\s]?=[\s\""\'])+((?!http).*?)([\""\'])",
         String.Format("$1{0}$2$3", Settings.WebSite),
         RegexOptions.Multiline | RegexOptions.IgnoreCase);
       return body;
