@@ -22,7 +22,7 @@ namespace PokerGameServer
             lock (this)
             {
                 MemoryStream ms = new MemoryStream();
-                if (this._transform == null)
+                if (this._transform == null || !this._transform.CanReuseTransform)
                 {
                     this._transform = this._cryptic.CreateEncryptor();
                 }

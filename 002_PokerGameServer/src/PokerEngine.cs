@@ -1051,13 +1051,10 @@ namespace PokerGameServer
                 member.Send(ServerMsg.AccountChangePasswordResponse(false));
                 return;
             }
-            if (!string.IsNullOrWhiteSpace(oldPassword))
+            if (!member.CheckPassword(oldPassword))
             {
-                if (!member.CheckPassword(oldPassword))
-                {
-                    member.Send(ServerMsg.Error(Error.PasswordWrong, null));
-                    return;
-                }
+                member.Send(ServerMsg.Error(Error.PasswordWrong, null));
+                return;
             }
             member.SetPassword(newPassword);
             member.Send(ServerMsg.AccountChangePasswordResponse(true));
@@ -1066,7 +1063,8 @@ namespace PokerGameServer
         private void ProcessAccountRequestSecurityCode(string email, MemberConnection member)
         {
             email = email.ToLower();
-            if (member == null)
+            var owner = Member.Select(email);
+            if (owner == null)
             {
                 member.Send(ServerMsg.AccountSecurityCodeVerified(false, "Account not found"));
                 return;
@@ -1075,15 +1073,15 @@ namespace PokerGameServer
             if (Member.SetSecurityCode(email, out securityCode))
             {
 				string response;
-                if (!member.Profile.Activation)
+                if (!owner.Profile.Activation)
                 {
-                    if (Email.SendMailActivation(member, securityCode, out response) != SendMailStatus.EmailWillBeSent)
+                    if (Email.SendMailActivation(owner, securityCode, out response) != SendMailStatus.EmailWillBeSent)
                     {
                         member.Send(ServerMsg.Error(Error.MailSendFailed, response));
                     }
                 }
                 else
-                    if (Email.SendMailLostPassword(member, securityCode, out response) != SendMailStatus.EmailWillBeSent)
+                    if (Email.SendMailLostPassword(owner, securityCode, out response) != SendMailStatus.EmailWillBeSent)
                 {
                     member.Send(ServerMsg.Error(Error.MailSendFailed, response));
                 }
@@ -1120,7 +1118,7 @@ namespace PokerGameServer
                     if (currentMember.CheckPassword(profile.Password))
                     {
                         currentMember.UpdateProfile(profile);
-                        currentMember.Send(profile);
+                        currentMember.Send(currentMember.Profile);
                         currentMember.Send(ServerMsg.AccountUpdateResponse(true, null));
                     }
                     else
@@ -1132,6 +1130,11 @@ namespace PokerGameServer
                 {
                     string error;
                     var member = Member.CreateAccount(profile, currentMember.IP.ToString(), out error);
+                    if (member == null)
+                    {
+                        currentMember.Send(ServerMsg.AccountUpdateResponse(false, error));
+                        return;
+                    }
                     AddReferralToUserAndItsParents(member.IdParent);
                 }
             }

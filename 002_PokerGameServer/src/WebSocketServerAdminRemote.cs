@@ -147,7 +147,8 @@ namespace PokerGameServer
                                     try
                                     {
                                         memberHandShakeDone.Send(ServerMsg.AccountSecurityCodeVerified(true, null));
-                                        PokerEngine.Current.LoginSuccess(memberHandShakeDone);
+                                        if (memberHandShakeDone.Id != 0)
+                                            PokerEngine.Current.LoginSuccess(memberHandShakeDone);
                                     }
                                     catch (Exception)
                                     {
