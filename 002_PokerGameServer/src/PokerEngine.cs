@@ -1051,13 +1051,10 @@ namespace PokerGameServer
                 member.Send(ServerMsg.AccountChangePasswordResponse(false));
                 return;
             }
-            if (!string.IsNullOrWhiteSpace(oldPassword))
+            if (!member.CheckPassword(oldPassword))
             {
-                if (!member.CheckPassword(oldPassword))
-                {
-                    member.Send(ServerMsg.Error(Error.PasswordWrong, null));
-                    return;
-                }
+                member.Send(ServerMsg.Error(Error.PasswordWrong, null));
+                return;
             }
             member.SetPassword(newPassword);
             member.Send(ServerMsg.AccountChangePasswordResponse(true));
@@ -1066,7 +1063,8 @@ namespace PokerGameServer
         private void ProcessAccountRequestSecurityCode(string email, MemberConnection member)
         {
             email = email.ToLower();
-            if (member == null)
+            var owner = Member.Select(email);
+            if (owner == null)
             {
                 member.Send(ServerMsg.AccountSecurityCodeVerified(false, "Account not found"));
                 return;
@@ -1074,7 +1072,6 @@ namespace PokerGameServer
             string securityCode;
             if (Member.SetSecurityCode(email, out securityCode))
             {
-                var owner = Member.Select(email);
 				string response;
                 if (!owner.Profile.Activation)
                 {
@@ -1121,7 +1118,7 @@ namespace PokerGameServer
                     if (currentMember.CheckPassword(profile.Password))
                     {
                         currentMember.UpdateProfile(profile);
-                        currentMember.Send(profile);
+                        currentMember.Send(currentMember.Profile);
                         currentMember.Send(ServerMsg.AccountUpdateResponse(true, null));
                     }
                     else
@@ -1133,6 +1130,11 @@ namespace PokerGameServer
                 {
                     string error;
                     var member = Member.CreateAccount(profile, currentMember.IP.ToString(), out error);
+                    if (member == null)
+                    {
+                        currentMember.Send(ServerMsg.AccountUpdateResponse(false, error));
+                        return;
+                    }
                     AddReferralToUserAndItsParents(member.IdParent);
                 }
             }
