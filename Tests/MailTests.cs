@@ -23,6 +23,13 @@ namespace PokerGameServer.UnitTests
     [TestClass]
     public class MailTests
     {
+        [TestInitialize]
+        public void Init()
+        {
+            // Other test classes leave the engine in test mode, where Send only archives.
+            PokerEngine.TestMode = false;
+        }
+
         /// <summary>A transport that keeps what the server sends; also the admin web site's socket.</summary>
         class FakeSocket : IWebSocketConnection, IWebSocketConnectionInfo
         {
