@@ -20,6 +20,8 @@ namespace PokerGameServer
         {
             var selector = new SurrogateSelector();
             selector.AddSurrogate(typeof(IPAddress), new StreamingContext(StreamingContextStates.All), new IPAddressSurrogate());
+            if (IPAddress.Loopback.GetType() != typeof(IPAddress))
+                selector.AddSurrogate(IPAddress.Loopback.GetType(), new StreamingContext(StreamingContextStates.All), new IPAddressSurrogate());
             var formatter = new BinaryFormatter { SurrogateSelector = selector };
             using (var ms = new MemoryStream())
             {
@@ -29,7 +31,7 @@ namespace PokerGameServer
             }
         }
 
-        /// <summary>Mono's IPAddress.Loopback and Any are not serializable: copy an address as its bytes.</summary>
+        /// <summary>Mono's IPAddress.Loopback and Any (a read-only subclass) are not serializable: copy an address as its bytes.</summary>
         private class IPAddressSurrogate : ISerializationSurrogate
         {
             public void GetObjectData(object obj, SerializationInfo info, StreamingContext context)

@@ -1989,8 +1989,8 @@ namespace PokerGameServer
         }
 
         /// <summary>
-        /// Largest total bid the client may send. It is capped by the stack, and under pot limit
-        /// also by PotLimit.
+        /// Largest total bid the client may send. It is capped by the stack, under pot limit
+        /// also by PotLimit, and under fixed limit by twice the chips bet this hand.
         /// </summary>
         public long MaxBidAccepted(Player p)
         {
@@ -1998,7 +1998,7 @@ namespace PokerGameServer
             if (Limit != LimitType.PotLimit)
             {
                 if (PlayersPlaying.Any(pl => pl != p && !pl.HasFold && !pl.IsAllIn)) 
-                    return mymoney;
+                    return Limit == LimitType.FixedLimit ? Math.Min(mymoney, 2 * PlayersPlaying.Sum(pl => pl.MoneyBidTotal + pl.MoneyBid)) : mymoney;
                 
                 // Last player can't raise, because everyone is all in or has fold
                 return Math.Min(HighestBid, mymoney);  
@@ -2032,8 +2032,8 @@ namespace PokerGameServer
             {
                 if (p.HasFold || p.IsAllIn) continue;
                 // Any active player still short of the highest bid must act first, so bidding
-                // cannot be over.
-                if (p.MoneyBid < HighestBid) return false;
+                // cannot be over, unless no one left in the hand bid more than him.
+                if (p.MoneyBid < HighestBid && PlayersPlaying.Any(o => o != p && !o.HasFold && o.MoneyBid > p.MoneyBid)) return false;
                 nbCanStillBid++;
             }
 
@@ -2198,7 +2198,7 @@ namespace PokerGameServer
                 }
 
                 // Whatever remains after the all-in caps goes into the last (open) pot.
-                pot.MoveToPot(PlayersPlaying, TakeRake, int.MaxValue, BlindCurrent);
+                pot.MoveToPot(PlayersPlaying, TakeRake, long.MaxValue, BlindCurrent);
             }
             msgs.Add(MoveToPotMessage());
         }

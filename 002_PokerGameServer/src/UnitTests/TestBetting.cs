@@ -138,12 +138,12 @@ namespace PokerGameServer.UnitTests
             _table.CheckGameStatusUpdateNow();
 
             // The table logic runs on its own thread once it is unsuspended. This polls every 10
-            // ms until the table reports it is waiting for input, and it has no timeout, so a hand
-            // that never waits hangs the test.
+            // ms until the table reports it is waiting for input, for at most 30 seconds.
+            DateTime limit = DateTime.UtcNow.AddSeconds(30);
             do
             {
                 Thread.Sleep(10);
-            } while (!_table.IsWaiting);
+            } while (!_table.IsWaiting && DateTime.UtcNow < limit);
             Assert.IsTrue(_table.IsWaiting);
             // Suspending again stops the game thread from moving on while the test sends bids and
             // checks messages synchronously.
@@ -200,9 +200,8 @@ namespace PokerGameServer.UnitTests
             //Should go to flop
             GameLoop();
             ServerMsg potMoney = AssertMessageIsPresent(member1, ServerMsgType.DistributeMoney, 0);
-            // The pot is 300 here, not 400. The expected total is 100 + 200, even though the
-            // player on the button bid 200.
-            Assert.AreEqual(300, potMoney.Values[0]);
+            // Both players put 200 in: the pot is 400.
+            Assert.AreEqual(400, potMoney.Values[0]);
             AssertMessageIsPresent(member1, ServerMsgType.BidTurn, player2.Id, 0, BigBlind, StartupChips - BigBlind);
             Assert.AreEqual(3, AssertMessageIsPresent(member1, ServerMsgType.DealCards, 0, 3).Cards.Count);
             AssertMessageIsPresent(member1, ServerMsgType.BidTurn, player2.Id, 0, BigBlind, StartupChips - BigBlind);
@@ -227,7 +226,7 @@ namespace PokerGameServer.UnitTests
             //Should go to turn
             GameLoop();
             potMoney = AssertMessageIsPresent(member1, ServerMsgType.DistributeMoney, 0);
-            Assert.AreEqual(1900, potMoney.Values[0]);
+            Assert.AreEqual(2000, potMoney.Values[0]);
             Assert.AreEqual(1, AssertMessageIsPresent(member1, ServerMsgType.DealCards, 0, 4).Cards.Count);
             // Each stack is now 9000: 10000 less the 200 preflop and 800 on the flop.
             AssertMessageIsPresent(member1, ServerMsgType.BidTurn, player2.Id, 0, BigBlind, 9000);
@@ -1081,6 +1080,8 @@ namespace PokerGameServer.UnitTests
 
             //BB and SB will have ended with no more player to play
             Assert.IsNull(FindServerMessage(ServerMsgType.BidTurn));
+            // The game loop moves the bids to the pot and returns the excess.
+            GameLoop();
             Assert.IsNotNull(FindServerMessage(ServerMsgType.Rebalance), "Should have a return money message");
         }
 

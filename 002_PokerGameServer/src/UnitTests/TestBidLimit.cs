@@ -3,10 +3,7 @@ using Microsoft.VisualStudio.TestTools.UnitTesting;
 
 namespace PokerGameServer.UnitTests
 {
-    /// <summary>
-    /// Has no [TestClass] attribute, so MSTest does not discover this class or run
-    /// TestMaxBidAccepted.
-    /// </summary>
+    [TestClass]
     public class TestBidLimit
     {
 
@@ -47,8 +44,9 @@ namespace PokerGameServer.UnitTests
             Assert.AreEqual(9800, playerTwo.Money);
             Assert.AreEqual(200, destinationLimitTable.HighestBid);
 
-            // With playerOne at 100 and the highest bid at 200, the accepted maximum here is 500.
-            Assert.AreEqual(500, destinationLimitTable.MaxBidAccepted(playerOne));
+            // With playerOne at 100 and the highest bid at 200, the accepted maximum here is
+            // twice the 300 bet: 600.
+            Assert.AreEqual(600, destinationLimitTable.MaxBidAccepted(playerOne));
 
             destinationLimitTable.TestPlaceBet(playerOne, 300);
             destinationLimitTable.TestPlaceBet(playerTwo, 300);

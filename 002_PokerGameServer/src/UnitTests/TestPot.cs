@@ -46,13 +46,13 @@ namespace PokerGameServer.UnitTests
             foreach (var player in players)
                 player.MoneyBid = 15;
             Assert.AreEqual(players.Count, 2);
-            // Two bids of 15 make 30, an odd total.
+            // Two bids of 15 make 30.
             pot.MoveToPot(players, false, 15, 1);
             Assert.AreEqual(30, pot.TotalAmount);
             var pot2 = pot.SplitIn2();
-            // An odd total splits unevenly: 14 stays in this pot and 16 goes to the new one.
-            Assert.AreEqual(14, pot.TotalAmount);
-            Assert.AreEqual(16, pot2.TotalAmount);
+            // 30 splits in halves: 15 stays in this pot and 15 goes to the new one.
+            Assert.AreEqual(15, pot.TotalAmount);
+            Assert.AreEqual(15, pot2.TotalAmount);
             Assert.AreNotEqual(pot, pot2, "must be 2 differents object");
 
         }
@@ -128,8 +128,10 @@ namespace PokerGameServer.UnitTests
             rake.StakeMaxMicro = 9;
             rake.StakeMaxSmall = 11;
             rake.PercentageSmall = 0.05;
-            // The cap is set to int.MaxValue so it cannot lower the rate in this test.
+            // The cap is set to int.MaxValue so it cannot lower the rate in this test; two
+            // players use the two-player cap.
             rake.Cap5Small = int.MaxValue;
+            rake.Cap2Small = int.MaxValue;
             Assert.AreEqual(pot.TotalAmount, 0);
             var players = new List<Player>();
             for (var i = 0; i < 2; i++)
