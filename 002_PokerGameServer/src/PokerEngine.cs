@@ -313,6 +313,8 @@ namespace PokerGameServer
             {
                 var table = Table.ReadRecoveryFromState(recovery);
                 Tables[table.Id] = table;
+                TableTemplate template;
+                if (_templates.TryGetValue(table.IdTemplate, out template)) template.AddTableFromRecovery(table);
                 table.Init();
 
                 foreach (var player in table.Seats)

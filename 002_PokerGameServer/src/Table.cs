@@ -118,7 +118,7 @@ namespace PokerGameServer
         /// Logs are grouped in folders of 1000 ids. For example, table 12345 logs to
         /// table\12000\12345.txt.
         /// </summary>
-        public string LogFileName => Util.GetLogFolder() + $"table\\{Id - Id % 1000}\\{Id}.txt";
+        public string LogFileName => Path.Combine(Util.GetLogFolder(), "table", (Id - Id % 1000).ToString(), Id + ".txt");
 
         /// <summary>
         /// Id of the Poker Template use to create this table.
@@ -1484,6 +1484,8 @@ namespace PokerGameServer
                 hBest.Player.Money += pWin.MoneyWin;
                 hBest.Player.MoneyWon += pWin.MoneyWin;
                 hBest.Player.ReloadBy = 0; // Not taking the reload if you won.
+                // The rounding is recorded as rake of the winner, as for a split pot
+                hBest.Player.RakePaidThisHand += pot.TotalAmount - pWin.MoneyWin;
                 msgs.Add(new ServerMsg(ServerMsgType.MoveMoneyToStakeNoShowdown, pWin.IdPlayer, pWin.MoneyWin, hBest.Player.Money));
             }
             else
@@ -3222,6 +3224,12 @@ namespace PokerGameServer
             Table t = new Table();
             t.SummaryRing = state.Summary;
             t.IdTemplate = state.IdTemplate;
+            using (SqlConnection conn = Sql.GetConnection())
+            {
+                SqlCommand cmd = new SqlCommand("select instance from [table] where id = @pid", conn);
+                cmd.Parameters.Add("@pid", SqlDbType.Int).Value = t.Id;
+                t.Instance = Sql.DbNullToInt(cmd.ExecuteScalar());
+            }
 
             byte rank = 0;
             foreach (PlayerState ps in state.Players)

@@ -84,6 +84,13 @@ namespace PokerGameServer
             PokerEngine.Current.Tables.TryAdd(table.Id, table);
         }
 
+        public void AddTableFromRecovery(Table table)
+        {
+            // The password is not saved with the table state.
+            table.SummaryRing.Password = Password;
+            _instancesTable.TryAdd(table.Id, table);
+        }
+
         void AddTournamentInstance(int instance, int id = 0)
         {
             var tournament = new Tournament(this, instance, id);
