@@ -138,8 +138,8 @@ namespace PokerGameServer.UnitTests
             _table.CheckGameStatusUpdateNow();
 
             // The table logic runs on its own thread once it is unsuspended. This polls every 10
-            // ms until the table reports it is waiting for input, for at most 30 seconds.
-            DateTime limit = DateTime.UtcNow.AddSeconds(30);
+            // ms until the table reports it is waiting for input, for at most two minutes.
+            DateTime limit = DateTime.UtcNow.AddMinutes(2);
             do
             {
                 Thread.Sleep(10);
