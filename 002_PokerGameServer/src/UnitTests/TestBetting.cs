@@ -1042,6 +1042,8 @@ namespace PokerGameServer.UnitTests
             MemberConnection memberSB;
             ConnectedPlayer(2, _table, out playerSB, out memberSB);
             playerSB.Money = _template.Blind - 10;
+            // No next hand after this one: its turns would be found below.
+            _table.__RemoveDelay = true;
 
             GameLoop();
             //Should ended the game and return money to player
@@ -1072,6 +1074,7 @@ namespace PokerGameServer.UnitTests
             MemberConnection memberBB;
             ConnectedPlayer(2, _table, out playerBB, out memberBB);
             playerBB.Money = _template.Blind - 10;
+            _table.__RemoveDelay = true;
 
             GameLoop();
             Assert.AreEqual(playerButton.Id, FindServerMessage(ServerMsgType.BidTurn).IdPlayer );
