@@ -18,7 +18,11 @@ namespace PokerGameServer
         /// <summary>Deep copy through BinaryFormatter; the type must be [Serializable].</summary>
         public static T Clone<T>(T source)
         {
-            var formatter = new BinaryFormatter { SurrogateSelector = new IPAddressSurrogate() };
+            var selector = new SurrogateSelector();
+            selector.AddSurrogate(typeof(IPAddress), new StreamingContext(StreamingContextStates.All), new IPAddressSurrogate());
+            if (IPAddress.Loopback.GetType() != typeof(IPAddress))
+                selector.AddSurrogate(IPAddress.Loopback.GetType(), new StreamingContext(StreamingContextStates.All), new IPAddressSurrogate());
+            var formatter = new BinaryFormatter { SurrogateSelector = selector };
             using (var ms = new MemoryStream())
             {
                 formatter.Serialize(ms, source);
@@ -27,24 +31,9 @@ namespace PokerGameServer
             }
         }
 
-        /// <summary>Mono's IPAddress.Loopback and Any are not serializable: copy an address as its bytes.</summary>
-        private class IPAddressSurrogate : ISerializationSurrogate, ISurrogateSelector
+        /// <summary>Mono's IPAddress.Loopback and Any (a read-only subclass) are not serializable: copy an address as its bytes.</summary>
+        private class IPAddressSurrogate : ISerializationSurrogate
         {
-            public void ChainSelector(ISurrogateSelector selector)
-            {
-            }
-
-            public ISurrogateSelector GetNextSelector()
-            {
-                return null;
-            }
-
-            public ISerializationSurrogate GetSurrogate(Type type, StreamingContext context, out ISurrogateSelector selector)
-            {
-                selector = this;
-                return typeof(IPAddress).IsAssignableFrom(type) ? this : null;
-            }
-
             public void GetObjectData(object obj, SerializationInfo info, StreamingContext context)
             {
                 info.AddValue("b", ((IPAddress)obj).GetAddressBytes());

@@ -118,7 +118,7 @@ namespace PokerGameServer
         /// Logs are grouped in folders of 1000 ids. For example, table 12345 logs to
         /// table\12000\12345.txt.
         /// </summary>
-        public string LogFileName => Util.GetLogFolder() + $"table\\{Id - Id % 1000}\\{Id}.txt";
+        public string LogFileName => Path.Combine(Util.GetLogFolder(), "table", (Id - Id % 1000).ToString(), Id + ".txt");
 
         /// <summary>
         /// Id of the Poker Template use to create this table.
@@ -1484,6 +1484,8 @@ namespace PokerGameServer
                 hBest.Player.Money += pWin.MoneyWin;
                 hBest.Player.MoneyWon += pWin.MoneyWin;
                 hBest.Player.ReloadBy = 0; // Not taking the reload if you won.
+                // The rounding is recorded as rake of the winner, as for a split pot
+                hBest.Player.RakePaidThisHand += pot.TotalAmount - pWin.MoneyWin;
                 msgs.Add(new ServerMsg(ServerMsgType.MoveMoneyToStakeNoShowdown, pWin.IdPlayer, pWin.MoneyWin, hBest.Player.Money));
             }
             else
@@ -1989,8 +1991,8 @@ namespace PokerGameServer
         }
 
         /// <summary>
-        /// Largest total bid the client may send. It is capped by the stack, and under pot limit
-        /// also by PotLimit.
+        /// Largest total bid the client may send. It is capped by the stack, under pot limit
+        /// also by PotLimit, and under fixed limit by twice the chips bet this hand.
         /// </summary>
         public long MaxBidAccepted(Player p)
         {
@@ -1998,7 +2000,7 @@ namespace PokerGameServer
             if (Limit != LimitType.PotLimit)
             {
                 if (PlayersPlaying.Any(pl => pl != p && !pl.HasFold && !pl.IsAllIn)) 
-                    return mymoney;
+                    return Limit == LimitType.FixedLimit ? Math.Min(mymoney, 2 * PlayersPlaying.Sum(pl => pl.MoneyBidTotal + pl.MoneyBid)) : mymoney;
                 
                 // Last player can't raise, because everyone is all in or has fold
                 return Math.Min(HighestBid, mymoney);  
@@ -2032,8 +2034,8 @@ namespace PokerGameServer
             {
                 if (p.HasFold || p.IsAllIn) continue;
                 // Any active player still short of the highest bid must act first, so bidding
-                // cannot be over.
-                if (p.MoneyBid < HighestBid) return false;
+                // cannot be over, unless no one left in the hand bid more than him.
+                if (p.MoneyBid < HighestBid && PlayersPlaying.Any(o => o != p && !o.HasFold && o.MoneyBid > p.MoneyBid)) return false;
                 nbCanStillBid++;
             }
 
@@ -2198,7 +2200,7 @@ namespace PokerGameServer
                 }
 
                 // Whatever remains after the all-in caps goes into the last (open) pot.
-                pot.MoveToPot(PlayersPlaying, TakeRake, int.MaxValue, BlindCurrent);
+                pot.MoveToPot(PlayersPlaying, TakeRake, long.MaxValue, BlindCurrent);
             }
             msgs.Add(MoveToPotMessage());
         }
@@ -3222,6 +3224,12 @@ namespace PokerGameServer
             Table t = new Table();
             t.SummaryRing = state.Summary;
             t.IdTemplate = state.IdTemplate;
+            using (SqlConnection conn = Sql.GetConnection())
+            {
+                SqlCommand cmd = new SqlCommand("select instance from [table] where id = @pid", conn);
+                cmd.Parameters.Add("@pid", SqlDbType.Int).Value = t.Id;
+                t.Instance = Sql.DbNullToInt(cmd.ExecuteScalar());
+            }
 
             byte rank = 0;
             foreach (PlayerState ps in state.Players)
