@@ -282,7 +282,7 @@ namespace PokerGameServer.UnitTests
             skin.SaveConfiguration();
             Skin.RemoveCache(owner.Id);
             string error;
-            Tracking.Track("127.0.0.2", owner.Profile.Username, null, null, out error);
+            Tracking.Track("127.0.0.4", owner.Profile.Username, null, null, out error);
 
             int port = FreePort();
             string oldPort = Settings.All["Port"];
@@ -292,7 +292,7 @@ namespace PokerGameServer.UnitTests
 
             var received = new BlockingCollection<ServerMsg>();
             var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            client.Bind(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0));
+            client.Bind(new IPEndPoint(IPAddress.Parse("127.0.0.4"), 0));
             client.Connect(IPAddress.Loopback, port);
             var protocol = new CommunicationProtocol();
             protocol.OnDataReceive += (type, data, p, size) => (data as List<ServerMsg>)?.ForEach(received.Add);
