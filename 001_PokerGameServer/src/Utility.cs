@@ -20,6 +20,8 @@ namespace PokerGameServer
         {
             var selector = new SurrogateSelector();
             selector.AddSurrogate(typeof(IPAddress), new StreamingContext(StreamingContextStates.All), new IPAddressSurrogate());
+            if (IPAddress.Loopback.GetType() != typeof(IPAddress)) // Mono's read-only subclass
+                selector.AddSurrogate(IPAddress.Loopback.GetType(), new StreamingContext(StreamingContextStates.All), new IPAddressSurrogate());
             var formatter = new BinaryFormatter { SurrogateSelector = selector };
             using (var ms = new MemoryStream())
             {
