@@ -1018,8 +1018,8 @@ namespace PokerGameServer
         public string LogFileName
         {
             // Files are grouped into folders of 1000 ids: tournament 12345 logs to
-            // mtt\12000\12345.txt.
-            get { return Util.GetLogFolder() + string.Format("mtt\\{1}\\{0}.txt", Id, Id - Id % 1000); }
+            // mtt/12000/12345.txt.
+            get { return System.IO.Path.Combine(Util.GetLogFolder(), "mtt", (Id - Id % 1000).ToString(), Id + ".txt"); }
         }
 
         public override string ToString()

@@ -1,0 +1,270 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Threading;
+using Microsoft.VisualStudio.TestTools.UnitTesting;
+
+namespace PokerGameServer.UnitTests
+{
+    /// <summary>
+    /// Sit-n-gos and scheduled tournaments, driven as clients drive them: through
+    /// PokerEngine.Current.ProcessClientMessage in test mode, against the shared test database.
+    /// </summary>
+    [TestClass]
+    public class TournamentTests
+    {
+        const Currency Cur = Currency.USD;
+        const long Fee = 1000;
+        const long Deposit = 5000;
+
+        [TestInitialize]
+        public void Init()
+        {
+            PokerEngine.TestMode = true;
+            PokerEngine.Current.Status = ServerStatus.Running;
+        }
+
+        static MemberConnection NewMember(long deposit = Deposit)
+        {
+            var name = "tourn" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            string error;
+            var member = Member.CreateAccount(new MemberProfile { Username = name, Email = name + "@example.com" }, IPAddress.Loopback.ToString(), out error);
+            Assert.IsNotNull(member, error);
+            var mc = MemberConnection.Select(member.Id, new CommunicationProtocol());
+            PokerEngine.Current.Members[member.Id] = mc;
+            if (deposit > 0)
+                Transaction.Deposit(member.Id, deposit, Cur, name, string.Empty);
+            mc._TestMsgArchive = new List<object>();
+            return mc;
+        }
+
+        /// <summary>Saves a template and lets the engine load it and open its instance, as at start.</summary>
+        static Tournament NewTournament(TableType type, int minPlayers, int maxPlayers, Action<TableTemplate> setup = null)
+        {
+            var template = new TableTemplate
+            {
+                Name = "Tourn " + Guid.NewGuid().ToString("N").Substring(0, 8),
+                Type = type,
+                Currency = Cur,
+                Limit = LimitType.NL,
+                Fee = Fee,
+                MinPlayers = minPlayers,
+                MaxPlayers = maxPlayers,
+                PeriodDuration = 5,
+                NbChips = 1000,
+            };
+            setup?.Invoke(template);
+            template.Save();
+            PokerEngine.Current.LoadTemplate();
+            PokerEngine.Current.CreateTablesAndTournaments();
+            return OpenInstance(template.IdTemplate);
+        }
+
+        static Tournament OpenInstance(int idTemplate)
+        {
+            return PokerEngine.Current.Tournaments.Values.Single(t => t.IdTemplate == idTemplate && t.Summary.Status == TournamentStatus.Registering);
+        }
+
+        static void Send(MemberConnection mc, ClientMsg msg)
+        {
+            PokerEngine.Current.ProcessClientMessage(mc, msg);
+        }
+
+        static List<ServerMsg> Messages(MemberConnection mc)
+        {
+            return mc._TestMsgArchive.OfType<ServerMsg>().ToList();
+        }
+
+        static Error LastError(MemberConnection mc)
+        {
+            var error = Messages(mc).LastOrDefault(m => m.Type == ServerMsgType.Error);
+            return error == null ? Error.Success : (Error)(int)error.Value;
+        }
+
+        static long Balance(MemberConnection mc, AccountType type = AccountType.Funds)
+        {
+            return Account.Select(mc.Id, Cur, type, true).AmountWithFraction;
+        }
+
+        static long TotalOfAllAccounts()
+        {
+            return Sql.DbNullToInt64(Sql.ExecuteScalar("select sum(amount) from accounts where currency = " + (int)Cur));
+        }
+
+        /// <summary>Tables wait 30 s before the first hand of a tournament: the test skips that wait.</summary>
+        static void SkipStartWait(Table table)
+        {
+            typeof(Table).GetField("_timeoutPause", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(table, null);
+            table.CheckGameStatusUpdateNow();
+        }
+
+        /// <summary>Every player goes all-in whenever it is his turn, until the tournament ends (2 min at most).</summary>
+        static void PlayAllInUntilEnd(Tournament t, IList<MemberConnection> members)
+        {
+            foreach (var table in t.GetTables())
+                SkipStartWait(table);
+            var deadline = DateTime.UtcNow.AddMinutes(2);
+            while (t.Summary.Status != TournamentStatus.Completed && DateTime.UtcNow < deadline)
+            {
+                foreach (var table in t.GetTables().ToList())
+                    foreach (var mc in members)
+                    {
+                        var p = table.GetPlayer(mc.Id);
+                        if (p != null && p.Money > 0)
+                            Send(mc, new ClientMsg { Type = ClientMsgType.PlayerBid, IdTable = table.Id, HandNumber = table.HandNumber, Value2 = p.Money + p.MoneyBid });
+                    }
+                Thread.Sleep(50);
+            }
+            Assert.AreEqual(TournamentStatus.Completed, t.Summary.Status, "the tournament should end within 2 minutes");
+        }
+
+        [TestMethod]
+        public void SitnGoRegisterPlayPayout()
+        {
+            var t = NewTournament(TableType.SitnGo, 3, 3);
+            long total = TotalOfAllAccounts();
+            var members = new List<MemberConnection> { NewMember(), NewMember(), NewMember() };
+
+            foreach (var mc in members)
+                Send(mc, ClientMsg.MTTRegister(t.Id, true));
+
+            Assert.AreEqual(TournamentStatus.Started, t.Summary.Status);
+            Assert.AreEqual(3, t.Summary.NbPlayerRegistered);
+            foreach (var mc in members)
+            {
+                Assert.AreEqual(Deposit - Fee, Balance(mc), "fee charged");
+                Assert.AreEqual(Fee, Balance(mc, AccountType.Chips));
+            }
+            Assert.AreNotEqual(t.Id, OpenInstance(t.IdTemplate).Id, "a new instance opens");
+
+            PlayAllInUntilEnd(t, members);
+
+            var winner = t.RegisteredPlayers.Values.Single(p => p.EndingPosition == 1);
+            CollectionAssert.AreEquivalent(new[] { 1, 2, 3 }, t.RegisteredPlayers.Values.Select(p => p.EndingPosition).ToArray());
+            foreach (var mc in members)
+            {
+                Assert.AreEqual(mc.Id == winner.Id ? Deposit - Fee + 3 * Fee : Deposit - Fee, Balance(mc));
+                Assert.AreEqual(0, Balance(mc, AccountType.Chips));
+            }
+            Assert.AreEqual(total, TotalOfAllAccounts(), "every balance adds up");
+            Assert.AreEqual(winner.Id, Sql.DbNullToInt(Sql.ExecuteScalar("select idMemberWinner from tournaments where id = " + t.Id)));
+        }
+
+        [TestMethod]
+        public void RegisterAndUnregisterRefunds()
+        {
+            var t = NewTournament(TableType.SitnGo, 3, 3);
+            var mc = NewMember();
+
+            Send(mc, ClientMsg.MTTView(t.Id, true));
+            Send(mc, ClientMsg.MTTRegister(t.Id, true));
+            Assert.AreEqual(Deposit - Fee, Balance(mc));
+            Assert.IsTrue(Messages(mc).Any(m => m.Type == ServerMsgType.MTTPlayerRegister && m.IdPlayer == mc.Id));
+
+            Send(mc, ClientMsg.MTTRegister(t.Id, false));
+            Assert.AreEqual(Deposit, Balance(mc));
+            Assert.AreEqual(0, Balance(mc, AccountType.Chips));
+            Assert.AreEqual(0, t.Summary.NbPlayerRegistered);
+        }
+
+        [TestMethod]
+        public void RegistrationRefusals()
+        {
+            var t = NewTournament(TableType.SitnGo, 2, 2);
+            var first = NewMember();
+            var poor = NewMember(Fee - 1);
+
+            Send(first, ClientMsg.MTTRegister(t.Id, true));
+            Send(first, ClientMsg.MTTRegister(t.Id, true));
+            Assert.AreEqual(1, t.Summary.NbPlayerRegistered, "registering twice");
+            Assert.AreEqual(Deposit - Fee, Balance(first), "charged once");
+
+            Send(poor, ClientMsg.MTTRegister(t.Id, true));
+            Assert.AreEqual(Error.TournamentEntryFeeUnableToTransferMoney, LastError(poor));
+            Assert.AreEqual(Fee - 1, Balance(poor));
+
+            var second = NewMember();
+            Send(second, ClientMsg.MTTRegister(t.Id, true));
+            Assert.AreEqual(TournamentStatus.Started, t.Summary.Status);
+            foreach (var table in t.GetTables())
+                table.__SuspendGameLogic = true;
+
+            var late = NewMember();
+            Send(late, ClientMsg.MTTRegister(t.Id, true));
+            Assert.AreEqual(Error.TournamentRegistrationClosed, LastError(late), "register after the start");
+            Assert.AreEqual(Deposit, Balance(late));
+
+            Send(first, ClientMsg.MTTRegister(t.Id, false));
+            Assert.IsTrue(t.RegisteredPlayers.ContainsKey(first.Id), "unregister after the start");
+            Assert.AreEqual(Deposit - Fee, Balance(first));
+        }
+
+        [TestMethod]
+        public void DepositOnlyAndRakeOnlyChecks()
+        {
+            var t = NewTournament(TableType.SitnGo, 5, 5, tt => { tt.PlayersWithDepositOnly = true; tt.RestrictionOnlyPlayerWhoPaidRake = true; });
+            var noDeposit = NewMember(0);
+            var noRake = NewMember();
+            var ok = NewMember();
+            AggregateData.Add(ok.Id, AggregateType.RakePaid, Settings.RestrictionRakeAmount, Cur);
+            var deadline = DateTime.UtcNow.AddSeconds(10); // aggregates are written in the background
+            while (DateTime.UtcNow < deadline && (AggregateData.Find(AggregateType.DepositAmt, Cur, ok.Id) == 0 || AggregateData.Find(AggregateType.RakePaid, Cur, ok.Id) == 0))
+                Thread.Sleep(50);
+
+            Send(noDeposit, ClientMsg.MTTRegister(t.Id, true));
+            Assert.AreEqual(Error.TournamentPlayerMustHaveMadeCashDepositToRegister, LastError(noDeposit));
+            Send(noRake, ClientMsg.MTTRegister(t.Id, true));
+            Assert.AreEqual(Error.TournamentPlayerMustHavePaidRear, LastError(noRake));
+            Send(ok, ClientMsg.MTTRegister(t.Id, true));
+            Assert.AreEqual(Error.Success, LastError(ok));
+            CollectionAssert.AreEqual(new[] { ok.Id }, t.RegisteredPlayers.Keys.ToArray());
+        }
+
+        [TestMethod]
+        public void LobbyListsTournaments()
+        {
+            var t = NewTournament(TableType.SitnGo, 4, 4);
+            var mc = NewMember();
+            Send(mc, ClientMsg.MTTRegister(t.Id, true));
+            var filter = RefreshTableOption.TypeSitnGo | RefreshTableOption.LimitAny | RefreshTableOption.StakeAny | RefreshTableOption.SpeedAny | RefreshTableOption.VariantAny;
+
+            Send(mc, new ClientMsg { Type = ClientMsgType.PlayerPoolTables, Value = (int)Cur, Value2 = (int)filter, Value3 = (int)NumberOfSeats.All });
+            var listed = mc._TestMsgArchive.OfType<List<TournamentSummary>>().Last().Single(s => s.Id == t.Id);
+            Assert.IsTrue(listed.ImSitOnTheTable);
+            Assert.AreEqual(1, listed.NbPlayerRegistered);
+
+            Send(mc, new ClientMsg { Type = ClientMsgType.PlayerPoolTables, Value = (int)Cur, Value2 = (int)filter, Value3 = (int)NumberOfSeats.Heads_Up });
+            Assert.IsFalse(mc._TestMsgArchive.OfType<List<TournamentSummary>>().Last().Any(s => s.Id == t.Id), "4 seats, not heads-up");
+
+            Send(mc, ClientMsg.GetTournamentSummary(t.Id));
+            Assert.AreSame(t.Summary, mc._TestMsgArchive.Last());
+        }
+
+        [TestMethod]
+        public void ScheduledWithTooFewPlayersIsCancelledAndRefunded()
+        {
+            var t = NewTournament(TableType.Scheduled, 3, 10, tt => { tt.Day = (DayOfWeek)(-2); tt.DateOnce = DateTime.UtcNow.AddSeconds(3); tt.TimeBeforeRegistration = 1; });
+            var members = new[] { NewMember(), NewMember() };
+            foreach (var mc in members)
+            {
+                Send(mc, ClientMsg.MTTView(t.Id, true));
+                Send(mc, ClientMsg.MTTRegister(t.Id, true));
+            }
+            Assert.AreEqual(2, t.Summary.NbPlayerRegistered);
+
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (PokerEngine.Current.Tournaments.ContainsKey(t.Id) && DateTime.UtcNow < deadline)
+                Thread.Sleep(100);
+
+            Assert.IsFalse(PokerEngine.Current.Tournaments.ContainsKey(t.Id), "cancelled at its time and taken off");
+            foreach (var mc in members)
+            {
+                Assert.AreEqual(Deposit, Balance(mc));
+                Assert.AreEqual(0, Balance(mc, AccountType.Chips));
+                Assert.IsTrue(Messages(mc).Any(m => m.Type == ServerMsgType.TournamentCancelled));
+            }
+        }
+    }
+}
