@@ -100,6 +100,25 @@ namespace PokerGameServer.UnitTests
             table.CheckGameStatusUpdateNow();
         }
 
+        static bool WaitFor(Func<bool> condition, int seconds = 20)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition() && DateTime.UtcNow < deadline)
+                Thread.Sleep(50);
+            return condition();
+        }
+
+        /// <summary>A started heads-up sit-n-go whose blind clock started minutesAgo minutes ago.</summary>
+        static Tournament StartedHeadsUp(MemberConnection[] members, int minutesAgo, Action<TableTemplate> setup = null)
+        {
+            var t = NewTournament(TableType.SitnGo, 2, 2, setup);
+            foreach (var mc in members)
+                Send(mc, ClientMsg.MTTRegister(t.Id, true));
+            Assert.AreEqual(TournamentStatus.Started, t.Summary.Status);
+            t.Summary.DateStarting = DateTime.UtcNow.AddMinutes(-minutesAgo);
+            return t;
+        }
+
         /// <summary>Every player goes all-in whenever it is his turn, until the tournament ends (2 min at most).</summary>
         static void PlayAllInUntilEnd(Tournament t, IList<MemberConnection> members)
         {
@@ -265,6 +284,86 @@ namespace PokerGameServer.UnitTests
                 Assert.AreEqual(0, Balance(mc, AccountType.Chips));
                 Assert.IsTrue(Messages(mc).Any(m => m.Type == ServerMsgType.TournamentCancelled));
             }
+        }
+
+        [TestMethod]
+        public void BlindsRiseWithTheClock()
+        {
+            var members = new[] { NewMember(), NewMember() };
+            var t = StartedHeadsUp(members, 21); // 5 min periods: level 4
+            var table = t.GetTables().Single();
+            SkipStartWait(table);
+
+            Assert.IsTrue(WaitFor(() => Messages(members[0]).Any(m => m.Type == ServerMsgType.PlayerBigBlind)), "the first hand starts");
+            var msgs = Messages(members[0]);
+            Assert.AreEqual(4, msgs.Single(m => m.Type == ServerMsgType.BlindLevel).Value);
+            Assert.AreEqual(50, msgs.Single(m => m.Type == ServerMsgType.PlayerSmallBlind).Value);
+            Assert.AreEqual(100, msgs.Single(m => m.Type == ServerMsgType.PlayerBigBlind).Value);
+            Assert.AreEqual(2, msgs.Count(m => m.Type == ServerMsgType.PlayerAnte && m.Value == 10));
+            table.__SuspendGameLogic = true;
+        }
+
+        [TestMethod]
+        public void BreakPausesTheTableAndOffersAddOn()
+        {
+            var members = new[] { NewMember(), NewMember() };
+            var t = StartedHeadsUp(members, 62, tt => { tt.AddOnNb = 1; tt.AddOnPeriod = 1; }); // 60 min of play, then a 5 min break
+            var table = t.GetTables().Single();
+            SkipStartWait(table);
+
+            Assert.IsTrue(WaitFor(() => Messages(members[0]).Any(m => m.Type == ServerMsgType.AskAddOn)), "add-on offered during the break");
+            Assert.IsTrue(Messages(members[0]).Any(m => m.Type == ServerMsgType.GamePause));
+            Assert.IsFalse(Messages(members[0]).Any(m => m.Type == ServerMsgType.PlayerSmallBlind), "no hand during the break");
+
+            var buy = new ClientMsg { Type = ClientMsgType.PlayerBuyRebuy, IdTable = table.Id, Value2 = 1 };
+            Send(members[0], buy);
+            Assert.AreEqual(3000, table.GetPlayer(members[0].Id).Money, "an add-on gives twice the startup chips");
+            Assert.AreEqual(Deposit - 2 * Fee, Balance(members[0]));
+            Assert.AreEqual(1, t.Summary.NbAddonUsed);
+
+            Send(members[0], buy);
+            Assert.AreEqual(Error.TournamentAddOnReachedLimit, LastError(members[0]));
+            Assert.AreEqual(Deposit - 2 * Fee, Balance(members[0]));
+            table.__SuspendGameLogic = true;
+        }
+
+        [TestMethod]
+        public void RebuyAfterBustOutCountsInThePrizePool()
+        {
+            var members = new[] { NewMember(), NewMember() };
+            long total = TotalOfAllAccounts();
+            var t = StartedHeadsUp(members, 0, tt => { tt.ReBuyNb = 1; tt.ReBuyPeriod = 10; });
+            var table = t.GetTables().Single();
+            SkipStartWait(table);
+
+            var deadline = DateTime.UtcNow.AddMinutes(2);
+            while (t.Summary.NbRebuyUsed == 0 && DateTime.UtcNow < deadline)
+            {
+                foreach (var mc in members)
+                {
+                    var p = table.GetPlayer(mc.Id);
+                    if (p == null) continue;
+                    if (Messages(mc).Any(m => m.Type == ServerMsgType.PlayerOutOfMoney && m.Values.Contains(mc.Id)))
+                        Send(mc, new ClientMsg { Type = ClientMsgType.PlayerBuyRebuy, IdTable = table.Id, Value2 = 1 });
+                    else if (p.Money > 0)
+                        Send(mc, new ClientMsg { Type = ClientMsgType.PlayerBid, IdTable = table.Id, HandNumber = table.HandNumber, Value2 = p.Money + p.MoneyBid });
+                }
+                Thread.Sleep(50);
+            }
+            Assert.AreEqual(1, t.Summary.NbRebuyUsed, "one player busted and bought back in");
+            var rebuyer = members.Single(mc => table.GetPlayer(mc.Id).NbRebuy == 1);
+            Assert.AreEqual(Deposit - 2 * Fee, Balance(rebuyer));
+
+            PlayAllInUntilEnd(t, members);
+            var winner = t.RegisteredPlayers.Values.Single(p => p.EndingPosition == 1);
+            Assert.AreEqual(3 * Fee, winner.EndingPrize);
+            foreach (var mc in members)
+            {
+                long paid = mc.Id == rebuyer.Id ? 2 * Fee : Fee;
+                Assert.AreEqual(Deposit - paid + (mc.Id == winner.Id ? 3 * Fee : 0), Balance(mc));
+                Assert.AreEqual(0, Balance(mc, AccountType.Chips));
+            }
+            Assert.AreEqual(total, TotalOfAllAccounts());
         }
     }
 }
