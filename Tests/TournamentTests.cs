@@ -245,20 +245,44 @@ namespace PokerGameServer.UnitTests
         public void LobbyListsTournaments()
         {
             var t = NewTournament(TableType.SitnGo, 4, 4);
+            var soon = NewTournament(TableType.Scheduled, 2, 10, tt => { tt.Day = (DayOfWeek)(-2); tt.DateOnce = DateTime.UtcNow.AddHours(1); tt.TimeBeforeShow = 2; });
+            var later = NewTournament(TableType.Scheduled, 2, 10, tt => { tt.Day = (DayOfWeek)(-2); tt.DateOnce = DateTime.UtcNow.AddHours(3); tt.TimeBeforeShow = 2; });
             var mc = NewMember();
             Send(mc, ClientMsg.MTTRegister(t.Id, true));
-            var filter = RefreshTableOption.TypeSitnGo | RefreshTableOption.LimitAny | RefreshTableOption.StakeAny | RefreshTableOption.SpeedAny | RefreshTableOption.VariantAny;
+            var filter = RefreshTableOption.TypeSitnGo | RefreshTableOption.TypeTournament | RefreshTableOption.LimitAny | RefreshTableOption.StakeAny | RefreshTableOption.SpeedAny | RefreshTableOption.VariantAny;
 
             Send(mc, new ClientMsg { Type = ClientMsgType.PlayerPoolTables, Value = (int)Cur, Value2 = (int)filter, Value3 = (int)NumberOfSeats.All });
-            var listed = mc._TestMsgArchive.OfType<List<TournamentSummary>>().Last().Single(s => s.Id == t.Id);
-            Assert.IsTrue(listed.ImSitOnTheTable);
-            Assert.AreEqual(1, listed.NbPlayerRegistered);
+            var listed = mc._TestMsgArchive.OfType<List<TournamentSummary>>().Last();
+            Assert.IsTrue(listed.Single(s => s.Id == t.Id).ImSitOnTheTable);
+            Assert.AreEqual(1, listed.Single(s => s.Id == t.Id).NbPlayerRegistered);
+            Assert.IsTrue(listed.Any(s => s.Id == soon.Id), "shown TimeBeforeShow hours before its start");
+            Assert.IsFalse(listed.Any(s => s.Id == later.Id), "not shown earlier");
 
             Send(mc, new ClientMsg { Type = ClientMsgType.PlayerPoolTables, Value = (int)Cur, Value2 = (int)filter, Value3 = (int)NumberOfSeats.Heads_Up });
             Assert.IsFalse(mc._TestMsgArchive.OfType<List<TournamentSummary>>().Last().Any(s => s.Id == t.Id), "4 seats, not heads-up");
 
             Send(mc, ClientMsg.GetTournamentSummary(t.Id));
             Assert.AreSame(t.Summary, mc._TestMsgArchive.Last());
+        }
+
+        [TestMethod]
+        public void ViewingAPrivateTournamentNeedsItsPassword()
+        {
+            var t = NewTournament(TableType.SitnGo, 3, 3, tt => tt.Password = "secret");
+            var registered = NewMember();
+            var viewer = NewMember();
+            Send(registered, ClientMsg.MTTRegister(t.Id, true));
+
+            Send(viewer, ClientMsg.MTTView(t.Id, true, "wrong"));
+            Assert.AreEqual(Error.TournamentWrongPassword, LastError(viewer));
+            Assert.IsFalse(t.Viewers.ContainsKey(viewer.Id));
+
+            Send(viewer, ClientMsg.MTTView(t.Id, true, "secret"));
+            Assert.IsTrue(t.Viewers.ContainsKey(viewer.Id));
+            Assert.IsTrue(Messages(viewer).Any(m => m.Type == ServerMsgType.MTTData));
+
+            Send(viewer, ClientMsg.MTTView(t.Id, false));
+            Assert.IsFalse(t.Viewers.ContainsKey(viewer.Id));
         }
 
         [TestMethod]
@@ -363,6 +387,42 @@ namespace PokerGameServer.UnitTests
                 Assert.AreEqual(Deposit - paid + (mc.Id == winner.Id ? 3 * Fee : 0), Balance(mc));
                 Assert.AreEqual(0, Balance(mc, AccountType.Chips));
             }
+            Assert.AreEqual(total, TotalOfAllAccounts());
+        }
+
+        [TestMethod]
+        public void RecoveryAtStartKeepsRegisteringAndEndsStarted()
+        {
+            var waiting = NewTournament(TableType.Scheduled, 2, 10, tt => { tt.Day = (DayOfWeek)(-2); tt.DateOnce = DateTime.UtcNow.AddHours(1); tt.TimeBeforeRegistration = 2; });
+            var early = NewMember();
+            Send(early, ClientMsg.MTTRegister(waiting.Id, true));
+            var players = new[] { NewMember(), NewMember() };
+            long total = TotalOfAllAccounts();
+            var started = StartedHeadsUp(players, 0);
+            var table = started.GetTables().Single();
+            table.__SuspendGameLogic = true;
+            Assert.IsTrue(WaitFor(() => TournamentState.FindAll().Any(s => s.Summary.Id == waiting.Id) &&
+                TournamentState.FindAll().Any(s => s.Summary.Id == started.Id && s.Summary.Started)), "states saved");
+
+            // What a restart leaves: the saved states only.
+            Tournament gone;
+            PokerEngine.Current.Tournaments.TryRemove(waiting.Id, out gone);
+            PokerEngine.Current.Tournaments.TryRemove(started.Id, out gone);
+            Table goneTable;
+            PokerEngine.Current.Tables.TryRemove(table.Id, out goneTable);
+            typeof(PokerEngine).GetMethod("RecoveryTournaments", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(PokerEngine.Current, null);
+
+            var recovered = PokerEngine.Current.Tournaments[waiting.Id];
+            Assert.AreNotSame(waiting, recovered);
+            Assert.AreEqual(TournamentStatus.Registering, recovered.Summary.Status);
+            CollectionAssert.AreEqual(new[] { early.Id }, recovered.RegisteredPlayers.Keys.ToArray());
+            Assert.AreEqual(Deposit - Fee, Balance(early), "still charged");
+
+            Assert.IsFalse(PokerEngine.Current.Tournaments.ContainsKey(started.Id));
+            Assert.AreNotEqual(DateTime.MinValue, Sql.DbNullToDateTime(Sql.ExecuteScalar("select DateEnd from tournaments where id = " + started.Id)));
+            Assert.IsFalse(TournamentState.FindAll().Any(s => s.Summary.Id == started.Id));
+            CollectionAssert.AreEquivalent(new[] { Deposit - Fee, Deposit + Fee }, players.Select(mc => Balance(mc)).ToArray(), "paid by chip count");
+            Assert.AreEqual(0, players.Sum(mc => Balance(mc, AccountType.Chips)));
             Assert.AreEqual(total, TotalOfAllAccounts());
         }
     }

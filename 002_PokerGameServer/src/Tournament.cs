@@ -851,10 +851,11 @@ namespace PokerGameServer
             if (Summary.Type == TableType.Satellite)
             {
                 // Satellites that started more than 12 hours ago and are still not Started are
-                // hidden. So are satellites with no date, or whose show window has passed.
+                // hidden. So are satellites with no date, or starting more than TimeBeforeShow
+                // hours from now.
                 if (Summary.DateStarting.AddHours(12) < DateTime.UtcNow && Summary.Status != TournamentStatus.Started)
                     return false; // Don't display tournament in progress after 12 hours
-                if (Summary.DateStarting == DateTime.MinValue || Summary.DateStarting.AddHours(Summary.TimeBeforeShow) < DateTime.UtcNow)
+                if (Summary.DateStarting == DateTime.MinValue || Summary.DateStarting.AddHours(-Summary.TimeBeforeShow) > DateTime.UtcNow)
                     return false; // Dont show tournament which begin too late
             }
 
