@@ -425,5 +425,60 @@ namespace PokerGameServer.UnitTests
             Assert.AreEqual(0, players.Sum(mc => Balance(mc, AccountType.Chips)));
             Assert.AreEqual(total, TotalOfAllAccounts());
         }
+
+        [TestMethod]
+        public void FullAndSameComputerRefused()
+        {
+            var t = NewTournament(TableType.Scheduled, 2, 2, tt => { tt.Day = (DayOfWeek)(-2); tt.DateOnce = DateTime.UtcNow.AddHours(1); tt.TimeBeforeRegistration = 2; });
+            var members = new[] { NewMember(), NewMember(), NewMember() };
+            var settings = Settings.All;
+            string mode, notRestricted;
+            settings.TryGetValue("_IpRestrictionModeTournament", out mode);
+            settings.TryGetValue("_IpNotRestricted", out notRestricted);
+            try
+            {
+                settings["_IpRestrictionModeTournament"] = "2";
+                settings["_IpNotRestricted"] = "";
+                Send(members[0], ClientMsg.MTTRegister(t.Id, true));
+                Send(members[1], ClientMsg.MTTRegister(t.Id, true));
+                Assert.AreEqual(Error.TournamentMemberFromThisComputerAlreadyRegistered, LastError(members[1]), "second entry from the same address");
+            }
+            finally
+            {
+                if (mode == null) settings.Remove("_IpRestrictionModeTournament"); else settings["_IpRestrictionModeTournament"] = mode;
+                if (notRestricted == null) settings.Remove("_IpNotRestricted"); else settings["_IpNotRestricted"] = notRestricted;
+            }
+            Send(members[1], ClientMsg.MTTRegister(t.Id, true));
+            Send(members[2], ClientMsg.MTTRegister(t.Id, true));
+            Assert.AreEqual(Error.TournamentMaxPlayerReached, LastError(members[2]));
+            Assert.AreEqual(Deposit, Balance(members[2]));
+            Assert.AreEqual(2, t.Summary.NbPlayerRegistered);
+        }
+
+        [TestMethod]
+        public void SatelliteStartsAtItsTimeAndItsTicketPaysTheNextEntry()
+        {
+            var sat = NewTournament(TableType.Scheduled, 2, 10, tt => { tt.Day = (DayOfWeek)(-2); tt.DateOnce = DateTime.UtcNow.AddSeconds(2); tt.TimeBeforeRegistration = 1; tt.SatelliteAmount = 2 * Fee; });
+            var members = new[] { NewMember(), NewMember() };
+            foreach (var mc in members)
+                Send(mc, ClientMsg.MTTRegister(sat.Id, true));
+            Assert.IsTrue(WaitFor(() => sat.Summary.Status == TournamentStatus.Started), "starts at its time");
+
+            PlayAllInUntilEnd(sat, members);
+            var winner = members.Single(mc => sat.RegisteredPlayers[mc.Id].EndingPosition == 1);
+            Assert.AreEqual(2 * Fee, Balance(winner, AccountType.Satellite));
+            Assert.AreEqual(Deposit - Fee, Balance(winner));
+            var ticket = GiftEx.Find(winner.Id).Single(g => g.Type == GiftType.SatelliteWin);
+            Assert.AreEqual(2 * Fee, ticket.AmountRemaining);
+
+            var main = NewTournament(TableType.Scheduled, 2, 10, tt => { tt.Day = (DayOfWeek)(-2); tt.DateOnce = DateTime.UtcNow.AddHours(1); tt.TimeBeforeRegistration = 2; tt.Fee = 2 * Fee; });
+            Send(winner, ClientMsg.MTTRegister(main.Id, true));
+            Assert.AreEqual(ticket.Id, main.RegisteredPlayers[winner.Id].EntryWithTokenId);
+            Assert.AreEqual(0, GiftEx.Select(ticket.Id).AmountRemaining);
+            Assert.AreEqual(Deposit - Fee, Balance(winner), "the ticket paid");
+
+            Send(winner, ClientMsg.MTTRegister(main.Id, false));
+            Assert.AreEqual(2 * Fee, GiftEx.Select(ticket.Id).AmountRemaining, "ticket given back");
+        }
     }
 }
