@@ -480,5 +480,21 @@ namespace PokerGameServer.UnitTests
             Send(winner, ClientMsg.MTTRegister(main.Id, false));
             Assert.AreEqual(2 * Fee, GiftEx.Select(ticket.Id).AmountRemaining, "ticket given back");
         }
+
+        [TestMethod]
+        public void FreerollIsFreeAndTheHousePaysTheGuarantee()
+        {
+            var t = NewTournament(TableType.SitnGo, 2, 2, tt => { tt.Freeroll = true; tt.PrizeGuaranteed = 5 * Fee; });
+            var members = new[] { NewMember(), NewMember() };
+            long total = TotalOfAllAccounts();
+            foreach (var mc in members)
+                Send(mc, ClientMsg.MTTRegister(t.Id, true));
+            Assert.AreEqual(TournamentStatus.Started, t.Summary.Status);
+            Assert.IsTrue(members.All(mc => Balance(mc) == Deposit), "nothing charged");
+
+            PlayAllInUntilEnd(t, members);
+            CollectionAssert.AreEquivalent(new[] { Deposit, Deposit + 5 * Fee }, members.Select(mc => Balance(mc)).ToArray());
+            Assert.AreEqual(total, TotalOfAllAccounts(), "the house paid the prize");
+        }
     }
 }
