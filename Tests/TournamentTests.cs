@@ -458,11 +458,11 @@ namespace PokerGameServer.UnitTests
         [TestMethod]
         public void SatelliteStartsAtItsTimeAndItsTicketPaysTheNextEntry()
         {
-            var sat = NewTournament(TableType.Scheduled, 2, 10, tt => { tt.Day = (DayOfWeek)(-2); tt.DateOnce = DateTime.UtcNow.AddSeconds(2); tt.TimeBeforeRegistration = 1; tt.SatelliteAmount = 2 * Fee; });
             var members = new[] { NewMember(), NewMember() };
+            var sat = NewTournament(TableType.Scheduled, 2, 10, tt => { tt.Day = (DayOfWeek)(-2); tt.DateOnce = DateTime.UtcNow.AddSeconds(3); tt.TimeBeforeRegistration = 1; tt.SatelliteAmount = 2 * Fee; });
             foreach (var mc in members)
                 Send(mc, ClientMsg.MTTRegister(sat.Id, true));
-            Assert.IsTrue(WaitFor(() => sat.Summary.Status == TournamentStatus.Started), "starts at its time");
+            Assert.IsTrue(WaitFor(() => Messages(members[0]).Any(m => m.Type == ServerMsgType.MTTStarted)), "starts at its time");
 
             PlayAllInUntilEnd(sat, members);
             var winner = members.Single(mc => sat.RegisteredPlayers[mc.Id].EndingPosition == 1);
@@ -495,6 +495,26 @@ namespace PokerGameServer.UnitTests
             PlayAllInUntilEnd(t, members);
             CollectionAssert.AreEquivalent(new[] { Deposit, Deposit + 5 * Fee }, members.Select(mc => Balance(mc)).ToArray());
             Assert.AreEqual(total, TotalOfAllAccounts(), "the house paid the prize");
+        }
+
+        [TestMethod]
+        public void ScheduledOnTwoTablesCollapsesToOneAndPaysThreePlaces()
+        {
+            var members = Enumerable.Range(0, 11).Select(i => NewMember()).ToList();
+            long total = TotalOfAllAccounts();
+            var t = NewTournament(TableType.Scheduled, 2, 20, tt => { tt.Day = (DayOfWeek)(-2); tt.DateOnce = DateTime.UtcNow.AddSeconds(3); tt.TimeBeforeRegistration = 1; });
+            foreach (var mc in members)
+                Send(mc, ClientMsg.MTTRegister(t.Id, true));
+            Assert.IsTrue(WaitFor(() => Messages(members[0]).Any(m => m.Type == ServerMsgType.MTTStarted)), "starts at its time");
+            CollectionAssert.AreEquivalent(new[] { 5, 6 }, t.GetTables().Select(table => table.NbSeatsWithPlayer).ToArray());
+
+            PlayAllInUntilEnd(t, members);
+            Assert.AreEqual(1, t.GetTables().Count, "a table collapsed");
+            CollectionAssert.AreEquivalent(Enumerable.Range(1, 11).ToArray(), t.RegisteredPlayers.Values.Select(p => p.EndingPosition).ToArray());
+            var prizes = t.RegisteredPlayers.Values.OrderBy(p => p.EndingPosition).Select(p => p.EndingPrize).Take(4).ToArray();
+            CollectionAssert.AreEqual(new[] { 11 * Fee / 2, 11 * Fee * 3 / 10, 11 * Fee / 5, 0 }, prizes);
+            Assert.AreEqual(0, members.Sum(mc => Balance(mc) - Deposit), "the pool is paid out whole");
+            Assert.AreEqual(total, TotalOfAllAccounts());
         }
     }
 }
