@@ -74,7 +74,7 @@ namespace PokerGameServer.UnitTests
 
         static List<ServerMsg> Messages(MemberConnection mc)
         {
-            return mc._TestMsgArchive.OfType<ServerMsg>().ToList();
+            return mc._TestMsgArchive.ToArray().OfType<ServerMsg>().ToList(); // table threads add to it meanwhile
         }
 
         static Error LastError(MemberConnection mc)
@@ -119,24 +119,34 @@ namespace PokerGameServer.UnitTests
             return t;
         }
 
-        /// <summary>Every player goes all-in whenever it is his turn, until the tournament ends (2 min at most).</summary>
+        /// <summary>
+        /// On his turn, a player bets the most his last turn message allows (all-in, or as much as
+        /// the others can cover), else calls.
+        /// </summary>
+        static void BidMost(Table table, MemberConnection mc)
+        {
+            var p = table.GetPlayer(mc.Id);
+            var turn = Messages(mc).LastOrDefault(m => m.Type == ServerMsgType.BidTurn && m.IdTable == table.Id);
+            if (p == null || p.Money == 0 || turn == null || turn.IdPlayer != mc.Id)
+                return;
+            long bid = turn.Value2 > 0 ? turn.Value3 : turn.Value == -1 ? p.Money + p.MoneyBid : turn.Value;
+            Send(mc, new ClientMsg { Type = ClientMsgType.PlayerBid, IdTable = table.Id, HandNumber = table.HandNumber, Value2 = bid });
+        }
+
+        /// <summary>Every player bets the most he can whenever it is his turn, until the tournament ends (4 min at most).</summary>
         static void PlayAllInUntilEnd(Tournament t, IList<MemberConnection> members)
         {
             foreach (var table in t.GetTables())
                 SkipStartWait(table);
-            var deadline = DateTime.UtcNow.AddMinutes(2);
+            var deadline = DateTime.UtcNow.AddMinutes(4);
             while (t.Summary.Status != TournamentStatus.Completed && DateTime.UtcNow < deadline)
             {
                 foreach (var table in t.GetTables().ToList())
                     foreach (var mc in members)
-                    {
-                        var p = table.GetPlayer(mc.Id);
-                        if (p != null && p.Money > 0)
-                            Send(mc, new ClientMsg { Type = ClientMsgType.PlayerBid, IdTable = table.Id, HandNumber = table.HandNumber, Value2 = p.Money + p.MoneyBid });
-                    }
+                        BidMost(table, mc);
                 Thread.Sleep(50);
             }
-            Assert.AreEqual(TournamentStatus.Completed, t.Summary.Status, "the tournament should end within 2 minutes");
+            Assert.AreEqual(TournamentStatus.Completed, t.Summary.Status, "the tournament should end within 4 minutes");
         }
 
         [TestMethod]
@@ -369,8 +379,8 @@ namespace PokerGameServer.UnitTests
                     if (p == null) continue;
                     if (Messages(mc).Any(m => m.Type == ServerMsgType.PlayerOutOfMoney && m.Values.Contains(mc.Id)))
                         Send(mc, new ClientMsg { Type = ClientMsgType.PlayerBuyRebuy, IdTable = table.Id, Value2 = 1 });
-                    else if (p.Money > 0)
-                        Send(mc, new ClientMsg { Type = ClientMsgType.PlayerBid, IdTable = table.Id, HandNumber = table.HandNumber, Value2 = p.Money + p.MoneyBid });
+                    else
+                        BidMost(table, mc);
                 }
                 Thread.Sleep(50);
             }
