@@ -364,9 +364,21 @@ namespace PokerGameServer.UnitTests
         [TestMethod]
         public void RebuyAfterBustOutCountsInThePrizePool()
         {
+            PlayWithOneRebuy(false);
+        }
+
+        [TestMethod]
+        public void FreerollRebuyIsChargedAtTheEnd()
+        {
+            PlayWithOneRebuy(true);
+        }
+
+        static void PlayWithOneRebuy(bool freeroll)
+        {
             var members = new[] { NewMember(), NewMember() };
             long total = TotalOfAllAccounts();
-            var t = StartedHeadsUp(members, 0, tt => { tt.ReBuyNb = 1; tt.ReBuyPeriod = 10; });
+            var t = StartedHeadsUp(members, 0, tt => { tt.ReBuyNb = 1; tt.ReBuyPeriod = 10; tt.Freeroll = freeroll; tt.PrizeGuaranteed = freeroll ? 5 * Fee : 0; });
+            long entry = freeroll ? 0 : Fee, pool = freeroll ? 5 * Fee : 3 * Fee;
             var table = t.GetTables().Single();
             SkipStartWait(table);
 
@@ -386,16 +398,16 @@ namespace PokerGameServer.UnitTests
             }
             Assert.AreEqual(1, t.Summary.NbRebuyUsed, "one player busted and bought back in");
             var rebuyer = members.Single(mc => table.GetPlayer(mc.Id).NbRebuy == 1);
-            Assert.AreEqual(Deposit - 2 * Fee, Balance(rebuyer));
+            Assert.AreEqual(Deposit - entry - Fee, Balance(rebuyer));
 
             PlayAllInUntilEnd(t, members);
             var winner = t.RegisteredPlayers.Values.Single(p => p.EndingPosition == 1);
-            Assert.AreEqual(3 * Fee, winner.EndingPrize);
+            Assert.AreEqual(pool, winner.EndingPrize);
             foreach (var mc in members)
             {
-                long paid = mc.Id == rebuyer.Id ? 2 * Fee : Fee;
-                Assert.AreEqual(Deposit - paid + (mc.Id == winner.Id ? 3 * Fee : 0), Balance(mc));
-                Assert.AreEqual(0, Balance(mc, AccountType.Chips));
+                long paid = entry + (mc.Id == rebuyer.Id ? Fee : 0);
+                Assert.AreEqual(Deposit - paid + (mc.Id == winner.Id ? pool : 0), Balance(mc));
+                Assert.AreEqual(0, Balance(mc, AccountType.Chips), "nothing left in chips");
             }
             Assert.AreEqual(total, TotalOfAllAccounts());
         }

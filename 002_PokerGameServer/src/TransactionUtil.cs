@@ -122,7 +122,7 @@ namespace PokerGameServer
             // Transaction
             Currency currency = tour.Summary.Currency;
             var transactions = new List<TransactionLine>();
-            if (tour.Summary.Freeroll == false)
+            // Also in a freeroll: its rebuys and add-ons were paid (NbEntryCostPaid leaves out the free entry)
             {
                 // Cost for rebuy, addon
                 {
