@@ -538,5 +538,23 @@ namespace PokerGameServer.UnitTests
             Assert.AreEqual(0, members.Sum(mc => Balance(mc) - Deposit), "the pool is paid out whole");
             Assert.AreEqual(total, TotalOfAllAccounts());
         }
+
+        [TestMethod]
+        public void LateRegistrationTakesAFreeSeat()
+        {
+            var members = new[] { NewMember(), NewMember(), NewMember() };
+            var t = NewTournament(TableType.Scheduled, 2, 10, tt => { tt.Day = (DayOfWeek)(-2); tt.DateOnce = DateTime.UtcNow.AddSeconds(2); tt.TimeBeforeRegistration = 1; tt.LateRegistrationPeriod = 1; });
+            Send(members[0], ClientMsg.MTTRegister(t.Id, true));
+            Send(members[1], ClientMsg.MTTRegister(t.Id, true));
+            Assert.IsTrue(WaitFor(() => Messages(members[0]).Any(m => m.Type == ServerMsgType.MTTStarted)));
+            var table = t.GetTables().Single();
+            table.__SuspendGameLogic = true;
+
+            Send(members[2], ClientMsg.MTTRegister(t.Id, true));
+            Assert.IsNotNull(table.GetPlayer(members[2].Id), "seated at once");
+            Assert.AreEqual(Deposit - Fee, Balance(members[2]));
+            Assert.AreEqual(3, t.Summary.NbPlayerRegistered);
+            Assert.AreEqual(3, t.PlayerEndingWithPosition, "the first one out finishes third");
+        }
     }
 }
