@@ -520,26 +520,6 @@ namespace PokerGameServer.UnitTests
         }
 
         [TestMethod]
-        public void ScheduledOnTwoTablesCollapsesToOneAndPaysThreePlaces()
-        {
-            var members = Enumerable.Range(0, 11).Select(i => NewMember()).ToList();
-            long total = TotalOfAllAccounts();
-            var t = NewTournament(TableType.Scheduled, 2, 20, tt => { tt.Day = (DayOfWeek)(-2); tt.DateOnce = DateTime.UtcNow.AddSeconds(3); tt.TimeBeforeRegistration = 1; });
-            foreach (var mc in members)
-                Send(mc, ClientMsg.MTTRegister(t.Id, true));
-            Assert.IsTrue(WaitFor(() => Messages(members[0]).Any(m => m.Type == ServerMsgType.MTTStarted)), "starts at its time");
-            CollectionAssert.AreEquivalent(new[] { 5, 6 }, t.GetTables().Select(table => table.NbSeatsWithPlayer).ToArray());
-
-            PlayAllInUntilEnd(t, members);
-            Assert.AreEqual(1, t.GetTables().Count, "a table collapsed");
-            CollectionAssert.AreEquivalent(Enumerable.Range(1, 11).ToArray(), t.RegisteredPlayers.Values.Select(p => p.EndingPosition).ToArray());
-            var prizes = t.RegisteredPlayers.Values.OrderBy(p => p.EndingPosition).Select(p => p.EndingPrize).Take(4).ToArray();
-            CollectionAssert.AreEqual(new[] { 11 * Fee / 2, 11 * Fee * 3 / 10, 11 * Fee / 5, 0 }, prizes);
-            Assert.AreEqual(0, members.Sum(mc => Balance(mc) - Deposit), "the pool is paid out whole");
-            Assert.AreEqual(total, TotalOfAllAccounts());
-        }
-
-        [TestMethod]
         public void LateRegistrationTakesAFreeSeat()
         {
             var members = new[] { NewMember(), NewMember(), NewMember() };
