@@ -127,6 +127,8 @@ namespace PokerGameServer.UnitTests
         {
             var p = table.GetPlayer(mc.Id);
             var turn = Messages(mc).LastOrDefault(m => m.Type == ServerMsgType.BidTurn && m.IdTable == table.Id);
+            if (p != null && p.Status != PlayerStatus.Normal) // back after a timeout, else the table acts for him from now on
+                Send(mc, new ClientMsg { Type = ClientMsgType.PlayerStatus, IdTable = table.Id, Value2 = (int)PlayerStatus.Normal });
             if (p == null || p.Money == 0 || turn == null || turn.IdPlayer != mc.Id)
                 return;
             long bid = turn.Value2 > 0 ? turn.Value3 : turn.Value == -1 ? p.Money + p.MoneyBid : turn.Value;
@@ -146,7 +148,7 @@ namespace PokerGameServer.UnitTests
                         BidMost(table, mc);
                 Thread.Sleep(50);
             }
-            Assert.AreEqual(TournamentStatus.Completed, t.Summary.Status, "the tournament should end within 4 minutes");
+            Assert.AreEqual(TournamentStatus.Completed, t.Summary.Status, "the tournament should end within 4 minutes; timeouts: " + members.Sum(mc => Messages(mc).Count(m => m.Text == "timeout")));
         }
 
         [TestMethod]
@@ -535,6 +537,26 @@ namespace PokerGameServer.UnitTests
             Assert.AreEqual(Deposit - Fee, Balance(members[2]));
             Assert.AreEqual(3, t.Summary.NbPlayerRegistered);
             Assert.AreEqual(3, t.PlayerEndingWithPosition, "the first one out finishes third");
+        }
+
+        [TestMethod]
+        public void ScheduledOnTwoTablesCollapsesToOneAndPaysThreePlaces()
+        {
+            var members = Enumerable.Range(0, 11).Select(i => NewMember()).ToList();
+            long total = TotalOfAllAccounts();
+            var t = NewTournament(TableType.Scheduled, 2, 20, tt => { tt.Day = (DayOfWeek)(-2); tt.DateOnce = DateTime.UtcNow.AddSeconds(3); tt.TimeBeforeRegistration = 1; });
+            foreach (var mc in members)
+                Send(mc, ClientMsg.MTTRegister(t.Id, true));
+            Assert.IsTrue(WaitFor(() => Messages(members[0]).Any(m => m.Type == ServerMsgType.MTTStarted)), "starts at its time");
+            CollectionAssert.AreEquivalent(new[] { 5, 6 }, t.GetTables().Select(table => table.NbSeatsWithPlayer).ToArray());
+
+            PlayAllInUntilEnd(t, members);
+            Assert.AreEqual(1, t.GetTables().Count, "a table collapsed");
+            CollectionAssert.AreEquivalent(Enumerable.Range(1, 11).ToArray(), t.RegisteredPlayers.Values.Select(p => p.EndingPosition).ToArray());
+            var prizes = t.RegisteredPlayers.Values.OrderBy(p => p.EndingPosition).Select(p => p.EndingPrize).Take(4).ToArray();
+            CollectionAssert.AreEqual(new[] { 11 * Fee / 2, 11 * Fee * 3 / 10, 11 * Fee / 5, 0 }, prizes);
+            Assert.AreEqual(0, members.Sum(mc => Balance(mc) - Deposit), "the pool is paid out whole");
+            Assert.AreEqual(total, TotalOfAllAccounts());
         }
     }
 }
