@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Net;
-using System.Text;
 
 namespace Blockchain
 {
@@ -11,16 +10,12 @@ namespace Blockchain
     /// satoshi that the added transactions of that hash paid to that address, as a plain integer
     /// (0 when none), like the real service.
     /// </summary>
-    public class BlockchainStandIn : IDisposable
+    public class BlockchainStandIn : Stubs.HttpStandIn
     {
-        readonly HttpListener _listener = new HttpListener();
         readonly ConcurrentDictionary<string, long> _received = new ConcurrentDictionary<string, long>();
 
-        public BlockchainStandIn(string prefix)
+        public BlockchainStandIn(string prefix) : base(prefix)
         {
-            _listener.Prefixes.Add(prefix);
-            _listener.Start();
-            _listener.BeginGetContext(OnRequest, null);
         }
 
         /// <summary>Records that transaction hash paid satoshi to address.</summary>
@@ -29,12 +24,8 @@ namespace Blockchain
             _received.AddOrUpdate(hash + "/" + address, satoshi, (key, old) => old + satoshi);
         }
 
-        void OnRequest(IAsyncResult ar)
+        protected override string Answer(HttpListenerContext context, out string contentType)
         {
-            HttpListenerContext context;
-            try { context = _listener.EndGetContext(ar); }
-            catch (Exception) { return; }
-            _listener.BeginGetContext(OnRequest, null);
             string path = context.Request.Url.AbsolutePath;
             int start = path.IndexOf("/q/txresult/", StringComparison.Ordinal);
             long satoshi = 0;
@@ -42,15 +33,8 @@ namespace Blockchain
                 context.Response.StatusCode = 404;
             else
                 _received.TryGetValue(Uri.UnescapeDataString(path.Substring(start + "/q/txresult/".Length)), out satoshi);
-            byte[] body = Encoding.ASCII.GetBytes(satoshi.ToString());
-            context.Response.ContentType = "text/plain";
-            context.Response.OutputStream.Write(body, 0, body.Length);
-            context.Response.Close();
-        }
-
-        public void Dispose()
-        {
-            _listener.Close();
+            contentType = "text/plain";
+            return satoshi.ToString();
         }
     }
 }

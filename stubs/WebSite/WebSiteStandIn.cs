@@ -12,23 +12,15 @@ namespace WebSite
     /// page titled "Name", with meta EmailFrom = SkinName, one line "k: v" per query value in the body,
     /// and an &lt;img src="v"&gt; for the "img" value.
     /// </summary>
-    public class WebSiteStandIn : IDisposable
+    public class WebSiteStandIn : Stubs.HttpStandIn
     {
-        readonly HttpListener _listener = new HttpListener();
 
-        public WebSiteStandIn(string prefix)
+        public WebSiteStandIn(string prefix) : base(prefix)
         {
-            _listener.Prefixes.Add(prefix);
-            _listener.Start();
-            _listener.BeginGetContext(OnRequest, null);
         }
 
-        void OnRequest(IAsyncResult ar)
+        protected override string Answer(HttpListenerContext context, out string contentType)
         {
-            HttpListenerContext context;
-            try { context = _listener.EndGetContext(ar); }
-            catch (Exception) { return; }
-            _listener.BeginGetContext(OnRequest, null);
             var query = context.Request.QueryString;
             var page = new StringBuilder();
             page.AppendFormat("<html><head><title>{0}</title>", HttpUtility.HtmlEncode(Path.GetFileNameWithoutExtension(context.Request.Url.AbsolutePath)));
@@ -38,15 +30,8 @@ namespace WebSite
             if (query["img"] != null)
                 page.AppendFormat("<img src=\"{0}\" />", HttpUtility.HtmlEncode(query["img"]));
             page.Append("</body></html>");
-            byte[] body = Encoding.UTF8.GetBytes(page.ToString());
-            context.Response.ContentType = "text/html; charset=utf-8";
-            context.Response.OutputStream.Write(body, 0, body.Length);
-            context.Response.Close();
-        }
-
-        public void Dispose()
-        {
-            _listener.Close();
+            contentType = "text/html; charset=utf-8";
+            return page.ToString();
         }
     }
 }
