@@ -13,7 +13,6 @@ namespace PokerGameServer
 
         public static readonly Encryptor Instance = new Encryptor();
 
-        private ICryptoTransform _transform;
 
         private readonly DESCryptoServiceProvider _cryptic = new DESCryptoServiceProvider { Key = Encoding.ASCII.GetBytes("CHANGEME"), IV = Encoding.ASCII.GetBytes("CHANGEME") };
 
@@ -23,9 +22,9 @@ namespace PokerGameServer
             {
                 MemoryStream ms = new MemoryStream();
                 // A new transform for each frame: Mono's DES transform keeps its CBC chain after FlushFinalBlock.
-                this._transform = this._cryptic.CreateEncryptor();
+                ICryptoTransform transform = this._cryptic.CreateEncryptor();
 
-                CryptoStream csEncrypt = new CryptoStream(ms, this._transform, CryptoStreamMode.Write);
+                CryptoStream csEncrypt = new CryptoStream(ms, transform, CryptoStreamMode.Write);
                 Serializer.Serialize(csEncrypt, data);
                 csEncrypt.FlushFinalBlock();
                 // Write the message : 2 bytes size, 1 byte type, followed by data

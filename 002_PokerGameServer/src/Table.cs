@@ -116,7 +116,7 @@ namespace PokerGameServer
         private int TimeToPlay => IsFast? Settings.TimeToPlayFast : Settings.TimeToPlayNormal; // number of second to reply
         /// <summary>
         /// Logs are grouped in folders of 1000 ids. For example, table 12345 logs to
-        /// table\12000\12345.txt.
+        /// table/12000/12345.txt.
         /// </summary>
         public string LogFileName => Path.Combine(Util.GetLogFolder(), "table", (Id - Id % 1000).ToString(), Id + ".txt");
 
