@@ -544,7 +544,7 @@ namespace PokerGameServer.UnitTests
         {
             var members = Enumerable.Range(0, 11).Select(i => NewMember()).ToList();
             long total = TotalOfAllAccounts();
-            var t = NewTournament(TableType.Scheduled, 2, 20, tt => { tt.Day = (DayOfWeek)(-2); tt.DateOnce = DateTime.UtcNow.AddSeconds(3); tt.TimeBeforeRegistration = 1; });
+            var t = NewTournament(TableType.Scheduled, 2, 20, tt => { tt.Day = (DayOfWeek)(-2); tt.DateOnce = DateTime.UtcNow.AddSeconds(8); tt.TimeBeforeRegistration = 1; });
             foreach (var mc in members)
                 Send(mc, ClientMsg.MTTRegister(t.Id, true));
             Assert.IsTrue(WaitFor(() => Messages(members[0]).Any(m => m.Type == ServerMsgType.MTTStarted)), "starts at its time");
