@@ -11,6 +11,7 @@ namespace PokerGameServer
     public class Pot
     {
         private readonly List<Player> _players = new List<Player>();
+        private readonly Dictionary<Player, long> _parts = new Dictionary<Player, long>();
 
         public Pot(int index)
         {
@@ -65,20 +66,27 @@ namespace PokerGameServer
                 p.RakePaidThisHand += rake;
                 TotalAmount += x - rake;
                 if (!_players.Contains(p)) _players.Add(p);
+                _parts[p] = (_parts.TryGetValue(p, out long part) ? part : 0) + x - rake;
             }
             return rate;
         }
 
         /// <summary>
-        /// Run it twice: half of the pot moves to a new pot with the next index and the same
-        /// players. An odd total leaves the extra unit in the new pot.
+        /// Run it twice: each player's part of the pot is halved; this pot keeps the lower half
+        /// and a new pot with the next index and the same players gets the rest, so an odd part
+        /// gives its extra unit to the new pot.
         /// </summary>
         public Pot SplitIn2()
         {
             var pot = new Pot(Index + 1);
             pot._players.AddRange(_players);
-            pot.TotalAmount = TotalAmount - TotalAmount / 2;
-            TotalAmount /= 2;
+            foreach (Player p in _players)
+            {
+                pot._parts[p] = _parts[p] - _parts[p] / 2;
+                _parts[p] /= 2;
+                pot.TotalAmount += pot._parts[p];
+            }
+            TotalAmount -= pot.TotalAmount;
             return pot;
         }
     }

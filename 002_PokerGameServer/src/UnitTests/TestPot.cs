@@ -46,13 +46,13 @@ namespace PokerGameServer.UnitTests
             foreach (var player in players)
                 player.MoneyBid = 15;
             Assert.AreEqual(players.Count, 2);
-            // Two bids of 15 make 30.
+            // Two bids of 15 make 30, an odd total.
             pot.MoveToPot(players, false, 15, 1);
             Assert.AreEqual(30, pot.TotalAmount);
             var pot2 = pot.SplitIn2();
-            // 30 splits in halves: 15 stays in this pot and 15 goes to the new one.
-            Assert.AreEqual(15, pot.TotalAmount);
-            Assert.AreEqual(15, pot2.TotalAmount);
+            // An odd total splits unevenly: 14 stays in this pot and 16 goes to the new one.
+            Assert.AreEqual(14, pot.TotalAmount);
+            Assert.AreEqual(16, pot2.TotalAmount);
             Assert.AreNotEqual(pot, pot2, "must be 2 differents object");
 
         }
