@@ -305,3 +305,11 @@ insert into settings ([key], [value]) values ('Port', '9000');
 insert into settings ([key], [value]) values ('_DefaultAffiliate', 'house');
 insert into member (id, username, email, idskin, idTrust, NbReferals, Activation, DateCreate, Percentage) values (1, 'house', 'house@localhost', 1, 1, 1, 1, CURRENT_TIMESTAMP, 1);
 insert into skins (id) values (1);
+
+-- What a try needs: the web site and its e-mail templates, and the blockchain service, at the stand-ins that
+-- stubs/StandIns starts (the NETeller one is at _NetTellerUrl's default, 127.0.0.1:8090); one play-money
+-- Hold'em ring table (the id is given: only the SqlClient stand-in fills identity columns).
+insert into settings ([key], [value]) values ('WebSite', 'http://127.0.0.1:8092/');
+insert into settings ([key], [value]) values ('EmailTemplates', 'http://127.0.0.1:8092');
+insert into settings ([key], [value]) values ('_BlockchainUrl', 'http://127.0.0.1:8091/');
+insert into tableTemplate (id, Type, name, Blind, Currency, Variant, [Limit], TTP, MaxPlayers) values (1, 1, 'Hold''em play money', 100, 0, 0, 1, 18, 9);
