@@ -284,7 +284,7 @@ namespace PokerGameServer.UnitTests
                     members[0]._TestMsgArchive.Clear();
                     table.__SuspendGameLogic = false;
                     table.CheckGameStatusUpdateNow();
-                    Assert.IsTrue(WaitFor(() => table.IsWaiting && members[0]._TestMsgArchive.ToArray().OfType<ServerMsg>().Any(m => m.Type == ServerMsgType.PlayerTurnChange)));
+                    Assert.IsTrue(WaitFor(() => table.IsWaiting && TestArchive.ServerMessages(members[0]).Any(m => m.Type == ServerMsgType.PlayerTurnChange)));
                     table.__SuspendGameLogic = true;
                 };
                 // The dealer calls the big blind, the big blind checks, then both check to the showdown.

@@ -52,7 +52,7 @@ namespace PokerGameServer.UnitTests
             PokerEngine.Current.ProcessClientMessage(member, new ClientMsg { Type = type, IdTable = table.Id, Value = value, Value2 = value2, Value3 = value3, Str1 = str1, HandNumber = table.HandNumber });
         }
 
-        static ServerMsg[] Msgs(MemberConnection member, ServerMsgType type) => member._TestMsgArchive.ToArray().OfType<ServerMsg>().Where(m => m.Type == type).ToArray();
+        static ServerMsg[] Msgs(MemberConnection member, ServerMsgType type) => TestArchive.ServerMessages(member).Where(m => m.Type == type).ToArray();
 
         static bool HasError(MemberConnection member, Error code) => Msgs(member, ServerMsgType.Error).Any(m => m.Value == (int)code);
 

@@ -74,7 +74,7 @@ namespace PokerGameServer.UnitTests
 
         static List<ServerMsg> Messages(MemberConnection mc)
         {
-            return mc._TestMsgArchive.ToArray().OfType<ServerMsg>().ToList(); // table threads add to it meanwhile
+            return TestArchive.ServerMessages(mc);
         }
 
         static Error LastError(MemberConnection mc)

@@ -839,8 +839,6 @@ namespace PokerGameServer
 
         private long GetNextHandNumber()
         {
-            if (PokerEngine.TestMode) return Util.RandomNext(1000);
-
             using (SqlConnection conn = Sql.GetConnection())
             {
                 SqlCommand cmd = new SqlCommand(@"insert into Hand (idTable, NbPlayers, Currency, idTournament, Type, Variant) 
