@@ -241,7 +241,7 @@ namespace PokerGameServer.UnitTests
             var ok = NewMember();
             AggregateData.Add(ok.Id, AggregateType.RakePaid, Settings.RestrictionRakeAmount, Cur);
             var deadline = DateTime.UtcNow.AddSeconds(10); // aggregates are written in the background
-            while (DateTime.UtcNow < deadline && (AggregateData.Find(AggregateType.DepositAmt, Cur, ok.Id) == 0 || AggregateData.Find(AggregateType.RakePaid, Cur, ok.Id) == 0))
+            while (DateTime.UtcNow < deadline && (new[] { noRake, ok }.Any(m => AggregateData.Find(AggregateType.DepositAmt, Cur, m.Id) == 0) || AggregateData.Find(AggregateType.RakePaid, Cur, ok.Id) == 0))
                 Thread.Sleep(50);
 
             Send(noDeposit, ClientMsg.MTTRegister(t.Id, true));
