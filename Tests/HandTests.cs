@@ -34,5 +34,14 @@ namespace PokerGameServer.UnitTests
             foreach (var h in new[] { flush, straight }) h.Analyse();
             Assert.AreSame(flush, Hand.FindBestHand(new[] { straight, flush }));
         }
+
+        [TestMethod]
+        public void ChanceToWinAtAFullSevenStudTable()
+        {
+            // Eight Seven Stud players need more cards than the deck holds.
+            var stud = new Hand(VariantType.SevenStud) { PlayerCards = Card.ParseCards("Ad As 8c") };
+            var chance = stud.ChanceToWin(8, 0.2);
+            Assert.IsTrue(chance > 0 && chance < 1, chance.ToString());
+        }
     }
 }

@@ -141,6 +141,10 @@ namespace PokerGameServer.UnitTests
             Assert.AreEqual(1, Msgs(member, ServerMsgType.PasswordResult).Last().Value);
             Assert.AreEqual(1, Msgs(member, ServerMsgType.TableInfo).Length);
             Assert.IsTrue(table.Viewers.ContainsKey(member.Id));
+            // The empty seats travel as null slots, which FixMe keeps empty.
+            var info = Msgs(member, ServerMsgType.TableInfo).Single().Info;
+            info.FixMe();
+            Assert.IsTrue(info.Players.Count == 10 && info.Players.All(p => p == null));
         }
 
         [TestMethod]

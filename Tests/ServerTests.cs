@@ -7,7 +7,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using System.Web;
 using Microsoft.VisualStudio.TestTools.UnitTesting;
@@ -194,6 +196,55 @@ namespace PokerGameServer.UnitTests
             Assert.AreEqual(ServerMsgType.Error, error.Type);
             Assert.AreEqual((long)Error.LoginWrongPassword, error.Value);
             refused.Disconnect();
+        }
+
+        static byte[] BinaryFrame(object data)
+        {
+            var payload = new MemoryStream();
+            new BinaryFormatter().Serialize(payload, data);
+            var frame = new byte[payload.Length + 3];
+            BitConverter.GetBytes((ushort)payload.Length).CopyTo(frame, 0);
+            frame[2] = (byte)CustomMessageType.Binary;
+            payload.ToArray().CopyTo(frame, 3);
+            return frame;
+        }
+
+        /// <summary>
+        /// The TCP frames themselves: a binary frame carries this program's types and no other, a
+        /// frame that fails drops the connection (socket closed, listeners told), and a logged
+        /// connect or change-password message shows no password.
+        /// </summary>
+        [TestMethod]
+        public void TcpFramesAndDisconnect()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) { ReceiveTimeout = Wait };
+                client.Connect((IPEndPoint)listener.LocalEndpoint);
+                var server = new CommunicationProtocol();
+                var received = new BlockingCollection<object>();
+                var disconnected = new BlockingCollection<CommunicationProtocol>();
+                server.OnDataReceive += (type, data, protocol, size) => received.Add(data);
+                server.OnDisconnect += (ex, protocol) => disconnected.Add(protocol);
+                server.SetSocket(listener.AcceptSocket());
+
+                client.Send(BinaryFrame(new MemberProfile { Username = "binary" }));
+                Assert.AreEqual("binary", ((MemberProfile)Next(received)).Username);
+                client.Send(BinaryFrame(new Version(1, 2)));
+                Assert.AreSame(server, Next(disconnected));
+                Assert.AreEqual(0, received.Count);
+                Assert.AreEqual(0, client.Receive(new byte[1]), "closed");
+            }
+            finally
+            {
+                listener.Stop();
+            }
+
+            var logged = ClientMsg.Connect("srvlog", Password, "pc") + " " + ClientMsg.AccountChangePassword("new1", "old1");
+            StringAssert.Contains(logged, "srvlog");
+            Assert.IsFalse(logged.Contains(Password) || logged.Contains("new1") || logged.Contains("old1"), logged);
         }
 
         static JObject Dequeue(LongPoolingConnection connection)

@@ -226,7 +226,8 @@ namespace PokerGameServer
 
         /// <summary>
         /// Lists only non-zero or non-null fields among those shown. Value, Value3, Str3 and
-        /// HandNumber never appear.
+        /// HandNumber never appear, and the password fields of a connect or change-password
+        /// message show as ***.
         /// </summary>
         public override string ToString()
         {
@@ -242,10 +243,10 @@ namespace PokerGameServer
                 sb.AppendFormat("Value2: {0} ", Value2);
 
             if (Str1 != null)
-                sb.AppendFormat("Str1: {0} ", Str1);
+                sb.AppendFormat("Str1: {0} ", Type == ClientMsgType.AccountChangePassword ? "***" : Str1);
 
             if (Str2 != null)
-                sb.AppendFormat("Str2: {0} ", Str2);
+                sb.AppendFormat("Str2: {0} ", Type == ClientMsgType.Connect || Type == ClientMsgType.AccountChangePassword ? "***" : Str2);
 
             return sb.ToString();
         }

@@ -5,6 +5,7 @@ namespace PokerGameServer
     using System.IO;
     using System.Net;
     using System.Net.Sockets;
+    using System.Runtime.Serialization;
     using System.Runtime.Serialization.Formatters.Binary;
     using System.Security.Cryptography;
     using System.Text;
@@ -28,7 +29,8 @@ namespace PokerGameServer
 
         private readonly byte[] _bufferReceive = new byte[256];
 
-        private static readonly BinaryFormatter Formatter = new BinaryFormatter();
+        // Binary frames come from the network, so they may only hold this program's own types.
+        private static readonly BinaryFormatter Formatter = new BinaryFormatter { Binder = new MessageTypesBinder() };
 
         private ushort _messageSize;
 
@@ -261,8 +263,8 @@ namespace PokerGameServer
             }
             catch (SocketException ex)
             {
-                this._socket = null;
                 this.Disconnect(ex);
+                this._socket = null;
             }
             catch (Exception ex)
             {
@@ -330,8 +332,13 @@ namespace PokerGameServer
                                 this.OnDataSent(messageType, (CustomMessageType)data[2], this, data.Length);
                             }
                         }
-                        catch
+                        catch (SocketException ex)
                         {
+                            this.Disconnect(ex);
+                        }
+                        catch (Exception ex)
+                        {
+                            ExceptionLog.Log("CommunicationProtocol.SendBytes " + this.Tag, ex);
                         }
                     });
             }
@@ -351,8 +358,16 @@ namespace PokerGameServer
                 {
                     if (this._socket != null)
                     {
-                        this._socket.Disconnect(false);
-                        this._socket.Shutdown(SocketShutdown.Both);
+                        try
+                        {
+                            this._socket.Shutdown(SocketShutdown.Both);
+                            this._socket.Disconnect(false);
+                        }
+                        catch (SocketException teardown)
+                        {
+                            ExceptionLog.Log("CommunicationProtocol.Disconnect " + this.Tag, teardown);
+                        }
+
                         this._socket.Close();
                     }
 
@@ -375,6 +390,40 @@ namespace PokerGameServer
             if (this._socket != null)
             {
                 this._socket.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Lets a binary frame hold the types of this program, primitives, strings, enums, arrays
+        /// and generic collections of them; any other type stops the frame.
+        /// </summary>
+        private sealed class MessageTypesBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName);
+                if (type == null || !IsMessageType(type))
+                {
+                    throw new SerializationException("Type not allowed in a binary message: " + typeName);
+                }
+
+                return type;
+            }
+
+            private static bool IsMessageType(Type type)
+            {
+                if (type.IsArray)
+                {
+                    return IsMessageType(type.GetElementType());
+                }
+
+                if (type.IsGenericType)
+                {
+                    return type.Namespace == "System.Collections.Generic" && Array.TrueForAll(type.GetGenericArguments(), IsMessageType);
+                }
+
+                return type.Assembly == typeof(CommunicationProtocol).Assembly || type.IsPrimitive || type.IsEnum
+                    || type == typeof(string) || type == typeof(decimal) || type == typeof(DateTime) || type == typeof(TimeSpan) || type == typeof(Guid);
             }
         }
 

@@ -748,8 +748,9 @@ namespace PokerGameServer
             var hands = new List<Hand>();
             hands.Add(hand);
 
-            // 2. create all hands of other player
-            for (int i = 1; i < nbPlayers; i++)
+            // 2. create all hands of other player, as many as the deck holds (eight Seven Stud
+            // players need more cards than it has)
+            for (int i = 1; i < nbPlayers && randomCardList.Count >= nbCards; i++)
             {
                 var other = new Hand(this.Variant);
 
@@ -808,9 +809,8 @@ namespace PokerGameServer
 
                 sb.Append(card);
             }
-            // Pads the cards column to 30 characters; if the text is already longer the count is
-            // negative and Insert throws.
-            sb.Insert(sb.Length, " ", 30 - sb.Length);
+            // Pads the cards column to 30 characters; a longer text is left as it is.
+            sb.Insert(sb.Length, " ", Math.Max(0, 30 - sb.Length));
 
             sb.Append(" " + this.Type.ToString().PadRight(9) + " ");
 
@@ -818,7 +818,7 @@ namespace PokerGameServer
             {
                 sb.Append(" " + card);
             }
-            sb.Insert(sb.Length, " ", 70 - sb.Length);
+            sb.Insert(sb.Length, " ", Math.Max(0, 70 - sb.Length));
 
             // Add breakers
             if (this.BreakerUsed > 0)

@@ -462,11 +462,7 @@ namespace PokerGameServer
         AccountRequestSecurityCode = 202,
         AccountChangePassword = 203,
 
-        /// <summary>
-        /// GetReferalCode and CheckPromoCode share 210, so the receiver cannot tell them apart by
-        /// code.
-        /// </summary>
-        GetReferalCode = 210,
+        GetReferalCode = 211,
         CheckPromoCode = 210,
 
         RequestPlayMoney = 300,

@@ -69,8 +69,8 @@ namespace PokerGameServer
         }
 
         /// <summary>
-        /// Rebuilds Players as ten slots and places each player at the index given by Rank. Players
-        /// with Id 0 are dropped. A rank outside 0–9 throws, and two players with the same rank
+        /// Rebuilds Players as ten slots and places each player at the index given by Rank. Empty
+        /// slots and players with Id 0 are dropped. A rank outside 0–9 throws, and two players with the same rank
         /// leave only the later one. Null Pots and PublicCards become empty lists, so readers need
         /// not check for null.
         /// </summary>
@@ -82,7 +82,7 @@ namespace PokerGameServer
                 Players.Add(null);
             if (p != null)
                 foreach (var pa in p)
-                    if (pa.Id != 0)
+                    if (pa != null && pa.Id != 0)
                         Players[(int)pa.Rank] = pa;
             if (Pots == null)
                 Pots = new List<long>();

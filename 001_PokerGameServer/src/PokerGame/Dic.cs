@@ -26,7 +26,7 @@ namespace PokerGame
         /// Key: lang code
         /// Value: <Key: dictionary code. Value: translated string>
         /// </summary>
-        static Dictionary<string, Dictionary<string, string>> _dictionnaries;
+        static volatile Dictionary<string, Dictionary<string, string>> _dictionnaries;
 
 
         private const string FilePath = "Resources/translation.txt";
@@ -96,13 +96,14 @@ namespace PokerGame
                 try
                 {
                     // Language keys ignore case, so columns headed "EN" and "en" fill the same
-                    // table.
-                    _dictionnaries = new Dictionary<string, Dictionary<string, string>>(StringComparer.CurrentCultureIgnoreCase);
+                    // table. It is filled aside and published once whole, so no reader sees it
+                    // half filled and a failed load is tried again on the next use.
+                    var dictionnaries = new Dictionary<string, Dictionary<string, string>>(StringComparer.CurrentCultureIgnoreCase);
                     // FileShare.ReadWrite lets the file open while another process holds it for
                     // writing. A byte order mark, if present, overrides UTF-8.
                     using (FileStream fsDic = File.Open(FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     using (StreamReader sr = new StreamReader(fsDic, Encoding.UTF8, true))
-                        ImportFile(sr);
+                        ImportFile(sr, dictionnaries);
 
                     // The override file is read second, so its cells replace main-file entries
                     // with the same language and code.
@@ -110,8 +111,10 @@ namespace PokerGame
                     {
                         using (FileStream fsDic = File.Open(FilePathOverride, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                         using (StreamReader sr = new StreamReader(fsDic, Encoding.UTF8, true))
-                            ImportFile(sr);
+                            ImportFile(sr, dictionnaries);
                     }
+
+                    _dictionnaries = dictionnaries;
                 }
                 catch (Exception ex)
                 {
@@ -122,7 +125,7 @@ namespace PokerGame
             }
         }
 
-        private static void ImportFile(TextReader textReader)
+        private static void ImportFile(TextReader textReader, Dictionary<string, Dictionary<string, string>> dictionnaries)
         {
             // The header row names the columns. Multiline is off, so each text line is one record.
             CsvReader reader = new CsvReader(textReader, true, '\t') { SupportsMultiline = false };
@@ -158,10 +161,10 @@ namespace PokerGame
                         value = englishTranslation;
 
                     Dictionary<string, string> dic2;
-                    if (!_dictionnaries.TryGetValue(field, out dic2))
+                    if (!dictionnaries.TryGetValue(field, out dic2))
                     {
                         dic2 = new Dictionary<string, string>(StringComparer.CurrentCultureIgnoreCase);
-                        _dictionnaries.Add(field, dic2);
+                        dictionnaries.Add(field, dic2);
                     }
 
                     // A repeated code overwrites the earlier value. This is how override rows take
