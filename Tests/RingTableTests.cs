@@ -26,9 +26,9 @@ namespace PokerGameServer.UnitTests
 
         static long MinBuyIn => 200 * Settings.RingBuyInMinBb;
 
-        static Table NewTable(int seats = 6, string password = null)
+        static Table NewTable(int seats = 6, string password = null, VariantType variant = VariantType.TexasHoldEm)
         {
-            var template = new TableTemplate { IdTemplate = Interlocked.Decrement(ref _nextTemplate), Type = TableType.Ring, Blind = 100, Currency = Cur, MaxPlayers = seats, Limit = LimitType.NoLimit, Variant = VariantType.TexasHoldEm, Password = password };
+            var template = new TableTemplate { IdTemplate = Interlocked.Decrement(ref _nextTemplate), Type = TableType.Ring, Blind = 100, Currency = Cur, MaxPlayers = seats, Limit = LimitType.NoLimit, Variant = variant, Password = password };
             var table = new Table(template, 1) { __RemoveDelay = true };
             PokerEngine.Current.Tables[table.Id] = table;
             return table;
@@ -217,6 +217,48 @@ namespace PokerGameServer.UnitTests
             Assert.AreEqual(0, table.SummaryRing.PlayerCount);
             Assert.AreEqual(before, members.Sum(m => m.Balance(Cur, AccountType.Real)));
             Assert.IsTrue(members.All(m => m.Balance(Cur, AccountType.Chips) == 0));
+        }
+
+        [TestMethod]
+        public void OneVisibleCardHandBroadcastsEveryStreet()
+        {
+            var table = NewTable(6, null, VariantType.HoldEmOneCardVisible);
+            var members = new[] { NewMember(MinBuyIn), NewMember(MinBuyIn) };
+            table.__SuspendGameLogic = true;
+            SitAndBuy(members[0], table, 0, MinBuyIn);
+            SitAndBuy(members[1], table, 1, MinBuyIn);
+            table.__SuspendGameLogic = false;
+            table.CheckGameStatusUpdateNow();
+
+            PlayHand(table, members, false);
+
+            var streets = Msgs(members[0], ServerMsgType.GameStatus).Select(m => (GameStatus)m.Value).ToList();
+            CollectionAssert.Contains(streets, GameStatus.PreRiver);
+            CollectionAssert.Contains(streets, GameStatus.PreEighthStreet);
+        }
+
+        [TestMethod]
+        public void SittingOutPlayerIsActedForWithoutHisTimebank()
+        {
+            var table = NewTable();
+            var members = new[] { NewMember(MinBuyIn), NewMember(MinBuyIn) };
+            table.__SuspendGameLogic = true;
+            SitAndBuy(members[0], table, 0, MinBuyIn);
+            SitAndBuy(members[1], table, 1, MinBuyIn);
+            foreach (var p in table.Seats.Where(p => p != null)) p.TimeBank = 3;
+            table.__SuspendGameLogic = false;
+            table.CheckGameStatusUpdateNow();
+
+            WaitUntil(() => Msgs(members[0], ServerMsgType.BidTurn).Any(), "the first turn");
+            ServerMsg turn = Msgs(members[0], ServerMsgType.BidTurn).First();
+            var first = members.First(m => m.Id == turn.IdPlayer);
+            var other = members.First(m => m.Id != turn.IdPlayer);
+            Send(other, ClientMsgType.PlayerStatus, table, 0, (long)PlayerStatus.SittingOut);
+            Send(first, ClientMsgType.PlayerBid, table, 0, turn.Value);
+
+            WaitUntil(() => Msgs(first, ServerMsgType.PlayerCheck).Any(m => m.IdPlayer == other.Id), "the check made for the sitting-out player");
+            Assert.IsFalse(Msgs(first, ServerMsgType.UsingTimebank).Any(), "no timebank for a sitting-out player");
+            Assert.AreEqual(3, table.GetPlayer(other.Id).TimeBank);
         }
 
         [TestMethod]

@@ -683,7 +683,7 @@ namespace PokerGameServer
         {
             for (int i = SeatDealer - 1 + Seats.Length; i > 0; i--)
             {
-                if (Seats[i % Seats.Length] == null && !IsSeatBetween(i, SeatDealer, SeatBigBlind)) return i % Seats.Length;
+                if (Seats[i % Seats.Length] == null && !IsSeatBetween(i % Seats.Length, SeatDealer, SeatBigBlind)) return i % Seats.Length;
             }
             return -1;
         }
@@ -878,6 +878,8 @@ namespace PokerGameServer
             }
             _winnerRevealCard = true;
             _usingTimebank = DateTime.MinValue;
+            // Read before the first broadcast below clears msgs
+            bool blindLevelChanged = msgs.Any(m => m.Type == ServerMsgType.ChangeMTTBlind);
 
             dealer.IsDealer = true;
             SeatDealer = dealer.Rank;
@@ -983,7 +985,7 @@ namespace PokerGameServer
             }
             if (IsTournament)
             {
-                if (msgs.Any(m => m.Type == ServerMsgType.ChangeMTTBlind))
+                if (blindLevelChanged)
                     Tournament.BroadcastTournament(
                         new ServerMsg
                         {
@@ -1143,6 +1145,7 @@ namespace PokerGameServer
                     var msg = new ServerMsg(ServerMsgType.GameStatus, 0, (int)Status, 0);
                     msgs.Add(msg);
                     Send1CardVisiblePerPlayer(msgs);
+                    BroadcastMessages(msgs);
                 }
                 else
                 {
@@ -1169,6 +1172,7 @@ namespace PokerGameServer
                 {
                     msgs.Add(msg);
                     Send1CardVisiblePerPlayer(msgs);
+                    BroadcastMessages(msgs);
                 }
                 else
                 {
@@ -2069,8 +2073,9 @@ namespace PokerGameServer
 
                 Player p = GetActivePlayer();
                 // _usingTimebank marks that the timebank is already running, so reaching this
-                // point again means the timebank has also expired.
-                if (p != null && _usingTimebank == DateTime.MinValue && p.TimeBank > 0)
+                // point again means the timebank has also expired. Sitting-out, inactive or
+                // timed-out players are acted for at once, without their timebank.
+                if (p != null && _usingTimebank == DateTime.MinValue && p.TimeBank > 0 && p.Status != PlayerStatus.SittingOut && p.Status != PlayerStatus.Inactive && !p.HasTimeout)
                 {
                     GameLoopSetWaitTimout(TimeSpan.FromSeconds(p.TimeBank), "Timebank for " + p);
                     _usingTimebank = DateTime.UtcNow;
@@ -2431,7 +2436,7 @@ namespace PokerGameServer
                     if (!IsPrivate)
                     {
                         // Check for Same IP
-                        if (!Settings.IpNotRestricted.Contains(memberConnected.IP.ToString()))
+                        if (!Settings.IpNotRestricted.Contains(memberConnected.IP?.ToString() ?? string.Empty))
                         {
                             if ((Settings.IpRestrictionModeRing == 1 && Seats.Any(p => p != null && memberConnected.IP != null && p.IP != null && p.ComputerName == memberConnected.ComputerName && p.IP.ToString() == memberConnected.IP.ToString())) ||
                                 (Settings.IpRestrictionModeRing == 2 && Seats.Any(p => p != null && p.IP != null && memberConnected.IP != null && p.IP.ToString() == memberConnected.IP.ToString())))
@@ -2898,6 +2903,8 @@ namespace PokerGameServer
                     // Not enough players remaining at the table
                     _threadGameLoop = null;
                     if (SummaryRing != null) SummaryRing.Started = false;
+                    // A seat taken meanwhile found this loop still set and started none
+                    CheckGameStatusUpdateNow();
                     return;
                 }
 
