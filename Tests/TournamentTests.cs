@@ -440,6 +440,7 @@ namespace PokerGameServer.UnitTests
             Assert.AreNotSame(waiting, recovered);
             Assert.AreEqual(TournamentStatus.Registering, recovered.Summary.Status);
             CollectionAssert.AreEqual(new[] { early.Id }, recovered.RegisteredPlayers.Keys.ToArray());
+            Assert.AreEqual(0, recovered.RegisteredPlayers[early.Id].EndingPosition, "not out");
             Assert.AreEqual(Deposit - Fee, Balance(early), "still charged");
 
             Assert.IsFalse(PokerEngine.Current.Tournaments.ContainsKey(started.Id));
@@ -537,6 +538,35 @@ namespace PokerGameServer.UnitTests
             Assert.AreEqual(Deposit - Fee, Balance(members[2]));
             Assert.AreEqual(3, t.Summary.NbPlayerRegistered);
             Assert.AreEqual(3, t.PlayerEndingWithPosition, "the first one out finishes third");
+        }
+
+        [TestMethod]
+        public void LateRegistrantBeatenToTheLastSeatIsQueued()
+        {
+            var members = new[] { NewMember(), NewMember(), NewMember() };
+            var t = NewTournament(TableType.Scheduled, 2, 10, tt => { tt.Day = (DayOfWeek)(-2); tt.DateOnce = DateTime.UtcNow.AddSeconds(2); tt.TimeBeforeRegistration = 1; tt.LateRegistrationPeriod = 1; });
+            Send(members[0], ClientMsg.MTTRegister(t.Id, true));
+            Send(members[1], ClientMsg.MTTRegister(t.Id, true));
+            Assert.IsTrue(WaitFor(() => Messages(members[0]).Any(m => m.Type == ServerMsgType.MTTStarted)));
+            var table = t.GetTables().Single();
+            table.__SuspendGameLogic = true;
+
+            // Other joins take the free seats while the late registrant waits to be seated.
+            var late = new Thread(() => Send(members[2], ClientMsg.MTTRegister(t.Id, true)));
+            lock (table.Seats)
+            {
+                late.Start();
+                Assert.IsTrue(WaitFor(() => t.RegisteredPlayers.ContainsKey(members[2].Id) && late.ThreadState == ThreadState.WaitSleepJoin), "waits for the seats");
+                Thread.Sleep(200);
+                for (int i = 0; i < table.NbSeats; i++)
+                    if (table.Seats[i] == null) table.Seats[i] = new Player { Id = -1 - i, IdTable = table.Id };
+            }
+            late.Join();
+            Assert.IsNull(table.GetPlayer(members[2].Id));
+            var queue = (IEnumerable<Player>)typeof(Tournament).GetField("_lateRegisterWaitingList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(t);
+            Assert.IsTrue(queue.Any(p => p.Id == members[2].Id), "waits for the next free seat");
+            for (int i = 0; i < table.NbSeats; i++)
+                if (table.Seats[i] != null && table.Seats[i].Id < 0) table.Seats[i] = null;
         }
 
         [TestMethod]

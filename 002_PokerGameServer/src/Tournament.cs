@@ -194,6 +194,7 @@ namespace PokerGameServer
                         if (!table.TakeSeatTournament(player)) // auto seat
                         {
                             Logfile.Log(LogFileName, "*** {0} failed to get a seat at table {1}", member, table);
+                            _lateRegisterWaitingList.Enqueue(player);
                         }
                         SendMttDataToMember(member);
                         BroadcastTournament(ServerMsg.MTTTableAssigned(player, 0, table.Id)); // Notify other member someone is coming
@@ -990,9 +991,9 @@ namespace PokerGameServer
             t.SetStartDateTime(state.Summary.DateStarting);
 
             var rank = 1;
-            // Finishing places are rebuilt by chip count. The biggest stack gets rank 1, and ties
-            // go to the better saved position. Members who can no longer be found are skipped
-            // without taking a rank.
+            // For a tournament that had started (it is ended and paid on them), finishing places
+            // are rebuilt by chip count. The biggest stack gets rank 1, and ties go to the better
+            // saved position. Members who can no longer be found are skipped without taking a rank.
             foreach (PlayerState saved in state.Players.OrderByDescending(p => p.Chips).ThenBy(p => p.EndingPosition))
             {
                 var member = Member.Select(saved.Id);
@@ -1003,7 +1004,7 @@ namespace PokerGameServer
                 }
                 var player = MemberConnection.CreatePlayerProfile(saved.Id);
                 player.Money = saved.Chips;
-                player.EndingPosition = rank;
+                player.EndingPosition = state.Summary.Started ? rank : saved.EndingPosition;
                 player.EndingPrize = saved.EndingPrize;
                 player.EntryWithTokenId = saved.EntryWithTokenId;
                 player.DateOut = saved.DateOut;
