@@ -452,6 +452,35 @@ namespace PokerGameServer.UnitTests
         }
 
         [TestMethod]
+        public void RegistrationNextToARecoveredPlayerOfUnknownAddress()
+        {
+            var t = NewTournament(TableType.Scheduled, 2, 10, tt => { tt.Day = (DayOfWeek)(-2); tt.DateOnce = DateTime.UtcNow.AddHours(1); tt.TimeBeforeRegistration = 2; });
+            var early = NewMember();
+            var next = NewMember();
+            Send(early, ClientMsg.MTTRegister(t.Id, true));
+            // At a restart the registered member is not connected yet: his address is unknown.
+            MemberConnection offline;
+            PokerEngine.Current.Members.TryRemove(early.Id, out offline);
+            var recovered = Tournament.Recovery(new TournamentState { IdTemplate = t.IdTemplate, Summary = t.Summary, Players = new List<PlayerState> { new PlayerState { Id = early.Id } } });
+            var settings = Settings.All;
+            string mode, notRestricted;
+            settings.TryGetValue("_IpRestrictionModeTournament", out mode);
+            settings.TryGetValue("_IpNotRestricted", out notRestricted);
+            try
+            {
+                settings["_IpRestrictionModeTournament"] = "2";
+                settings["_IpNotRestricted"] = "";
+                Assert.IsTrue(recovered.RegisterMember(next, null));
+            }
+            finally
+            {
+                if (mode == null) settings.Remove("_IpRestrictionModeTournament"); else settings["_IpRestrictionModeTournament"] = mode;
+                if (notRestricted == null) settings.Remove("_IpNotRestricted"); else settings["_IpNotRestricted"] = notRestricted;
+            }
+            Assert.AreEqual(2, recovered.RegisteredPlayers.Count);
+        }
+
+        [TestMethod]
         public void FullAndSameComputerRefused()
         {
             var t = NewTournament(TableType.Scheduled, 2, 2, tt => { tt.Day = (DayOfWeek)(-2); tt.DateOnce = DateTime.UtcNow.AddHours(1); tt.TimeBeforeRegistration = 2; });

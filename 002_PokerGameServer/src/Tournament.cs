@@ -114,8 +114,8 @@ namespace PokerGameServer
                 // the same IP. Any other mode does no check.
                 if (!Settings.IpNotRestricted.Contains(member.IP.ToString()))
                 {
-                    if ((ipRestrictionMode == 1 && RegisteredPlayers.Values.Any(p => p.ComputerName == member.ComputerName && p.IP.ToString() == member.IP.ToString())) ||
-                        (ipRestrictionMode == 2 && RegisteredPlayers.Values.Any(p => p.IP.ToString() == member.IP.ToString())))
+                    if ((ipRestrictionMode == 1 && RegisteredPlayers.Values.Any(p => p.ComputerName == member.ComputerName && p.IP?.ToString() == member.IP.ToString())) ||
+                        (ipRestrictionMode == 2 && RegisteredPlayers.Values.Any(p => p.IP?.ToString() == member.IP.ToString())))
                     {
                         member.Send(ServerMsg.ErrorTournament(Error.TournamentMemberFromThisComputerAlreadyRegistered, Summary.Id));
                         return false;
