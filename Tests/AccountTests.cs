@@ -211,6 +211,19 @@ namespace PokerGameServer.UnitTests
         }
 
         [TestMethod]
+        public void LoginWithStoredHashRefused()
+        {
+            var member = NewMember();
+            var hash = Sql.DbNullToString(Sql.ExecuteScalar("select Password from member where id = {0}", member.Id));
+            Assert.AreEqual(88, hash.Length);
+            var received = new List<object>();
+            Frame(CustomMessageType.ClientMsg, ClientMsg.Connect(member.Profile.Username, hash, Unique("pc")), Connect(received));
+            Assert.AreEqual((int)Error.LoginWrongPassword, WaitFor(received, ServerMsgType.Error)?.Value);
+            Assert.IsFalse(PokerEngine.Current.Members.ContainsKey(member.Id));
+            Assert.IsTrue(member.CheckPassword(Password));
+        }
+
+        [TestMethod]
         public void LoginLockedOrUnconfirmedRefused()
         {
             var locked = NewMember();

@@ -111,10 +111,6 @@ namespace PokerGameServer
 
     public static byte[] Encrypt(string strData)
     {
-      if (strData != null && strData.Length == 88)
-      {
-        return Convert.FromBase64String(strData);
-      }
       byte[] salted = Encoding.UTF8.GetBytes(strData + PasswordSalt);
       //get your sha512!
       SHA512Managed sha = new SHA512Managed();
