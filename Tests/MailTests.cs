@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Net.Mail;
@@ -136,10 +138,10 @@ namespace PokerGameServer.UnitTests
             return port;
         }
 
-        static Member NewMember(string name)
+        static Member NewMember(string name, string emailTag = "", bool activated = false)
         {
             string unique = name + Guid.NewGuid().ToString("N").Substring(0, 8), error;
-            var member = Member.CreateAccount(new MemberProfile { Username = unique, Email = unique + "@mail.example", FirstName = name, Password = "pw" }, "127.0.0.1", out error);
+            var member = Member.CreateAccount(new MemberProfile { Username = unique, Email = unique + emailTag + "@mail.example", FirstName = name, Password = "pw", Activation = activated }, "127.0.0.1", out error);
             Assert.IsNotNull(member, error);
             return member;
         }
@@ -183,6 +185,43 @@ namespace PokerGameServer.UnitTests
                 Assert.IsTrue(Member.CheckSecurityCode(member.Profile.Email, code), "the mail holds the stored code");
                 StringAssert.Contains(mail, member.Profile.Email);
                 Assert.IsNull(socket.WaitFor("Error", 1), "no MailSendFailed");
+            }
+        }
+
+        [TestMethod]
+        public void SecurityCodeMailsKeepPlusInAddress()
+        {
+            using (var sink = new SmtpSink())
+            using (StartMailServices(sink))
+            {
+                foreach (var member in new[] { NewMember("Ivy", "+tag"), NewMember("Jon", "+tag", true) })
+                {
+                    var socket = new FakeSocket();
+                    PokerEngine.Current.ProcessClientMessage(MemberConnection.Select(0, socket), new ClientMsg { Type = ClientMsgType.PlayerRequestSecurityCode, Str1 = member.Profile.Email });
+                    StringAssert.Contains(sink.Next(), "e: " + member.Profile.Email + "</p>", member.Profile.Activation ? "password reset" : "activation");
+                }
+            }
+        }
+
+        [TestMethod]
+        public void BccAdminSendsTheAdminACopy()
+        {
+            SmtpSink sink;
+            try { sink = new SmtpSink(25); }
+            catch (SocketException) { Assert.Inconclusive("port 25 is taken"); return; }
+            var appSettings = ConfigurationManager.AppSettings;
+            var readOnly = typeof(NameObjectCollectionBase).GetField("_readOnly", BindingFlags.NonPublic | BindingFlags.Instance);
+            readOnly.SetValue(appSettings, false);
+            appSettings["AdminEmail"] = "admin@mail.example";
+            readOnly.SetValue(appSettings, true);
+            var member = NewMember("Kim");
+            string error;
+            using (sink)
+            using (StartMailServices(sink))
+            {
+                Assert.AreEqual(SendMailStatus.Ok, SendEmail.SendToMember("/emails/News.aspx?k=copy", member, out error, true));
+                StringAssert.Contains(sink.Next(), "k: copy");
+                StringAssert.Contains(sink.Next(), "k: copy", "the admin's blind copy");
             }
         }
 

@@ -252,8 +252,9 @@ namespace PokerGameServer
                     sb.AppendLine();
                     sb.AppendFormat("Score " + Score);
                     msg.Body = sb.ToString();
-                    var smtp = new System.Net.Mail.SmtpClient(SendEmail.SmtpServer);
-                    smtp.Send(msg);
+                    using (var smtp = new System.Net.Mail.SmtpClient(SendEmail.SmtpServer))
+                    using (msg)
+                        smtp.Send(msg);
                 }
             }
             catch (Exception ex)

@@ -5,12 +5,12 @@ namespace PokerGameServer
     public class Email
     {
         /// <summary>
-        /// The e-mail address and security code go into the query string without URL encoding. Only
-        /// the name is encoded.
+        /// The e-mail address and the name go into the query string URL encoded; the security code
+        /// is digits only.
         /// </summary>
         public static SendMailStatus SendMailActivation(Member member, string securityCode, out string err)
         {
-            return SendEmail.SendToMember(string.Format(@"/emails/EmailConfirmationLink.aspx?e={0}&c={1}&n={2}", member.Profile.Email, securityCode, HttpUtility.UrlEncode(member.Profile.NameOrUsername)), member, out err, false);
+            return SendEmail.SendToMember(string.Format(@"/emails/EmailConfirmationLink.aspx?e={0}&c={1}&n={2}", HttpUtility.UrlEncode(member.Profile.Email), securityCode, HttpUtility.UrlEncode(member.Profile.NameOrUsername)), member, out err, false);
         }
 
         /// <summary>
@@ -19,7 +19,7 @@ namespace PokerGameServer
         /// </summary>
         public static SendMailStatus SendMailLostPassword(Member member, string securityCode, out string err)
         {
-            return SendEmail.SendToMember(string.Format(@"/emails/EmailPasswordReset.aspx?e={0}&c={1}&n={2}", member.Profile.Email, securityCode, HttpUtility.UrlEncode(member.Profile.NameOrUsername)), member, out err, false);
+            return SendEmail.SendToMember(string.Format(@"/emails/EmailPasswordReset.aspx?e={0}&c={1}&n={2}", HttpUtility.UrlEncode(member.Profile.Email), securityCode, HttpUtility.UrlEncode(member.Profile.NameOrUsername)), member, out err, false);
         }
     }
 }

@@ -33,6 +33,8 @@ namespace PokerGameServer
       {
         MailMessage message = GetMessage(url, skin);
         message.To.Add(to);
+        if (bccAdmin)
+          message.Bcc.Add(ConfigurationManager.AppSettings["AdminEmail"]);
         return Send(message, out error);
       }
       catch (Exception ex)
@@ -92,8 +94,8 @@ namespace PokerGameServer
       {
         try
         {
-          SmtpClient client = new SmtpClient(SmtpServer);
-          client.Send(message);
+          using (SmtpClient client = new SmtpClient(SmtpServer))
+            client.Send(message);
           result = SendMailStatus.Ok;
         }
         catch (Exception ex)
@@ -110,11 +112,12 @@ namespace PokerGameServer
         {
           try
           {
-            SmtpClient client = new SmtpClient(SmtpServer);
-            client.Send(message);
+            using (SmtpClient client = new SmtpClient(SmtpServer))
+              client.Send(message);
           }
-          catch (Exception)
+          catch (Exception ex)
           {
+            ExceptionLog.Log(String.Format("Failed to send email to the other recipients. SMTP: {0}", SmtpServer), ex);
           }
         }
       }
@@ -164,7 +167,7 @@ namespace PokerGameServer
       message.Subject = GetSubject(message.Body);
       string replyTo = GetReplyTo(message.Body);
       if (!string.IsNullOrEmpty(replyTo))
-        message.Headers.Add("Reply-To", replyTo);
+        message.ReplyToList.Add(replyTo);
       message.Body = ReplaceBodyUrl(message.Body);
 
       message.BodyEncoding = Encoding.UTF8;
@@ -205,7 +208,7 @@ namespace PokerGameServer
     {
       body = System.Text.RegularExpressions.Regex.Replace(
         body,
-      @"(src*?[\s]?=[\s\""\'])+((?!http).*?)([\""\'])",
+      @"(src*?[\s]?=[\s\""\'])+((?!http|//).*?)([\""\'])",
         String.Format("$1{0}$2$3", Settings.WebSite),
         RegexOptions.Multiline | RegexOptions.IgnoreCase);
       return body;
