@@ -82,6 +82,19 @@ namespace PokerGameServer.UnitTests
         }
 
         [TestMethod]
+        public void GiftSelectReadsDataAndExpiration()
+        {
+            var expiration = new DateTime(2030, 1, 2, 3, 4, 5);
+            var gift = new Gift { IdMember = NewMemberId(), Type = GiftType.ForTournamentSatellite, Data = 42, Currency = Currency.USD, AmountTotal = 900, Expiration = expiration };
+            gift.Create();
+
+            var read = GiftEx.Select(gift.Id);
+            Assert.AreEqual(42, read.Data);
+            Assert.AreEqual(expiration, read.Expiration);
+            Assert.AreEqual(expiration, GiftEx.Find(gift.IdMember).Single().Expiration);
+        }
+
+        [TestMethod]
         public void DepositFindTopNReturnsNewestFirst()
         {
             int idMember = NewMemberId();

@@ -365,6 +365,27 @@ namespace PokerGameServer.UnitTests
         }
 
         [TestMethod]
+        public void TrustFindUsesRequestedCurrency()
+        {
+            Member trustMember = NewMember();
+            Sql.ExectSQL("update member set type = {0}, idTrust = {1} where id = {1}", (int)MemberType.Trust, trustMember.Id);
+            Sql.ExectSQL("insert into trusts (idMember, currency, balance, minRatio, maxRatio) values ({0}, {1}, 0, 25, 40)", trustMember.Id, (int)Currency.IndianRupee);
+            Trust found = Trust.Find(Currency.IndianRupee).Single(t => t.Id == trustMember.Id);
+            Assert.AreEqual(Formatting.ParseNumber(Trust.MinBalance, Currency.IndianRupee), found.RequiredCashReserveAmt);
+            Assert.AreEqual(Trust.Select(trustMember.Id, Currency.IndianRupee).RequiredCashReserve, found.RequiredCashReserve);
+        }
+
+        [TestMethod]
+        public void WithdrawChecksTheDebitedAccount()
+        {
+            MemberConnection member = NewMember();
+            Fund(member, 50000, Currency.USD);
+            Assert.ThrowsException<Exception>(() => Transaction.Withdraw(member.Id, 20000, Currency.USD, "out", "test", AccountType.Chips));
+            Assert.AreEqual(0, member.Balance(Currency.USD, AccountType.Chips));
+            Assert.AreEqual(50000, member.Balance(Currency.USD));
+        }
+
+        [TestMethod]
         public void AffiliateTrackedByIp()
         {
             Member first = NewAffiliate("127.0.4.1", MemberType.Agent, 0), second = NewAffiliate("127.0.4.2", MemberType.Agent, 0);

@@ -43,7 +43,7 @@ namespace PokerGameServer
                     }
 
                     if (createIfNotExisting)
-                        return new Account() { Id = GetIdAccount(idMember, currency, type), Type = type, Amount = 0, Currency = currency };
+                        return new Account() { Id = GetIdAccount(idMember, currency, type), IdMember = idMember, Type = type, Amount = 0, Currency = currency };
 
                     return null;
                 }

@@ -433,6 +433,7 @@ namespace PokerGameServer
                     {
                         var trust = new Trust();
                         trust.Hydrate(dr);
+                        trust.Currency = currency;
                         list.Add(trust);
                     }
                 }

@@ -134,8 +134,8 @@ namespace PokerGameServer
         }
 
         /// <summary>
-        /// Data and Expiration are not read back, so gifts loaded here carry default values for
-        /// them.
+        /// A null Data or Expiration is read back as 0 or DateTime.MinValue (Create stores a
+        /// MinValue expiration as null).
         /// </summary>
         private static void Hydrate(this Gift gift, SqlDataReader dr)
         {
@@ -146,6 +146,8 @@ namespace PokerGameServer
             gift.Type = (GiftType)(int)dr["Type"];
             gift.ProvidersStr = (string)dr["Providers"];
             gift.Currency = (Currency)(int)dr["currency"];
+            gift.Data = Sql.DbNullToInt(dr["data"]);
+            gift.Expiration = Sql.DbNullToDateTime(dr["Expiration"]);
         }
 
         /// <summary>

@@ -174,9 +174,8 @@ namespace PokerGameServer
             if (amount < 0)
                 throw new Exception(string.Format("Cannot withdraw negative amount: {0}", Formatting.FormatNumberWithUnit(amount, currency)));
 
-            // The balance is checked on the Funds account even when accType is another account
-            // type.
-            Account account = Account.Select(idMember, currency, AccountType.Funds, true);
+            // The balance is checked on the account of type accType, the one debited below.
+            Account account = Account.Select(idMember, currency, accType, true);
             if (account.AmountWithFraction < amount)
                 throw new Exception(string.Format("Insuficient funds [Available:{0}] [Requested:{1}]", Formatting.FormatNumberWithUnit(account.Amount, currency),
                     Formatting.FormatNumberWithUnit(amount, currency)));
@@ -361,7 +360,7 @@ namespace PokerGameServer
                 {
                     AggregateData.Add(from.Id, AggregateType.WithdrawalNb, 1, currency);
                     AggregateData.Add(from.Id, AggregateType.WithdrawalAmt, amount, currency);
-                    DepositAndWithdraw.Insert(from.Id, -amount, currency, from.Profile.NameOrUsername, "Transfer");
+                    DepositAndWithdraw.Insert(from.Id, -amount, currency, to.Profile.NameOrUsername, "Transfer");
                     return balance;
                 }
             }
@@ -495,9 +494,11 @@ namespace PokerGameServer
                     lst.Add(new TransactionLine() { Type = TransactionLineType.TDSTransferRetain, IdAccount = trLineFrom.IdAccount, IdMember = idMember, Amount = -tdsObj.AmountRetained });
                 }
 
-                // This goes straight to the posting step: there is no zero-sum adjustment and no
-                // trust transfer here, and the lines are unbalanced by the retained amount.
-                ProcessTransactionLines(lst);
+                // This goes straight to the posting step, under the same lock as Process: there is
+                // no zero-sum adjustment and no trust transfer here, and the lines are unbalanced by
+                // the retained amount.
+                lock (LockTransaction)
+                    ProcessTransactionLines(lst);
 
                 if (tdsObj.AmountRetained > 0)
                     AggregateData.Add(idMember, AggregateType.TDSRetained, tdsObj.AmountRetained, Currency.TDSFunds);
