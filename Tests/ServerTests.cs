@@ -267,6 +267,8 @@ namespace PokerGameServer.UnitTests
             var activated = admin.Send(WebSocketMessagesType.ActivateAccount, new Dictionary<string, object> { { "Email", inactive.Profile.Email }, { "SecurityCode", code } }, true);
             Assert.IsTrue((bool)activated["Data"]);
             Assert.IsTrue(Member.Select(inactive.Id).Profile.Activation);
+            var pending = (System.Collections.ICollection)typeof(PokerEngineCommunication).GetField("_rpcPending", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(admin);
+            Assert.AreEqual(0, pending.Count, "answered requests are not kept");
         }
     }
 }

@@ -104,9 +104,10 @@ namespace PokerGameServer
         /// </summary>
         public static List<Collusion> FindCached()
         {
-            if (_cache == null)
-                _cache = Collusion.Find();
-            return _cache;
+            var cache = _cache;
+            if (cache == null)
+                _cache = cache = Collusion.Find();
+            return cache;
         }
 
         public static void CacheRemove()

@@ -47,6 +47,7 @@ namespace PokerGameServer
         private WebSocket4Net.WebSocket _ws;
         public int WsState { get { return _ws == null?-1: (int)_ws.State; } }
         private readonly ConcurrentDictionary<string, RcpResult> _rpcPending = new ConcurrentDictionary<string, RcpResult>();
+        private readonly object _wsLock = new object();
 
         public string LastError;
 
@@ -75,24 +76,28 @@ namespace PokerGameServer
             // duplicate "type" key.
             parameters.Add("type", type.ToString());
             RcpResult rpcResult = null;
+            string reqId = null;
             if (sync)
             {
-                var reqId = Guid.NewGuid().ToString();
+                reqId = Guid.NewGuid().ToString();
                 parameters.Add(ReqIdTag, reqId);
                 rpcResult = new RcpResult();
-                // Registered before sending so a fast reply can still find its waiter; entries are
-                // never removed here.
+                // Registered before sending so a fast reply can still find its waiter; removed
+                // once the reply came or the wait ended.
                 _rpcPending.TryAdd(reqId, rpcResult);
             }
 
             // A socket that is connecting or closing is reused rather than replaced.
-            if (_ws == null || _ws.State == WebSocketState.Closed)
+            lock (_wsLock)
             {
-                var url = ConfigurationManager.AppSettings["GameWebSocket"] + ":" + Settings.PortWebSocketAdmin;
-                _ws = new WebSocket4Net.WebSocket(url);
-                _ws.MessageReceived += _ws_MessageReceived;
-                _ws.Error += _ws_Error;
-                _ws.Open();
+                if (_ws == null || _ws.State == WebSocketState.Closed)
+                {
+                    var url = ConfigurationManager.AppSettings["GameWebSocket"] + ":" + Settings.PortWebSocketAdmin;
+                    _ws = new WebSocket4Net.WebSocket(url);
+                    _ws.MessageReceived += _ws_MessageReceived;
+                    _ws.Error += _ws_Error;
+                    _ws.Open();
+                }
             }
 
             var sw = new Stopwatch();
@@ -108,11 +113,16 @@ namespace PokerGameServer
             }
             else
             {
+                if (sync)
+                    _rpcPending.TryRemove(reqId, out rpcResult);
                 return null;
             }
             // A timeout returns null, the same as an async send; only a reply that sets Error
             // throws.
-            if (sync && rpcResult.Waiter.WaitOne(TimeoutRPC))
+            bool replied = sync && rpcResult.Waiter.WaitOne(TimeoutRPC);
+            if (sync)
+                _rpcPending.TryRemove(reqId, out rpcResult);
+            if (replied)
             {
                 if (rpcResult.Error != null)
                     throw new Exception(string.Format("RPC Error for {0}. {1}. Websocket State {2}", type, rpcResult.Error, _ws.State));
