@@ -259,12 +259,24 @@ namespace PokerGameServer.UnitTests
             var code = Sql.DbNullToString(Sql.ExecuteScalar("select SecurityCode from member where id = {0}", member.Id));
             Assert.AreEqual(6, code.Length);
 
-            // the admin WebSocket handler, as the web site calls it with the code from the mail
+            // the admin WebSocket handler, as the web site calls it with the code from the mail and
+            // the username and password of a member of the admins setting
             var admin = typeof(WebSocketServerAdminRemote).GetMethod("OnMessage", BindingFlags.NonPublic | BindingFlags.Static);
-            admin.Invoke(null, new object[] { null, "{type: 'ActivateAccount', Email: '" + member.Profile.Email + "', SecurityCode: 'x" + code + "'}" });
-            Assert.IsFalse(Member.Select(member.Id).Profile.Activation);
-            admin.Invoke(null, new object[] { null, "{type: 'ActivateAccount', Email: '" + member.Profile.Email + "', SecurityCode: '" + code + "'}" });
-            Assert.IsTrue(Member.Select(member.Id).Profile.Activation);
+            var site = NewMember();
+            Settings.Update(Settings.AdminsTag, site.Profile.Username);
+            try
+            {
+                var signed = "Username: '" + site.Profile.Username + "', Password: '" + Password + "', ";
+                admin.Invoke(null, new object[] { null, "{" + signed + "type: 'ActivateAccount', Email: '" + member.Profile.Email + "', SecurityCode: 'x" + code + "'}" });
+                Assert.IsFalse(Member.Select(member.Id).Profile.Activation);
+                admin.Invoke(null, new object[] { null, "{" + signed + "type: 'ActivateAccount', Email: '" + member.Profile.Email + "', SecurityCode: '" + code + "'}" });
+                Assert.IsTrue(Member.Select(member.Id).Profile.Activation);
+            }
+            finally
+            {
+                Sql.ExectSQL("delete from settings where [key] = '_Admins'");
+                Settings.CacheRemove();
+            }
             Assert.AreEqual(1, Msgs(connection).Single(m => m.Type == ServerMsgType.AccountSecurityCodeVerified).Value);
             Assert.IsFalse(PokerEngine.Current.Members.ContainsKey(0));
 

@@ -151,10 +151,22 @@ namespace PokerGameServer.UnitTests
             return connection;
         }
 
-        /// <summary>A command from the admin web site, as the admin WebSocket hands it on.</summary>
+        /// <summary>A command from the admin web site, as the admin WebSocket hands it on, with the username and password of an admin.</summary>
         static void Admin(string json, FakeSocket socket)
         {
-            typeof(WebSocketServerAdminRemote).GetMethod("OnMessage", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { socket, json });
+            var admin = NewMember("Admin");
+            Sql.ExectSQL("update member set Activation = 1 where id = {0}", admin.Id);
+            Settings.Update(Settings.AdminsTag, admin.Profile.Username);
+            try
+            {
+                json = "{\"Username\":\"" + admin.Profile.Username + "\",\"Password\":\"pw\"," + json.Substring(1);
+                typeof(WebSocketServerAdminRemote).GetMethod("OnMessage", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { socket, json });
+            }
+            finally
+            {
+                Sql.ExectSQL("delete from settings where [key] = '_Admins'");
+                Settings.CacheRemove();
+            }
         }
 
         /// <summary>Points EmailTemplates, WebSite and the smart host at local stand-ins.</summary>

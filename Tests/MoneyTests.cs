@@ -231,6 +231,44 @@ namespace PokerGameServer.UnitTests
         }
 
         [TestMethod]
+        public void BitcoinDepositFileStillOpenCreditedOnceClosed()
+        {
+            MemberConnection member = NewMember();
+            string address = member.Profile.Email.Substring(0, member.Profile.Email.IndexOf('@'));
+            Settings.BitcoinFolderTransactions = Path.Combine(Path.GetTempPath(), "money-btc-" + Guid.NewGuid().ToString("N"));
+            string deposits = Settings.BitcoinFolderTransactionsDeposits;
+            Directory.CreateDirectory(deposits);
+            string url = "http://127.0.0.1:" + FreePort() + "/";
+            using (var blockchain = new Blockchain.BlockchainStandIn(url))
+            {
+                blockchain.AddTransaction("tx6", address, 30000);
+                Settings.All["_BlockchainUrl"] = url;
+                new Thread(BitcoinManager.StartWatchThread) { IsBackground = true }.Start();
+                Thread.Sleep(2000);
+                using (var writer = new StreamWriter(new FileStream(Path.Combine(deposits, "slow.txt"), FileMode.CreateNew, FileAccess.Write, FileShare.None)))
+                {
+                    writer.Write("transaction_hash: tx6\n");
+                    writer.Flush();
+                    Thread.Sleep(2000);
+                    writer.Write(string.Format("value: 30000\naddress: {0}\n", address));
+                }
+                Assert.IsTrue(WaitFor(() => member.Balance(Currency.Bitcoin) == 30000), "credited once the writer has closed the file");
+            }
+        }
+
+        [TestMethod]
+        public void BitcoinAutomaticWithdrawalRunsWithoutDepositFolder()
+        {
+            MemberConnection member = NewMember();
+            Fund(member, 50000, Currency.Bitcoin);
+            Sql.ExectSQL("update member set DateLastLogout = DATEADD(hh, -48, GETUTCDATE()) where id = {0}", member.Id);
+            Settings.BitcoinFolderTransactions = null;
+            new Thread(BitcoinManager.StartWatchThread) { IsBackground = true }.Start();
+            Assert.IsTrue(WaitFor(() => member.Balance(Currency.Bitcoin) == 0), "the inactive member's coins are withdrawn");
+            Assert.AreEqual(member.Profile.Email.Substring(0, member.Profile.Email.IndexOf('@')), DepositAndWithdraw.Find(member.Id, DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(1), Currency.Bitcoin).Single(d => d.Amount < 0).GatewayId);
+        }
+
+        [TestMethod]
         public void NetTellerDepositPaidOnlyWhenTheServiceSaysSo()
         {
             MemberConnection member = NewMember();

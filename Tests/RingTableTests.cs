@@ -125,6 +125,27 @@ namespace PokerGameServer.UnitTests
         }
 
         [TestMethod]
+        public void RingListOfAllCurrenciesHasNoTournamentTable()
+        {
+            var ring = NewTable(6);
+            var template = new TableTemplate { Name = "Sng " + Guid.NewGuid().ToString("N").Substring(0, 8), Type = TableType.SitnGo, Currency = Cur, Limit = LimitType.NL, MinPlayers = 2, MaxPlayers = 2, PeriodDuration = 5, NbChips = 1000 };
+            template.Save();
+            PokerEngine.Current.LoadTemplate();
+            PokerEngine.Current.CreateTablesAndTournaments();
+            var sng = PokerEngine.Current.Tournaments.Values.Single(t => t.IdTemplate == template.IdTemplate && t.Summary.Status == TournamentStatus.Registering);
+            var players = new[] { NewMember(1000), NewMember(1000) };
+            foreach (var player in players)
+                PokerEngine.Current.ProcessClientMessage(player, ClientMsg.MTTRegister(sng.Id, true));
+            Assert.IsTrue(PokerEngine.Current.Tables.Values.Any(t => t.Tournament == sng), "the sit-n-go plays at a table");
+
+            var any = RefreshTableOption.TypeRing | RefreshTableOption.LimitAny | RefreshTableOption.StakeAny | RefreshTableOption.SpeedAny | RefreshTableOption.VariantAny;
+            Send(players[0], ClientMsgType.PlayerPoolTables, ring, -1, (long)any, value3: (long)NumberOfSeats.All);
+            var list = players[0]._TestMsgArchive.OfType<List<TableSummary>>().Single();
+            CollectionAssert.Contains(list.Select(s => s.Id).ToList(), ring.Id);
+            Assert.IsTrue(list.All(s => PokerEngine.Current.Tables[s.Id].Type == TableType.Ring));
+        }
+
+        [TestMethod]
         public void PrivateTableNeedsItsPassword()
         {
             var table = NewTable(6, "secret");

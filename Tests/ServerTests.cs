@@ -78,11 +78,11 @@ namespace PokerGameServer.UnitTests
             Assert.AreEqual(ServerStatus.Running, PokerEngine.Current.Status);
         }
 
-        static string Post(string body, string session)
+        static string Post(string body, string session, int timeout = Wait)
         {
             var request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + Settings.PortLongPolling + "/");
             request.Method = "POST";
-            request.Timeout = Wait;
+            request.Timeout = timeout;
             if (session != null)
                 request.Headers["X-Session"] = session;
             var bytes = Encoding.UTF8.GetBytes(body);
@@ -119,6 +119,13 @@ namespace PokerGameServer.UnitTests
             Assert.AreEqual((int)Error.LoginWrongPassword, (int)error["Value"]);
         }
 
+        [TestMethod]
+        public void LongPollingPollWithNothingToReadIsAnswered()
+        {
+            var session = LongPollingSession();
+            Assert.AreEqual("{}", Post("", session, 4 * Wait));
+        }
+
         static WebSocket4Net.WebSocket OpenWebSocket(int port, BlockingCollection<JObject> received)
         {
             var ws = new WebSocket4Net.WebSocket("ws://127.0.0.1:" + port);
@@ -141,7 +148,14 @@ namespace PokerGameServer.UnitTests
             Assert.AreEqual(member.Id, (int)Next(received)["MemberProfile"]["Id"]);
             Assert.AreEqual((int)ServerMsgType.PlayerBalance, (int)Next(received)["ServerMessage"][0]["MsgType"]);
             Assert.AreEqual("Gifts", (string)Next(received)["Response"]);
+            var current = typeof(WsServer).GetField("_current", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var sockets = (System.Collections.ICollection)typeof(WsServer).GetField("_hashSocketToMember", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(current);
+            int open = sockets.Count;
             ws.Close();
+            var watch = Stopwatch.StartNew();
+            while (sockets.Count == open && watch.ElapsedMilliseconds < Wait)
+                System.Threading.Thread.Sleep(20);
+            Assert.AreEqual(open - 1, sockets.Count, "the closed socket is forgotten");
 
             var refused = new BlockingCollection<JObject>();
             var legacy = OpenWebSocket(Settings.PortWebSocketLegacy, refused);
@@ -196,6 +210,20 @@ namespace PokerGameServer.UnitTests
             refused.Disconnect();
         }
 
+        [TestMethod]
+        public void TcpLoginOfAnUnknownUserMakesNoAccount()
+        {
+            var name = "srv" + Guid.NewGuid().ToString("N").Substring(0, 10);
+            var client = new Client();
+            client.NextMsg();
+            client.Send(new ClientMsg { Type = ClientMsgType.PlayerConnection, Str1 = name, Str2 = "stress", Str3 = "tcp" });
+            var error = client.NextMsg();
+            Assert.AreEqual(ServerMsgType.Error, error.Type);
+            Assert.AreEqual((long)Error.LoginUserNotFound, error.Value);
+            Assert.IsNull(Member.Select(name));
+            client.Disconnect();
+        }
+
         static JObject Dequeue(LongPoolingConnection connection)
         {
             string json;
@@ -225,13 +253,16 @@ namespace PokerGameServer.UnitTests
                 PokerEngine.Current.ProcessClientMessage(member, new ClientMsg { Type = ClientMsgType.PlayerPoolPlayers });
                 Assert.AreEqual((int)ServerMsgType.StatsPlayerOnlineResponse, (int)Dequeue(lp)["ServerMessage"][0]["MsgType"]);
                 PokerEngine.Current.ProcessClientMessage(member, new ClientMsg { Type = ClientMsgType.AdminMessage, Value = 1400, Str1 = "hello" });
+                Assert.IsFalse(lp.Msgs.TryDequeue(out _), "a player sends no admin message");
+                Settings.Update(Settings.AdminsTag, member.Profile.Username);
+                PokerEngine.Current.ProcessClientMessage(member, new ClientMsg { Type = ClientMsgType.AdminMessage, Value = 1400, Str1 = "hello" });
                 var admin = Dequeue(lp)["ServerMessage"][0];
                 Assert.AreEqual((int)ServerMsgType.AdminMsg, (int)admin["MsgType"]);
                 Assert.AreEqual("hello", (string)admin["Text"]);
             }
             finally
             {
-                Sql.ExectSQL("delete from settings where [key] = 'Banner1'");
+                Sql.ExectSQL("delete from settings where [key] in ('Banner1', '_Admins')");
                 Settings.CacheRemove();
             }
         }
@@ -250,23 +281,44 @@ namespace PokerGameServer.UnitTests
             appSettings["GameWebSocket"] = "ws://127.0.0.1";
             readOnly.SetValue(appSettings, true);
             var admin = new PokerEngineCommunication();
+            // The commands carry the username and password of a member of the admins setting.
+            Settings.Update(Settings.AdminsTag, member.Profile.Username);
+            Func<string, object, Dictionary<string, object>> signed = (name, value) => new Dictionary<string, object>
+                { { "Username", member.Profile.Username }, { "Password", Password }, { name, value } };
+            try
+            {
+                var refused = admin.Send(WebSocketMessagesType.SetStatus, "Status", (int)ServerStatus.Recovery, true);
+                Assert.AreEqual("Not authorized", (string)refused["Error"]);
+                Assert.AreEqual(ServerStatus.Online, PokerEngine.Current.Status);
+                var wrong = signed("Status", (int)ServerStatus.Recovery);
+                wrong["Password"] = "wrong";
+                Assert.AreEqual("Not authorized", (string)admin.Send(WebSocketMessagesType.SetStatus, wrong, true)["Error"]);
+                Assert.AreEqual(ServerStatus.Online, PokerEngine.Current.Status);
 
-            var whosOn = admin.Send(WebSocketMessagesType.WhosOn, "Currency", 0, true);
-            Assert.IsTrue(whosOn["Data"].Any(info => (int)info["IdPlayer"] == member.Id));
-            var info2 = admin.Send(WebSocketMessagesType.GetServerInfo, null, true);
-            Assert.AreEqual((int)ServerStatus.Online, (int)info2["Status"]);
+                var whosOn = admin.Send(WebSocketMessagesType.WhosOn, signed("Currency", 0), true);
+                Assert.IsTrue(whosOn["Data"].Any(info => (int)info["IdPlayer"] == member.Id));
+                var info2 = admin.Send(WebSocketMessagesType.GetServerInfo, signed("Currency", 0), true);
+                Assert.AreEqual((int)ServerStatus.Online, (int)info2["Status"]);
 
-            Assert.IsNotNull(admin.Send(WebSocketMessagesType.SetStatus, "Status", (int)ServerStatus.Recovery, true));
-            Assert.AreEqual(ServerStatus.Recovery, PokerEngine.Current.Status);
-            admin.Send(WebSocketMessagesType.SetStatus, "Status", (int)ServerStatus.Online, true);
-            Assert.AreEqual(ServerStatus.Online, PokerEngine.Current.Status);
+                Assert.IsNotNull(admin.Send(WebSocketMessagesType.SetStatus, signed("Status", (int)ServerStatus.Recovery), true));
+                Assert.AreEqual(ServerStatus.Recovery, PokerEngine.Current.Status);
+                admin.Send(WebSocketMessagesType.SetStatus, signed("Status", (int)ServerStatus.Online), true);
+                Assert.AreEqual(ServerStatus.Online, PokerEngine.Current.Status);
 
-            var inactive = NewMember(false);
-            string code;
-            Assert.IsTrue(Member.SetSecurityCode(inactive.Profile.Email, out code));
-            var activated = admin.Send(WebSocketMessagesType.ActivateAccount, new Dictionary<string, object> { { "Email", inactive.Profile.Email }, { "SecurityCode", code } }, true);
-            Assert.IsTrue((bool)activated["Data"]);
-            Assert.IsTrue(Member.Select(inactive.Id).Profile.Activation);
+                var inactive = NewMember(false);
+                string code;
+                Assert.IsTrue(Member.SetSecurityCode(inactive.Profile.Email, out code));
+                var activation = signed("Email", inactive.Profile.Email);
+                activation["SecurityCode"] = code;
+                var activated = admin.Send(WebSocketMessagesType.ActivateAccount, activation, true);
+                Assert.IsTrue((bool)activated["Data"]);
+                Assert.IsTrue(Member.Select(inactive.Id).Profile.Activation);
+            }
+            finally
+            {
+                Sql.ExectSQL("delete from settings where [key] = '_Admins'");
+                Settings.CacheRemove();
+            }
         }
     }
 }

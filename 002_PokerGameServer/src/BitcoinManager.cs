@@ -21,12 +21,11 @@ namespace PokerGameServer
           System.Console.WriteLine("Deposit file " + file);
           ProcessDeposit(file);
         }
+
+        var fsw = new FileSystemWatcher(Settings.BitcoinFolderTransactionsDeposits, "*.txt");
+        fsw.Created += DepositFileChanged;
+        fsw.EnableRaisingEvents = true; 
       }
-
-
-      var fsw = new FileSystemWatcher(Settings.BitcoinFolderTransactionsDeposits, "*.txt");
-      fsw.Created += DepositFileChanged;
-      fsw.EnableRaisingEvents = true; 
 
       while (true)
       {
@@ -98,6 +97,9 @@ namespace PokerGameServer
     {
       try
       {
+        // The writer may still hold a new file open: wait until it has closed it
+        while (File.Exists(file) && Util.IsFileLocked(file))
+          Thread.Sleep(100);
         var lines = File.ReadAllLines(file);
         if (lines.Length < 3)
         {
@@ -112,8 +114,9 @@ namespace PokerGameServer
         var txHash = lines[0].Substring("transaction_hash: ".Length);
 
         // Validate the transaction against blockchain.info
-        var client = new WebClient();
-        var confirmedAmount = Util.StrToInt64(client.DownloadString(string.Format("{0}q/txresult/{1}/{2}", Settings.Get("_BlockchainUrl", "https://blockchain.info/"), txHash, address)), 0);
+        long confirmedAmount;
+        using (var client = new WebClient())
+          confirmedAmount = Util.StrToInt64(client.DownloadString(string.Format("{0}q/txresult/{1}/{2}", Settings.Get("_BlockchainUrl", "https://blockchain.info/"), txHash, address)), 0);
         if (confirmedAmount != amount)
         {
           ExceptionLog.Log("Not confirmed transaction " + address, new System.Exception(), false);

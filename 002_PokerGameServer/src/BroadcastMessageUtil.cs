@@ -59,11 +59,16 @@ namespace PokerGameServer
                 }
                 else if (msg.Day == -1)
                 {
-                  msg.Date = msg.Date.AddDays(1);
+                  // a date missed while the server was down moves on to the next one to come
+                  do
+                    msg.Date = msg.Date.AddDays(1);
+                  while (msg.Date <= DateTime.UtcNow);
                 }
                 else
                 {
-                  msg.Date = msg.Date.AddDays(7);
+                  do
+                    msg.Date = msg.Date.AddDays(7);
+                  while (msg.Date <= DateTime.UtcNow);
                 }
 
                 Console.WriteLine("next send for {0} {1}", msg.Message, msg.Date);

@@ -14,6 +14,8 @@ namespace PokerGameServer
   public static class HtmlLongPoolingServer
   {
     const string HeaderSessionIdentifier = "X-Session";
+    // A poll with nothing to read is answered "{}" after this wait
+    static readonly TimeSpan PollTimeout = TimeSpan.FromSeconds(30);
     static readonly ConcurrentDictionary<string, LongPoolingConnection> Connections = new ConcurrentDictionary<string, LongPoolingConnection>();
     static ConcurrentDictionary<LongPoolingConnection, MemberConnection> _hashConnectionToMember = new ConcurrentDictionary<LongPoolingConnection, MemberConnection>();
 
@@ -84,7 +86,7 @@ namespace PokerGameServer
           else
           {
             if (!connection.Msgs.Any())
-              connection.WaitHandle.WaitOne();
+              connection.WaitHandle.WaitOne(PollTimeout);
 
             string str;
             if (!connection.Msgs.TryDequeue(out str))
@@ -99,6 +101,7 @@ namespace PokerGameServer
         catch (Exception ex)
         {
           ExceptionLog.Log("Failed to send data using html5 non-websocket", ex);
+          ((HttpListenerContext)ctx).Response.Abort();
         }
       }, context);
     }

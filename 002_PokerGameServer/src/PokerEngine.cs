@@ -24,7 +24,7 @@ namespace PokerGameServer
     public class PokerEngine
     {
         private const int MaxNumberLoginAttempt = 5;
-        private const string BotPassword = "stress";
+        private const string BotPasswordTag = "_BotPassword";
         private Timer _tCleanup;
         public ServerStatus Status { get; set; }
         private static readonly object LockCreateAccount = new object();
@@ -43,8 +43,8 @@ namespace PokerGameServer
         public readonly ConcurrentDictionary<int, MemberConnection> Members =
             new ConcurrentDictionary<int, MemberConnection>();
 
-        public readonly Dictionary<string, MemberConnection> MembersWaitingActivation =
-            new Dictionary<string, MemberConnection>();
+        public readonly ConcurrentDictionary<string, MemberConnection> MembersWaitingActivation =
+            new ConcurrentDictionary<string, MemberConnection>();
 
         private readonly Dictionary<int, TableTemplate> _templates = new Dictionary<int, TableTemplate>();
         public readonly ConcurrentDictionary<int, Table> Tables = new ConcurrentDictionary<int, Table>();
@@ -156,9 +156,10 @@ namespace PokerGameServer
             var port = Settings.PortSocket;
             foreach (var adress in ipAddresses)
             {
+                Socket serverSocket = null;
                 try
                 {
-                    var serverSocket = new Socket(adress.AddressFamily,
+                    serverSocket = new Socket(adress.AddressFamily,
                     SocketType.Stream, ProtocolType.Tcp);
                     serverSocket.Bind(new IPEndPoint(adress, port));
                     serverSocket.Listen(int.MaxValue);
@@ -167,7 +168,8 @@ namespace PokerGameServer
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine(string.Format("Cannot bind ip {0} with port {1}", adress, port), ex);
+                    serverSocket?.Close();
+                    Console.WriteLine(string.Format("Cannot bind ip {0} with port {1}: {2}", adress, port, ex.Message));
                 }
             }
 
@@ -182,6 +184,7 @@ namespace PokerGameServer
                 var protocol = new CommunicationProtocol();
                 protocol.SetSocket(serverSocket.EndAccept(result));
                 protocol.OnDataReceive += protocol_OnDataReceive;
+                protocol.OnDisconnect += protocol_OnDisconnect;
 
                 Task.Factory.StartNew(() =>
                 {
@@ -747,7 +750,8 @@ namespace PokerGameServer
                             table.Bid(currentMember, msg.Value2);
                         break;
                     case ClientMsgType.AdminMessage:
-                        ProcessAdminMessage(msg);
+                        if (currentMember.IsMasterAdmin)
+                            ProcessAdminMessage(msg);
                         break;
                     case ClientMsgType.PlayerMuck:
                         if (table != null && table.HandNumber == msg.HandNumber)
@@ -898,6 +902,12 @@ namespace PokerGameServer
             {
                 ExceptionLog.Log("OnDataReceive", ex, false);
             }
+        }
+
+        private void protocol_OnDisconnect(Exception ex, CommunicationProtocol protocol)
+        {
+            MemberConnection member;
+            _hashSocketToMember.TryRemove(protocol, out member);
         }
 
         private void ProcessWithdrawRequest(ClientMsg msg, MemberConnection currentMember)
@@ -1091,9 +1101,7 @@ namespace PokerGameServer
             
             }
 
-            if (MembersWaitingActivation.ContainsKey(email))
-                MembersWaitingActivation.Remove(email);
-            MembersWaitingActivation.Add(email, member);
+            MembersWaitingActivation[email] = member;
         }
 
         private void CreateOrUpdateAccount(MemberProfile profile, MemberConnection currentMember)
@@ -1182,11 +1190,12 @@ namespace PokerGameServer
         private void UserConnect(string usernameOrEmail, string password, string computerNameOrDisplayName, CommunicationProtocol protocol)
         {
             var error = Error.UnknownException;
-            if (password == BotPassword && Member.Select(usernameOrEmail) == null)
+            var botPassword = Settings.Get(BotPasswordTag);
+            if (!string.IsNullOrEmpty(botPassword) && password == botPassword && Member.Select(usernameOrEmail) == null)
             {
                 string error1;
                 Member.CreateAccount(new MemberProfile() { Username = usernameOrEmail, Activation = true, Email = usernameOrEmail + "@example.com" }, protocol.IP.ToString(), out error1);
-                Member.Select(usernameOrEmail).SetPassword(BotPassword);
+                Member.Select(usernameOrEmail).SetPassword(botPassword);
             }
 
             var ip = protocol.IP.ToString();
@@ -1362,7 +1371,7 @@ namespace PokerGameServer
                     var list = new List<TableSummary>();
                     foreach (var table in Tables.Values)
                     {
-                        if ((table.Type == TableType.Ring && table.SummaryRing.Currency == currency || (int)currency == -1))
+                        if (table.Type == TableType.Ring && (table.SummaryRing.Currency == currency || (int)currency == -1))
                         {
                             if (table.Match(filter, filterSeats))
                             {

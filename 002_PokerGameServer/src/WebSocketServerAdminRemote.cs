@@ -56,6 +56,14 @@ namespace PokerGameServer
                 if (Enum.TryParse(request["type"].ToString(), out command))
                 {
                     string reqId = request.Value<string>("ReqId");
+                    // Every command carries the username and password of a member listed in the admins setting
+                    Error error = Error.NoError;
+                    Member admin = Member.Login(request.Value<string>("Username"), request.Value<string>("Password"), null, null, Member.LoginSource.Website, null, ref error);
+                    if (admin == null || !admin.IsMasterAdmin)
+                    {
+                        SendReply(new { Error = "Not authorized" }, reqId, socket);
+                        return;
+                    }
                     switch (command)
                     {
                         case WebSocketMessagesType.RefreshMember:
@@ -284,8 +292,9 @@ namespace PokerGameServer
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ExceptionLog.Log("Error notifying balance", ex);
             }
         }
     }

@@ -51,7 +51,12 @@ namespace PokerGameServer
                 {
                     Console.WriteLine("Open!");
                 };
-                socket.OnClose = () => Console.WriteLine("Close!");
+                socket.OnClose = () =>
+                {
+                    Console.WriteLine("Close!");
+                    MemberConnection connection;
+                    _hashSocketToMember.TryRemove(socket, out connection);
+                };
                 socket.OnMessage = message => OnMessage(socket, message);
             });
         }
