@@ -223,28 +223,9 @@ namespace PokerGameServer.UnitTests
                 Thread.Sleep(2000);
                 file("later.txt", "tx5", 20000, address);
                 Assert.IsTrue(WaitFor(() => member.Balance(Currency.Bitcoin) == 170000), "the later deposit is credited");
-            }
-            Assert.AreEqual(3, Directory.GetFiles(Path.Combine(deposits, "processed")).Length);
-            Assert.IsTrue(File.Exists(Path.Combine(deposits, "forgedtx", "forged.txt")));
-            Assert.IsTrue(File.Exists(Path.Combine(deposits, "notfound", "unknown.txt")));
-            Assert.IsTrue(File.Exists(Path.Combine(deposits, "dataerror", "short.txt")));
-        }
 
-        [TestMethod]
-        public void BitcoinDepositFileStillOpenCreditedOnceClosed()
-        {
-            MemberConnection member = NewMember();
-            string address = member.Profile.Email.Substring(0, member.Profile.Email.IndexOf('@'));
-            Settings.BitcoinFolderTransactions = Path.Combine(Path.GetTempPath(), "money-btc-" + Guid.NewGuid().ToString("N"));
-            string deposits = Settings.BitcoinFolderTransactionsDeposits;
-            Directory.CreateDirectory(deposits);
-            string url = "http://127.0.0.1:" + FreePort() + "/";
-            using (var blockchain = new Blockchain.BlockchainStandIn(url))
-            {
+                // A file still held open by its writer is read once the writer has closed it.
                 blockchain.AddTransaction("tx6", address, 30000);
-                Settings.All["_BlockchainUrl"] = url;
-                new Thread(BitcoinManager.StartWatchThread) { IsBackground = true }.Start();
-                Thread.Sleep(2000);
                 using (var writer = new StreamWriter(new FileStream(Path.Combine(deposits, "slow.txt"), FileMode.CreateNew, FileAccess.Write, FileShare.None)))
                 {
                     writer.Write("transaction_hash: tx6\n");
@@ -252,8 +233,12 @@ namespace PokerGameServer.UnitTests
                     Thread.Sleep(2000);
                     writer.Write(string.Format("value: 30000\naddress: {0}\n", address));
                 }
-                Assert.IsTrue(WaitFor(() => member.Balance(Currency.Bitcoin) == 30000), "credited once the writer has closed the file");
+                Assert.IsTrue(WaitFor(() => member.Balance(Currency.Bitcoin) == 200000), "credited once the writer has closed the file");
             }
+            Assert.AreEqual(4, Directory.GetFiles(Path.Combine(deposits, "processed")).Length);
+            Assert.IsTrue(File.Exists(Path.Combine(deposits, "forgedtx", "forged.txt")));
+            Assert.IsTrue(File.Exists(Path.Combine(deposits, "notfound", "unknown.txt")));
+            Assert.IsTrue(File.Exists(Path.Combine(deposits, "dataerror", "short.txt")));
         }
 
         [TestMethod]
