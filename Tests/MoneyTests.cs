@@ -223,11 +223,34 @@ namespace PokerGameServer.UnitTests
                 Thread.Sleep(2000);
                 file("later.txt", "tx5", 20000, address);
                 Assert.IsTrue(WaitFor(() => member.Balance(Currency.Bitcoin) == 170000), "the later deposit is credited");
+
+                // A file still held open by its writer is read once the writer has closed it.
+                blockchain.AddTransaction("tx6", address, 30000);
+                using (var writer = new StreamWriter(new FileStream(Path.Combine(deposits, "slow.txt"), FileMode.CreateNew, FileAccess.Write, FileShare.None)))
+                {
+                    writer.Write("transaction_hash: tx6\n");
+                    writer.Flush();
+                    Thread.Sleep(2000);
+                    writer.Write(string.Format("value: 30000\naddress: {0}\n", address));
+                }
+                Assert.IsTrue(WaitFor(() => member.Balance(Currency.Bitcoin) == 200000), "credited once the writer has closed the file");
             }
-            Assert.AreEqual(3, Directory.GetFiles(Path.Combine(deposits, "processed")).Length);
+            Assert.AreEqual(4, Directory.GetFiles(Path.Combine(deposits, "processed")).Length);
             Assert.IsTrue(File.Exists(Path.Combine(deposits, "forgedtx", "forged.txt")));
             Assert.IsTrue(File.Exists(Path.Combine(deposits, "notfound", "unknown.txt")));
             Assert.IsTrue(File.Exists(Path.Combine(deposits, "dataerror", "short.txt")));
+        }
+
+        [TestMethod]
+        public void BitcoinAutomaticWithdrawalRunsWithoutDepositFolder()
+        {
+            MemberConnection member = NewMember();
+            Fund(member, 50000, Currency.Bitcoin);
+            Sql.ExectSQL("update member set DateLastLogout = DATEADD(hh, -48, GETUTCDATE()) where id = {0}", member.Id);
+            Settings.BitcoinFolderTransactions = null;
+            new Thread(BitcoinManager.StartWatchThread) { IsBackground = true }.Start();
+            Assert.IsTrue(WaitFor(() => member.Balance(Currency.Bitcoin) == 0), "the inactive member's coins are withdrawn");
+            Assert.AreEqual(member.Profile.Email.Substring(0, member.Profile.Email.IndexOf('@')), DepositAndWithdraw.Find(member.Id, DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(1), Currency.Bitcoin).Single(d => d.Amount < 0).GatewayId);
         }
 
         [TestMethod]

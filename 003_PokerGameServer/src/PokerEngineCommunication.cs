@@ -71,6 +71,12 @@ namespace PokerGameServer
         {
             if (parameters == null)
                 parameters = new Dictionary<string, object>();
+            // The server takes a command from a member of its admins setting only.
+            if (!parameters.ContainsKey("Username"))
+            {
+                parameters.Add("Username", ConfigurationManager.AppSettings["GameWebSocketUsername"]);
+                parameters.Add("Password", ConfigurationManager.AppSettings["GameWebSocketPassword"]);
+            }
 
             // Adds to the caller's dictionary, so passing the same dictionary twice throws on the
             // duplicate "type" key.
