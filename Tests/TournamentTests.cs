@@ -451,6 +451,26 @@ namespace PokerGameServer.UnitTests
             Assert.AreEqual(total, TotalOfAllAccounts());
         }
 
+        /// <summary>Runs the action with one registration per address (restriction mode 2, no address exempt).</summary>
+        static void SameAddressRestricted(Action action)
+        {
+            var settings = Settings.All;
+            string mode, notRestricted;
+            settings.TryGetValue("_IpRestrictionModeTournament", out mode);
+            settings.TryGetValue("_IpNotRestricted", out notRestricted);
+            try
+            {
+                settings["_IpRestrictionModeTournament"] = "2";
+                settings["_IpNotRestricted"] = "";
+                action();
+            }
+            finally
+            {
+                if (mode == null) settings.Remove("_IpRestrictionModeTournament"); else settings["_IpRestrictionModeTournament"] = mode;
+                if (notRestricted == null) settings.Remove("_IpNotRestricted"); else settings["_IpNotRestricted"] = notRestricted;
+            }
+        }
+
         [TestMethod]
         public void RegistrationNextToARecoveredPlayerOfUnknownAddress()
         {
@@ -462,21 +482,7 @@ namespace PokerGameServer.UnitTests
             MemberConnection offline;
             PokerEngine.Current.Members.TryRemove(early.Id, out offline);
             var recovered = Tournament.Recovery(new TournamentState { IdTemplate = t.IdTemplate, Summary = t.Summary, Players = new List<PlayerState> { new PlayerState { Id = early.Id } } });
-            var settings = Settings.All;
-            string mode, notRestricted;
-            settings.TryGetValue("_IpRestrictionModeTournament", out mode);
-            settings.TryGetValue("_IpNotRestricted", out notRestricted);
-            try
-            {
-                settings["_IpRestrictionModeTournament"] = "2";
-                settings["_IpNotRestricted"] = "";
-                Assert.IsTrue(recovered.RegisterMember(next, null));
-            }
-            finally
-            {
-                if (mode == null) settings.Remove("_IpRestrictionModeTournament"); else settings["_IpRestrictionModeTournament"] = mode;
-                if (notRestricted == null) settings.Remove("_IpNotRestricted"); else settings["_IpNotRestricted"] = notRestricted;
-            }
+            SameAddressRestricted(() => Assert.IsTrue(recovered.RegisterMember(next, null)));
             Assert.AreEqual(2, recovered.RegisteredPlayers.Count);
         }
 
@@ -485,23 +491,12 @@ namespace PokerGameServer.UnitTests
         {
             var t = NewTournament(TableType.Scheduled, 2, 2, tt => { tt.Day = (DayOfWeek)(-2); tt.DateOnce = DateTime.UtcNow.AddHours(1); tt.TimeBeforeRegistration = 2; });
             var members = new[] { NewMember(), NewMember(), NewMember() };
-            var settings = Settings.All;
-            string mode, notRestricted;
-            settings.TryGetValue("_IpRestrictionModeTournament", out mode);
-            settings.TryGetValue("_IpNotRestricted", out notRestricted);
-            try
+            SameAddressRestricted(() =>
             {
-                settings["_IpRestrictionModeTournament"] = "2";
-                settings["_IpNotRestricted"] = "";
                 Send(members[0], ClientMsg.MTTRegister(t.Id, true));
                 Send(members[1], ClientMsg.MTTRegister(t.Id, true));
                 Assert.AreEqual(Error.TournamentMemberFromThisComputerAlreadyRegistered, LastError(members[1]), "second entry from the same address");
-            }
-            finally
-            {
-                if (mode == null) settings.Remove("_IpRestrictionModeTournament"); else settings["_IpRestrictionModeTournament"] = mode;
-                if (notRestricted == null) settings.Remove("_IpNotRestricted"); else settings["_IpNotRestricted"] = notRestricted;
-            }
+            });
             Send(members[1], ClientMsg.MTTRegister(t.Id, true));
             Send(members[2], ClientMsg.MTTRegister(t.Id, true));
             Assert.AreEqual(Error.TournamentMaxPlayerReached, LastError(members[2]));
@@ -551,16 +546,24 @@ namespace PokerGameServer.UnitTests
             Assert.AreEqual(total, TotalOfAllAccounts(), "the house paid the prize");
         }
 
-        [TestMethod]
-        public void LateRegistrationTakesAFreeSeat()
+        /// <summary>Two of the members start a one-table tournament that takes late registrations; its game is held.</summary>
+        static Tournament StartedWithLateRegistration(MemberConnection[] members, out Table table)
         {
-            var members = new[] { NewMember(), NewMember(), NewMember() };
             var t = NewTournament(TableType.Scheduled, 2, 10, tt => { tt.Day = (DayOfWeek)(-2); tt.DateOnce = DateTime.UtcNow.AddSeconds(2); tt.TimeBeforeRegistration = 1; tt.LateRegistrationPeriod = 1; });
             Send(members[0], ClientMsg.MTTRegister(t.Id, true));
             Send(members[1], ClientMsg.MTTRegister(t.Id, true));
             Assert.IsTrue(WaitFor(() => Messages(members[0]).Any(m => m.Type == ServerMsgType.MTTStarted)));
-            var table = t.GetTables().Single();
+            table = t.GetTables().Single();
             table.__SuspendGameLogic = true;
+            return t;
+        }
+
+        [TestMethod]
+        public void LateRegistrationTakesAFreeSeat()
+        {
+            var members = new[] { NewMember(), NewMember(), NewMember() };
+            Table table;
+            var t = StartedWithLateRegistration(members, out table);
 
             Send(members[2], ClientMsg.MTTRegister(t.Id, true));
             Assert.IsNotNull(table.GetPlayer(members[2].Id), "seated at once");
@@ -573,12 +576,8 @@ namespace PokerGameServer.UnitTests
         public void LateRegistrantBeatenToTheLastSeatIsQueued()
         {
             var members = new[] { NewMember(), NewMember(), NewMember() };
-            var t = NewTournament(TableType.Scheduled, 2, 10, tt => { tt.Day = (DayOfWeek)(-2); tt.DateOnce = DateTime.UtcNow.AddSeconds(2); tt.TimeBeforeRegistration = 1; tt.LateRegistrationPeriod = 1; });
-            Send(members[0], ClientMsg.MTTRegister(t.Id, true));
-            Send(members[1], ClientMsg.MTTRegister(t.Id, true));
-            Assert.IsTrue(WaitFor(() => Messages(members[0]).Any(m => m.Type == ServerMsgType.MTTStarted)));
-            var table = t.GetTables().Single();
-            table.__SuspendGameLogic = true;
+            Table table;
+            var t = StartedWithLateRegistration(members, out table);
 
             // Other joins take the free seats while the late registrant waits to be seated.
             var late = new Thread(() => Send(members[2], ClientMsg.MTTRegister(t.Id, true)));
