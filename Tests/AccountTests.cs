@@ -276,20 +276,14 @@ namespace PokerGameServer.UnitTests
             // the username and password of a member of the admins setting
             var admin = typeof(WebSocketServerAdminRemote).GetMethod("OnMessage", BindingFlags.NonPublic | BindingFlags.Static);
             var site = NewMember();
-            Settings.Update(Settings.AdminsTag, site.Profile.Username);
-            try
+            TestDatabase.AsAdmins(site.Profile.Username, () =>
             {
                 var signed = "Username: '" + site.Profile.Username + "', Password: '" + Password + "', ";
                 admin.Invoke(null, new object[] { null, "{" + signed + "type: 'ActivateAccount', Email: '" + member.Profile.Email + "', SecurityCode: 'x" + code + "'}" });
                 Assert.IsFalse(Member.Select(member.Id).Profile.Activation);
                 admin.Invoke(null, new object[] { null, "{" + signed + "type: 'ActivateAccount', Email: '" + member.Profile.Email + "', SecurityCode: '" + code + "'}" });
                 Assert.IsTrue(Member.Select(member.Id).Profile.Activation);
-            }
-            finally
-            {
-                Sql.ExectSQL("delete from settings where [key] = '_Admins'");
-                Settings.CacheRemove();
-            }
+            });
             Assert.AreEqual(1, Msgs(connection).Single(m => m.Type == ServerMsgType.AccountSecurityCodeVerified).Value);
             Assert.IsFalse(PokerEngine.Current.Members.ContainsKey(0));
 

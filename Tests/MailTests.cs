@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Collections.Specialized;
-using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Net.Mail;
@@ -158,17 +156,9 @@ namespace PokerGameServer.UnitTests
         {
             var admin = NewMember("Admin");
             Sql.ExectSQL("update member set Activation = 1 where id = {0}", admin.Id);
-            Settings.Update(Settings.AdminsTag, admin.Profile.Username);
-            try
-            {
-                json = "{\"Username\":\"" + admin.Profile.Username + "\",\"Password\":\"pw\"," + json.Substring(1);
-                typeof(WebSocketServerAdminRemote).GetMethod("OnMessage", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { socket, json });
-            }
-            finally
-            {
-                Sql.ExectSQL("delete from settings where [key] = '_Admins'");
-                Settings.CacheRemove();
-            }
+            json = "{\"Username\":\"" + admin.Profile.Username + "\",\"Password\":\"pw\"," + json.Substring(1);
+            TestDatabase.AsAdmins(admin.Profile.Username, () =>
+                typeof(WebSocketServerAdminRemote).GetMethod("OnMessage", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { socket, json }));
         }
 
         /// <summary>Points EmailTemplates, WebSite and the smart host at local stand-ins.</summary>
@@ -221,11 +211,7 @@ namespace PokerGameServer.UnitTests
             SmtpSink sink;
             try { sink = new SmtpSink(25); }
             catch (SocketException) { Assert.Inconclusive("port 25 is taken"); return; }
-            var appSettings = ConfigurationManager.AppSettings;
-            var readOnly = typeof(NameObjectCollectionBase).GetField("_readOnly", BindingFlags.NonPublic | BindingFlags.Instance);
-            readOnly.SetValue(appSettings, false);
-            appSettings["AdminEmail"] = "admin@mail.example";
-            readOnly.SetValue(appSettings, true);
+            TestDatabase.SetAppSetting("AdminEmail", "admin@mail.example");
             var member = NewMember("Kim");
             string error;
             using (sink)

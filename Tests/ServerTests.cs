@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Collections.Specialized;
-using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -305,15 +303,15 @@ namespace PokerGameServer.UnitTests
                 Assert.AreEqual((int)ServerMsgType.StatsPlayerOnlineResponse, (int)Dequeue(lp)["ServerMessage"][0]["MsgType"]);
                 PokerEngine.Current.ProcessClientMessage(member, new ClientMsg { Type = ClientMsgType.AdminMessage, Value = 1400, Str1 = "hello" });
                 Assert.IsFalse(lp.Msgs.TryDequeue(out _), "a player sends no admin message");
-                Settings.Update(Settings.AdminsTag, member.Profile.Username);
-                PokerEngine.Current.ProcessClientMessage(member, new ClientMsg { Type = ClientMsgType.AdminMessage, Value = 1400, Str1 = "hello" });
+                TestDatabase.AsAdmins(member.Profile.Username, () =>
+                    PokerEngine.Current.ProcessClientMessage(member, new ClientMsg { Type = ClientMsgType.AdminMessage, Value = 1400, Str1 = "hello" }));
                 var admin = Dequeue(lp)["ServerMessage"][0];
                 Assert.AreEqual((int)ServerMsgType.AdminMsg, (int)admin["MsgType"]);
                 Assert.AreEqual("hello", (string)admin["Text"]);
             }
             finally
             {
-                Sql.ExectSQL("delete from settings where [key] in ('Banner1', '_Admins')");
+                Sql.ExectSQL("delete from settings where [key] = 'Banner1'");
                 Settings.CacheRemove();
             }
         }
@@ -324,26 +322,16 @@ namespace PokerGameServer.UnitTests
             var member = NewMember();
             var connection = MemberConnection.Select(member.Id, new LongPoolingConnection(IPAddress.Loopback));
             PokerEngine.Current.LoginSuccess(connection);
-            // The GameWebSocket app settings: under Mono the test host's appSettings are gone once
-            // System.Web's HttpRuntime has started, so they are set here. The commands carry the
-            // username and password of GameWebSocketUsername and GameWebSocketPassword.
-            var appSettings = ConfigurationManager.AppSettings;
-            var readOnly = typeof(NameObjectCollectionBase).GetField("_readOnly", BindingFlags.NonPublic | BindingFlags.Instance);
-            Action<string, string> setApp = (key, value) =>
-            {
-                readOnly.SetValue(appSettings, false);
-                appSettings[key] = value;
-                readOnly.SetValue(appSettings, true);
-            };
-            setApp("GameWebSocket", "ws://127.0.0.1");
-            setApp("GameWebSocketUsername", member.Profile.Username);
-            setApp("GameWebSocketPassword", Password);
+            // The GameWebSocket app settings. The commands carry the username and password of
+            // GameWebSocketUsername and GameWebSocketPassword.
+            TestDatabase.SetAppSetting("GameWebSocket", "ws://127.0.0.1");
+            TestDatabase.SetAppSetting("GameWebSocketUsername", member.Profile.Username);
+            TestDatabase.SetAppSetting("GameWebSocketPassword", Password);
             var admin = new PokerEngineCommunication();
-            try
+            // Only a member of the admins setting, with his password, commands the server.
+            Assert.AreEqual("Not authorized", (string)admin.Send(WebSocketMessagesType.SetStatus, "Status", (int)ServerStatus.Recovery, true)["Error"]);
+            TestDatabase.AsAdmins(member.Profile.Username, () =>
             {
-                // Only a member of the admins setting, with his password, commands the server.
-                Assert.AreEqual("Not authorized", (string)admin.Send(WebSocketMessagesType.SetStatus, "Status", (int)ServerStatus.Recovery, true)["Error"]);
-                Settings.Update(Settings.AdminsTag, member.Profile.Username);
                 var wrong = new Dictionary<string, object> { { "Username", member.Profile.Username }, { "Password", "wrong" }, { "Status", (int)ServerStatus.Recovery } };
                 Assert.AreEqual("Not authorized", (string)admin.Send(WebSocketMessagesType.SetStatus, wrong, true)["Error"]);
                 Assert.AreEqual(ServerStatus.Online, PokerEngine.Current.Status);
@@ -366,12 +354,7 @@ namespace PokerGameServer.UnitTests
                 Assert.IsTrue(Member.Select(inactive.Id).Profile.Activation);
                 var pending = (System.Collections.ICollection)typeof(PokerEngineCommunication).GetField("_rpcPending", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(admin);
                 Assert.AreEqual(0, pending.Count, "answered requests are not kept");
-            }
-            finally
-            {
-                Sql.ExectSQL("delete from settings where [key] = '_Admins'");
-                Settings.CacheRemove();
-            }
+            });
         }
     }
 }
