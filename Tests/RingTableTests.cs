@@ -76,6 +76,22 @@ namespace PokerGameServer.UnitTests
         }
 
         /// <summary>
+        /// Seats two new members with the minimum buy-in at seats 0 and 1, runs beforeStart while
+        /// the game is held, then starts it.
+        /// </summary>
+        static MemberConnection[] SeatTwoAndStart(Table table, Action beforeStart = null)
+        {
+            var members = new[] { NewMember(MinBuyIn), NewMember(MinBuyIn) };
+            table.__SuspendGameLogic = true;
+            SitAndBuy(members[0], table, 0, MinBuyIn);
+            SitAndBuy(members[1], table, 1, MinBuyIn);
+            beforeStart?.Invoke();
+            table.__SuspendGameLogic = false;
+            table.CheckGameStatusUpdateNow();
+            return members;
+        }
+
+        /// <summary>
         /// Plays one hand: each player on turn goes all-in (or calls when he can't raise) unless
         /// fold is set, which folds the first player to act. Returns when the hand has ended.
         /// </summary>
@@ -248,12 +264,7 @@ namespace PokerGameServer.UnitTests
         public void OneVisibleCardHandBroadcastsEveryStreet()
         {
             var table = NewTable(6, null, VariantType.HoldEmOneCardVisible);
-            var members = new[] { NewMember(MinBuyIn), NewMember(MinBuyIn) };
-            table.__SuspendGameLogic = true;
-            SitAndBuy(members[0], table, 0, MinBuyIn);
-            SitAndBuy(members[1], table, 1, MinBuyIn);
-            table.__SuspendGameLogic = false;
-            table.CheckGameStatusUpdateNow();
+            var members = SeatTwoAndStart(table);
 
             PlayHand(table, members, false);
 
@@ -266,13 +277,10 @@ namespace PokerGameServer.UnitTests
         public void SittingOutPlayerIsActedForWithoutHisTimebank()
         {
             var table = NewTable();
-            var members = new[] { NewMember(MinBuyIn), NewMember(MinBuyIn) };
-            table.__SuspendGameLogic = true;
-            SitAndBuy(members[0], table, 0, MinBuyIn);
-            SitAndBuy(members[1], table, 1, MinBuyIn);
-            foreach (var p in table.Seats.Where(p => p != null)) p.TimeBank = 3;
-            table.__SuspendGameLogic = false;
-            table.CheckGameStatusUpdateNow();
+            var members = SeatTwoAndStart(table, () =>
+            {
+                foreach (var p in table.Seats.Where(p => p != null)) p.TimeBank = 3;
+            });
 
             WaitUntil(() => Msgs(members[0], ServerMsgType.BidTurn).Any(), "the first turn");
             ServerMsg turn = Msgs(members[0], ServerMsgType.BidTurn).First();
@@ -333,13 +341,8 @@ namespace PokerGameServer.UnitTests
         public void ReplayOfAFinishedHand()
         {
             var table = NewTable();
-            var members = new[] { NewMember(MinBuyIn), NewMember(MinBuyIn) };
             var outsider = NewMember(1000);
-            table.__SuspendGameLogic = true;
-            SitAndBuy(members[0], table, 0, MinBuyIn);
-            SitAndBuy(members[1], table, 1, MinBuyIn);
-            table.__SuspendGameLogic = false;
-            table.CheckGameStatusUpdateNow();
+            var members = SeatTwoAndStart(table);
             PlayHand(table, members, true);
             long hand = table.HandNumber;
             // The cheating analysis reads the log right after the hand: until then it is in use.
