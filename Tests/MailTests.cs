@@ -423,7 +423,7 @@ namespace PokerGameServer.UnitTests
             {
                 File.Delete("Resources/translation.txt");
                 // Dic keeps the table it read; a language it lacks makes it give codes back, as with no file.
-                PokerGame.Dic.LangOverided = "none";
+                PokerGame.Dic.LangOverride = "none";
             }
         }
     }

@@ -1603,7 +1603,7 @@ namespace PokerGameServer
         /// </summary>
         private bool CheckTournamentPause()
         {
-            DateTime? when = Tournament.Summary.PauseUtil(DateTime.UtcNow);
+            DateTime? when = Tournament.Summary.PauseUntil(DateTime.UtcNow);
             if (when != null)
             {
                 _lstPlayerTookAddOnDuringBreak.Clear();
@@ -2296,7 +2296,7 @@ namespace PokerGameServer
                 info.MaximumBid = _PlayerMaxRaise;
             }
 
-            DateTime? pause = Tournament?.Summary.PauseUtil(DateTime.UtcNow);
+            DateTime? pause = Tournament?.Summary.PauseUntil(DateTime.UtcNow);
             if (pause != null) info.PauseUntil = pause.Value.Ticks;
 
             member.Send(msg);

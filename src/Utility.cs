@@ -83,7 +83,7 @@ namespace PokerGameServer
             }
         }
 
-        public static string DeCompress(byte[] data)
+        public static string Decompress(byte[] data)
         {
             if (data == null) return null;
             using (var zip = new GZipStream(new MemoryStream(data), CompressionMode.Decompress))

@@ -50,7 +50,7 @@ namespace PokerGameServer
         public byte[] Str2Serialized
         {
             get { return Utility.Compress(Str2); }
-            set { Str2 = Utility.DeCompress(value); }
+            set { Str2 = Utility.Decompress(value); }
         }
 
         /// <summary>

@@ -37,10 +37,10 @@ namespace PokerGameServer
                     if (!FileWriter.TryGetValue(filename, out writer))
                     {
                         // If not create
-                        var filePath = Path.GetDirectoryName(filename);
-                        if (!string.IsNullOrEmpty(filePath) && !Directory.Exists(filePath))
+                        var folder = Path.GetDirectoryName(filename);
+                        if (!string.IsNullOrEmpty(folder) && !Directory.Exists(folder))
                         {
-                            Directory.CreateDirectory(filePath);
+                            Directory.CreateDirectory(folder);
                         }
 
                         writer = File.AppendText(filename);

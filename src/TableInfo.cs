@@ -83,7 +83,7 @@ namespace PokerGameServer
             if (p != null)
                 foreach (var pa in p)
                     if (pa != null && pa.Id != 0)
-                        Players[(int)pa.Rank] = pa;
+                        Players[pa.Rank] = pa;
             if (Pots == null)
                 Pots = new List<long>();
             if (PublicCards == null)

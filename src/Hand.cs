@@ -156,8 +156,8 @@ namespace PokerGameServer
 
             // Before the flop the board has fewer than three cards, so all of them are used as
             // they are.
-            int numberTableCartToMake = Math.Min(3, this.PublicCards.Count);
-            foreach (IEnumerable<Card> commonTableCardSeriesEnum in Combinator.Combinations(this.PublicCards, numberTableCartToMake))
+            int nbTableCardsToTake = Math.Min(3, this.PublicCards.Count);
+            foreach (IEnumerable<Card> commonTableCardSeriesEnum in Combinator.Combinations(this.PublicCards, nbTableCardsToTake))
             {
                 var commonTableCardSeries = commonTableCardSeriesEnum.ToList();
                 foreach (var playerCardDuo in combinations)
@@ -185,7 +185,7 @@ namespace PokerGameServer
             {
                 this.Type = HandType.High;
                 ExceptionLog.Log(
-                    "Unable to analyses player card for Omaha " + string.Join<IEnumerable<Card>>(", ", combinations),
+                    "Unable to analyses player card for Omaha " + string.Join(", ", combinations),
                     new Exception(),
                     false);
             }
@@ -206,8 +206,7 @@ namespace PokerGameServer
                 }
                 else
                 {
-                    var diff = hand.CompareTo(best);
-                    if (diff < 0)
+                    if (hand.CompareTo(best) < 0)
                     {
                         best = hand;
                     }
@@ -445,14 +444,14 @@ namespace PokerGameServer
 
             for (int i = 0; i < cards.Count - 3; i++)
             {
-                Card series_start = cards[i];
+                Card seriesStart = cards[i];
 
                 cardsStraight.Clear();
                 for (int j = 1; j < 5; j++)
                 {
                     Card c =
                         cards.FirstOrDefault(
-                            c1 => (c1.Number == NormalizedCard(series_start.Number - j)));
+                            c1 => (c1.Number == NormalizedCard(seriesStart.Number - j)));
 
                     if (c == null)
                     {
@@ -461,7 +460,7 @@ namespace PokerGameServer
 
                     if (cardsStraight.Count == 0)
                     {
-                        cardsStraight.Add(series_start);
+                        cardsStraight.Add(seriesStart);
                     }
 
                     cardsStraight.Add(c);
@@ -656,7 +655,7 @@ namespace PokerGameServer
             }
 
             List<Card> remainingCards = new List<Card>();
-            foreach (CardSuit suit in (CardSuit[])Enum.GetValues(typeof(CardSuit)))
+            foreach (CardSuit suit in Enum.GetValues(typeof(CardSuit)))
             {
                 for (int number = 2; number <= 14; number++)
                 {
@@ -680,7 +679,7 @@ namespace PokerGameServer
             // Try simulations
             while (true)
             {
-                if (this._WouldThisHandWin(nbPlayers, remainingCards, rnd))
+                if (this.WouldThisHandWin(nbPlayers, remainingCards, rnd))
                 {
                     winCount++;
                 }
@@ -705,7 +704,7 @@ namespace PokerGameServer
         #endregion
 
         #region Private ChanceToWin
-        private bool _WouldThisHandWin(int nbPlayers, IEnumerable<Card> cards, Random rnd)
+        private bool WouldThisHandWin(int nbPlayers, IEnumerable<Card> cards, Random rnd)
         {
             // Stack of random cards to go on the table
             Stack<Card> randomCardList = new Stack<Card>();

@@ -41,8 +41,8 @@ namespace PokerGame
         {
             get
             {
-                if (!string.IsNullOrWhiteSpace(LangOverided))
-                    return LangOverided;
+                if (!string.IsNullOrWhiteSpace(LangOverride))
+                    return LangOverride;
                 LoadIfNeeded();
 
                 if (_dictionnaries == null)
@@ -67,7 +67,7 @@ namespace PokerGame
         /// <summary>
         /// Force Lang to this
         /// </summary>
-        public static string LangOverided { get; set; }
+        public static string LangOverride { get; set; }
 
         public static bool Exist
         {
@@ -160,19 +160,19 @@ namespace PokerGame
                     else if (String.IsNullOrWhiteSpace(value))
                         value = englishTranslation;
 
-                    Dictionary<string, string> dic2;
-                    if (!dictionnaries.TryGetValue(field, out dic2))
+                    Dictionary<string, string> translations;
+                    if (!dictionnaries.TryGetValue(field, out translations))
                     {
-                        dic2 = new Dictionary<string, string>(StringComparer.CurrentCultureIgnoreCase);
-                        dictionnaries.Add(field, dic2);
+                        translations = new Dictionary<string, string>(StringComparer.CurrentCultureIgnoreCase);
+                        dictionnaries.Add(field, translations);
                     }
 
                     // A repeated code overwrites the earlier value. This is how override rows take
                     // effect.
-                    if (!dic2.ContainsKey(code))
-                        dic2.Add(code, value);
+                    if (!translations.ContainsKey(code))
+                        translations.Add(code, value);
                     else
-                        dic2[code] = value;
+                        translations[code] = value;
                 }
             }
         }

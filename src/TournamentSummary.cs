@@ -258,7 +258,7 @@ namespace PokerGameServer
         /// <summary>
         /// The end of the break under way at the given time, else null.
         /// </summary>
-        public DateTime? PauseUtil(DateTime now)
+        public DateTime? PauseUntil(DateTime now)
         {
             double elapsed = now.Subtract(DateStarting).TotalMinutes;
             if (elapsed < 0)
@@ -271,7 +271,7 @@ namespace PokerGameServer
 
         public bool IsPause(DateTime now)
         {
-            return PauseUtil(now) != null;
+            return PauseUntil(now) != null;
         }
 
         public bool CanPlayerTakeRebuy(Player player)

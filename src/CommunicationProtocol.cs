@@ -23,7 +23,7 @@ namespace PokerGameServer
 
         private const int HeaderSize = 3;
 
-        private static int _instance;
+        private static int _instanceCount;
 
         private const bool DisplaySend = false;
 
@@ -34,7 +34,7 @@ namespace PokerGameServer
 
         private ushort _messageSize;
 
-        private MemoryStream _streamIncomming = new MemoryStream();
+        private MemoryStream _streamIncoming = new MemoryStream();
 
         private Socket _socket;
 
@@ -48,7 +48,7 @@ namespace PokerGameServer
         #region Properties
         public CommunicationProtocol()
         {
-            this.InstanceNumber = _instance++;
+            this.InstanceNumber = _instanceCount++;
         }
 
         public int InstanceNumber { get; set; }
@@ -144,28 +144,28 @@ namespace PokerGameServer
                 }
 
                 // Write data
-                this._streamIncomming.Write(this._bufferReceive, 0, read);
+                this._streamIncoming.Write(this._bufferReceive, 0, read);
                 // Header has been read
-                if (this._messageSize == 0 && this._streamIncomming.Length >= HeaderSize)
+                if (this._messageSize == 0 && this._streamIncoming.Length >= HeaderSize)
                 {
-                    this._streamIncomming.Seek(0, SeekOrigin.Begin);
+                    this._streamIncoming.Seek(0, SeekOrigin.Begin);
 
-                    this._streamIncomming.Read(this._bufferReceive, 0, HeaderSize);
+                    this._streamIncoming.Read(this._bufferReceive, 0, HeaderSize);
                     this._messageSize = BitConverter.ToUInt16(this._bufferReceive, 0);
-                    this._streamIncomming.Seek(0, SeekOrigin.End);
+                    this._streamIncoming.Seek(0, SeekOrigin.End);
                 }
 
-                if (this._messageSize > 0 && this._streamIncomming.Length >= this._messageSize + HeaderSize)
+                if (this._messageSize > 0 && this._streamIncoming.Length >= this._messageSize + HeaderSize)
                 {
-                    this._streamIncomming.Seek(2, SeekOrigin.Begin);
+                    this._streamIncoming.Seek(2, SeekOrigin.Begin);
 
-                    var messageType = (CustomMessageType)this._streamIncomming.ReadByte();
+                    var messageType = (CustomMessageType)this._streamIncoming.ReadByte();
 
                     object data = null;
                     // Start at 3 as seek is from the beggining
                     if (messageType == CustomMessageType.Binary)
                     {
-                        data = Formatter.Deserialize(this._streamIncomming);
+                        data = Formatter.Deserialize(this._streamIncoming);
                     }
                     else if (messageType != CustomMessageType.Binary)
                     {
@@ -175,7 +175,7 @@ namespace PokerGameServer
                             IV = Encoding.ASCII.GetBytes("CHANGEME")
                         };
 
-                        CryptoStream csDecrypt = new CryptoStream(this._streamIncomming, cryptic.CreateDecryptor(), CryptoStreamMode.Read);
+                        CryptoStream csDecrypt = new CryptoStream(this._streamIncoming, cryptic.CreateDecryptor(), CryptoStreamMode.Read);
 
                         switch (messageType)
                         {
@@ -243,17 +243,17 @@ namespace PokerGameServer
                     }
 
                     this._messageSize = 0;
-                    this._streamIncomming = new MemoryStream();
+                    this._streamIncoming = new MemoryStream();
                 }
 
                 int toRead;
                 if (this._messageSize > 0)
                 {
-                    toRead = Math.Min(this._bufferReceive.Length, this._messageSize - ((int)this._streamIncomming.Length - HeaderSize));
+                    toRead = Math.Min(this._bufferReceive.Length, this._messageSize - ((int)this._streamIncoming.Length - HeaderSize));
                 }
                 else
                 {
-                    toRead = HeaderSize - (int)this._streamIncomming.Length;
+                    toRead = HeaderSize - (int)this._streamIncoming.Length;
                 }
 
                 if (this._socket != null)

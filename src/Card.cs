@@ -28,10 +28,10 @@ namespace PokerGameServer
         {
         }
 
-        public Card(int nb, CardSuit t)
+        public Card(int nb, CardSuit suit)
         {
             Number = nb;
-            Suit = t;
+            Suit = suit;
         }
 
         /// <summary>
