@@ -91,17 +91,17 @@ namespace PokerGameServer
           {
             case Vault.IpGame:
               Settings.AutoBlockingIpGame.Add(key);
-              Settings.Update("_AutoBlockingIpGame", String.Join(Environment.NewLine, Settings.AutoBlockingIpGame));
+              Settings.Update(Settings.AutoBlockingIpGameTag, String.Join(Environment.NewLine, Settings.AutoBlockingIpGame));
               break;
 
             case Vault.IpWeb:
               Settings.AutoBlockingIpWeb.Add(key);
-              Settings.Update("_AutoBlockingIpWeb", String.Join(Environment.NewLine, Settings.AutoBlockingIpWeb));
+              Settings.Update(Settings.AutoBlockingIpWebTag, String.Join(Environment.NewLine, Settings.AutoBlockingIpWeb));
               break;
 
             case Vault.MacGame:
               Settings.AutoBlockingMacGame.Add(key);
-              Settings.Update("_AutoBlockingMacGame", String.Join(Environment.NewLine, Settings.AutoBlockingMacGame));
+              Settings.Update(Settings.AutoBlockingMacGameTag, String.Join(Environment.NewLine, Settings.AutoBlockingMacGame));
               break;
           }
 

@@ -967,9 +967,9 @@ namespace PokerGameServer
                     Player p = PlayersPlaying[index];
                     // In the one-visible-card variant the third card of each player is dealt face
                     // up to everyone.
-                    bool v = j == 2 && Variant == VariantType.HoldEmOneCardVisible;
-                    var card = HiddendCard;
-                    if (v)
+                    bool isVisible = j == 2 && Variant == VariantType.HoldEmOneCardVisible;
+                    var card = HiddenCard;
+                    if (isVisible)
                     {
                         card = _deck.GetCardVisible();
                         p.Cards.Add(card);
@@ -1003,11 +1003,11 @@ namespace PokerGameServer
                 // flags stored on the player's cards.
                 foreach (Card card in p.Cards) pcards.Add(new Card(card.Number, card.Suit));
                 var msg = ServerMsg.SendAllCardsToPlayerPrivate(p.Id, p.Money, pcards);
-                var membercx = PokerEngine.Current.GetMember(p.Id);
-                if (membercx != null)
+                var member = PokerEngine.Current.GetMember(p.Id);
+                if (member != null)
                 {
-                    membercx.NbHandPlayedCurrentSession++;
-                    SendMessageToMember(membercx, msg);
+                    member.NbHandPlayedCurrentSession++;
+                    SendMessageToMember(member, msg);
                     LogToHandFile(msg);
                 }
                 else
@@ -1085,19 +1085,19 @@ namespace PokerGameServer
 
                 Card card = _deck.GetCardHidden();
                 p.Cards.Add(card);
-                foreach (Player pMax in PlayersPlaying)
+                foreach (Player recipient in PlayersPlaying)
                 {
                     ServerMsg msg;
-                    if (pMax.Id == p.Id)
+                    if (recipient.Id == p.Id)
                     {
                         Card c = new Card(card.Number, card.Suit) { IsHidden = false };
                         msg = ServerMsg.SendCard(p.Id, c, dealer, nbPlayer);
                         msg.IsPrivate = true;
                     }
-                    else msg = ServerMsg.SendCard(p.Id, HiddendCard, dealer, nbPlayer);
+                    else msg = ServerMsg.SendCard(p.Id, HiddenCard, dealer, nbPlayer);
 
                     msg.IdTable = Id;
-                    MemberConnection member = PokerEngine.Current.GetMember(pMax.Id);
+                    MemberConnection member = PokerEngine.Current.GetMember(recipient.Id);
                     if (member != null) member.Send(msg);
                 }
             }
@@ -1532,8 +1532,8 @@ namespace PokerGameServer
                 long totalRounding = pot.TotalAmount - totalWon;
                 if (totalRounding != 0)
                 {
-                    Player dealer = GetPlayer(result.Winners.First().IdPlayer);
-                    if (dealer != null) dealer.RakePaidThisHand += totalRounding;
+                    Player firstWinner = GetPlayer(result.Winners.First().IdPlayer);
+                    if (firstWinner != null) firstWinner.RakePaidThisHand += totalRounding;
                 }
             }
 
@@ -1566,7 +1566,7 @@ namespace PokerGameServer
             return hands;
         }
 
-        private static readonly Card HiddendCard = new Card {IsHidden = true};
+        private static readonly Card HiddenCard = new Card {IsHidden = true};
 
         /// <summary>
         /// Showing reveals the cards and holds the table TimePlayerRevealCards seconds. Mucking
@@ -1711,7 +1711,7 @@ namespace PokerGameServer
 
                 // With _PlayerMaxRaise 0 the only accepted non-fold bid is exactly the call
                 // amount.
-                if (newBid != -1)
+                if (newBid != Fold)
                 {
                     if (_PlayerMaxRaise != 0)
                     {
@@ -1796,7 +1796,7 @@ namespace PokerGameServer
             // A fold that leaves at most one player ends the hand at once. The one-second sleep
             // lets clients animate chips before HandEnd. _winnerRevealCard is cleared so an
             // uncontested winner's cards stay hidden unless they choose to show them.
-            if (newBid == -1) // Fold
+            if (newBid == Fold)
             {
                 msg.Type = ServerMsgType.PlayerFold;
                 msg.Value = player.MoneyBid;
@@ -2104,7 +2104,7 @@ namespace PokerGameServer
                     p.HasBidThisRound = true;
                     _InternalBid(p, p.MoneyBid, ServerMsgType.PlayerCheck, true);
                 }
-                else _InternalBid(p, -1, ServerMsgType.PlayerFold, true);
+                else _InternalBid(p, Fold, ServerMsgType.PlayerFold, true);
                 if (p.Status == PlayerStatus.Normal) _changeStatus(p, PlayerStatus.PressBack);
             }
             return false;
@@ -2113,8 +2113,7 @@ namespace PokerGameServer
         private Player GetActivePlayer()
         {
             if (IsBiddingPhaseOver || PlayersPlaying.Count == 0 || _indexCurrentPlayerTurn == -1) return null;
-            Player p = PlayersPlaying[_indexCurrentPlayerTurn];
-            return p;
+            return PlayersPlaying[_indexCurrentPlayerTurn];
         }
 
         /// <summary>
@@ -2474,7 +2473,7 @@ namespace PokerGameServer
             msgs.AddRange(msgLst);
             // From five seated players, or a full table when it holds fewer than five, another
             // instance of the table is requested so newcomers have somewhere to sit.
-            if (Type == TableType.Ring && SummaryRing.PlayerCount >= Math.Min(5, SummaryRing.MaxPlayers))
+            if (Type == TableType.Ring && SummaryRing.PlayerCount >= Math.Min(TableTemplate.NbPlayerToCreateNewInstance, SummaryRing.MaxPlayers))
             {
                 PokerEngine.Current.CreateAnotherInstanceOfTheTable(this);
             }
@@ -3165,7 +3164,7 @@ namespace PokerGameServer
                 {
                     if (_logFileHand == null)
                     {
-                        if (!IsTournament) LogToTable(((object)msg).ToString());
+                        if (!IsTournament) LogToTable(msg.ToString());
                         return;
                     }
 
@@ -3386,8 +3385,7 @@ namespace PokerGameServer
             for (int i = 0; i < nbCards; i++) lst.Add(_deck.GetCardVisible());
             // Every message carries both full series plus the shared board, so a late client can
             // redraw both.
-            ServerMsg msg = new ServerMsg(ServerMsgType.CommunityCardsR2T, 0, 0, 0) { Cards = PublicCards, CommunityCardsR2T1 = PublicCardsR2T1, CommunityCardsR2T2 = PublicCardsR2T2 };
-            return msg;
+            return new ServerMsg(ServerMsgType.CommunityCardsR2T, 0, 0, 0) { Cards = PublicCards, CommunityCardsR2T1 = PublicCardsR2T1, CommunityCardsR2T2 = PublicCardsR2T2 };
         }
     }
 }

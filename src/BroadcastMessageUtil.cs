@@ -52,12 +52,12 @@ namespace PokerGameServer
                 Console.WriteLine("Sending {0}", msg.Message);
                 msg.Send();
 
-                if (msg.Day == -2)
+                if (msg.Day == BroadcastMessage.ScheduledRunOnce)
                 {
                   msg.Active = false;
                   msg.Date = DateTime.MinValue;
                 }
-                else if (msg.Day == -1)
+                else if (msg.Day == BroadcastMessage.ScheduledEveryDay)
                 {
                   // a date missed while the server was down moves on to the next one to come
                   do

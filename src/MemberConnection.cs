@@ -360,11 +360,11 @@ namespace PokerGameServer
                     amount = g.AmountRemaining;
                 }
 
-                Int64 pointReceived;
+                Int64 pointsCost;
                 if (g.Type == GiftType.FreeCoins)
                 {
                     // In this case, we don't change the gift not "pay" with point. The gift become again spendable
-                    pointReceived = 0;
+                    pointsCost = 0;
                 }
                 else
                 {
@@ -383,8 +383,8 @@ namespace PokerGameServer
                     // and PointExchangeRateValue = 1000, unlocking 2500 costs 2500 * 100 / 1000 =
                     // 250 points. The product is formed before the division so small amounts are
                     // not rounded to zero first.
-                    pointReceived = amount * Settings.PointExchangeRatePoints / Settings.PointExchangeRateValue;
-                    if (points < pointReceived)
+                    pointsCost = amount * Settings.PointExchangeRatePoints / Settings.PointExchangeRateValue;
+                    if (points < pointsCost)
                     {
                         Send(ServerMsg.Error(Error.TransactionError, idGift, "You don't have enought points"));
                         return;
@@ -392,7 +392,7 @@ namespace PokerGameServer
                 }
 
                 // Unlock the gift now
-                LogGeneric.Log(string.Format("Unlock Gift #{0} by {1}", idGift, GetUsername(g.IdMember)), GenericLogType.Gift, g.IdMember, amount, pointReceived);
+                LogGeneric.Log(string.Format("Unlock Gift #{0} by {1}", idGift, GetUsername(g.IdMember)), GenericLogType.Gift, g.IdMember, amount, pointsCost);
                 // Generate Transactions
                 List<TransactionLine> tl = new List<TransactionLine>();
                 // User received
@@ -405,17 +405,17 @@ namespace PokerGameServer
                 t.Data = g.Id;
                 tl.Add(t);
                 // Agregate
-                var ag = AggregateType.UnlockBonus;
+                var aggregateType = AggregateType.UnlockBonus;
                 switch (g.Type)
                 {
                     case GiftType.Endowment:
-                        ag = AggregateType.UnlockEndowment;
+                        aggregateType = AggregateType.UnlockEndowment;
                         break;
                     case GiftType.FreeCoins:
-                        ag = AggregateType.UnlockFreeCoin;
+                        aggregateType = AggregateType.UnlockFreeCoin;
                         break;
                 }
-                AggregateData.Add(Id, ag, amount, g.Currency);
+                AggregateData.Add(Id, aggregateType, amount, g.Currency);
 
                 // For system gifts, the coins credited to WCoins are offset by a single debit on
                 // the member's GameGift account. Other providers spread the same negative amount
@@ -438,9 +438,9 @@ namespace PokerGameServer
                     Transaction.SplitAmount(Id, -amount, g.GetTransactionType(), g.Currency, g.Id, tl);
                 }
 
-                // Free-coin gifts always have pointReceived set to zero, so they book no point
+                // Free-coin gifts always have pointsCost set to zero, so they book no point
                 // lines.
-                if (pointReceived != 0)
+                if (pointsCost != 0)
                 {
                     // User real money
                     t = new TransactionLine();
@@ -448,21 +448,21 @@ namespace PokerGameServer
                     t.IdAccount = Account.Select(Id, g.Currency, AccountType.Point).Id;
                     t.IdTrust = this.IdTrust;
                     t.Type = g.GetTransactionType();
-                    t.Amount = -pointReceived;
+                    t.Amount = -pointsCost;
                     t.Data = g.Id;
                     tl.Add(t);
                     // TRUST
 
-                    var trus = new TransactionLine();
-                    trus.IdMember = Id;
+                    var trustLine = new TransactionLine();
+                    trustLine.IdMember = Id;
                     // This is the counter entry on the trust's point account. Its amount is the
                     // negation of the member's point line, so the two point lines sum to zero.
-                    trus.IdAccount = Account.Select(IdTrust, g.Currency, AccountType.Point).Id;
-                    trus.IdTrust = this.IdTrust;
-                    trus.Type = g.GetTransactionType();
-                    trus.Amount = -t.Amount;
-                    trus.Data = g.Id;
-                    tl.Add(trus);
+                    trustLine.IdAccount = Account.Select(IdTrust, g.Currency, AccountType.Point).Id;
+                    trustLine.IdTrust = this.IdTrust;
+                    trustLine.Type = g.GetTransactionType();
+                    trustLine.Amount = -t.Amount;
+                    trustLine.Data = g.Id;
+                    tl.Add(trustLine);
                 }
 
                 // The gift balance is lowered only after Transaction.Process returns. If

@@ -148,9 +148,9 @@ namespace PokerGameServer
                             {
                                 string email = request.Value<string>("Email");
                                 string code = request.Value<string>("SecurityCode");
-                                bool formatted = Member.CheckSecurityCode(email, code);
+                                bool activated = Member.CheckSecurityCode(email, code);
                                 MemberConnection memberHandShakeDone;
-                                if (formatted && PokerEngine.Current.MembersWaitingActivation.TryGetValue(email.ToLower(), out memberHandShakeDone))
+                                if (activated && PokerEngine.Current.MembersWaitingActivation.TryGetValue(email.ToLower(), out memberHandShakeDone))
                                 {
                                     try
                                     {
@@ -162,7 +162,7 @@ namespace PokerGameServer
                                     {
                                     }
                                 }
-                                SendReply(new { Data = formatted }, reqId, socket);
+                                SendReply(new { Data = activated }, reqId, socket);
                             }
                             break;
 

@@ -89,8 +89,8 @@ namespace PokerGameServer
                 if (p.DateOut == DateTime.MinValue)
                     p.DateOut = DateTime.UtcNow;
             }
-            long totalRebuyAndAddonTotalFee = tour.RegisteredPlayers.Values.Sum(p => p.EndingPrize);
-            long totalEmptyEntryFee = tour.RegisteredPlayers.Values.Sum(p => p.NbEntryCostPaid(tour.Summary, true)) * tour.Summary.EntryFee;
+            long totalPrizes = tour.RegisteredPlayers.Values.Sum(p => p.EndingPrize);
+            long totalEntryFees = tour.RegisteredPlayers.Values.Sum(p => p.NbEntryCostPaid(tour.Summary, true)) * tour.Summary.EntryFee;
 
             // Save tournament
             using (var connection = Sql.GetConnection())
@@ -179,10 +179,10 @@ namespace PokerGameServer
                         Amount = player.EndingPrize,
                         Type = TransactionLineType.TournamentPrize,
                     };
-                    AccountType placeId = AccountType.MoneyReal;
+                    AccountType accountType = AccountType.MoneyReal;
                     if (player.EndingPrize == tour.Summary.SatelliteAmount)
                     {
-                        placeId = AccountType.Satellite;
+                        accountType = AccountType.Satellite;
                         GiftEx.Create(
                             new Gift
                             {
@@ -194,7 +194,7 @@ namespace PokerGameServer
                                 Provider = GiftProviderType.House,
                             });
                     }
-                    line.IdAccount = Account.GetIdAccount(member.Id, currency, placeId);
+                    line.IdAccount = Account.GetIdAccount(member.Id, currency, accountType);
                     line.IdMember = member.Id;
                     line.IdTrust = member.IdTrust;
                     line.Data = tour.Id;
@@ -255,14 +255,14 @@ namespace PokerGameServer
             }
 
             // Remaining
-            long leftOver = totalEmptyEntryFee - totalRebuyAndAddonTotalFee;
+            long leftOver = totalEntryFees - totalPrizes;
             if (leftOver != 0)
             {
-                long part4 = leftOver / nbRegistered;
+                long leftOverPerPlayer = leftOver / nbRegistered;
                 foreach (Player player in tour.RegisteredPlayers.Values)
                 {
-                    Transaction.SplitAmount(player.Id, -part4, tour.Summary.Freeroll ? TransactionLineType.TournamentSubsidy : TransactionLineType.TournamentProfit, currency, tour.Id, transactions);
-                    AggregateData.Add(player.Id, tour.Summary.Freeroll ? AggregateType.TournamentSpendSubsidy : AggregateType.TournamentSpendProfit, part4, currency);
+                    Transaction.SplitAmount(player.Id, -leftOverPerPlayer, tour.Summary.Freeroll ? TransactionLineType.TournamentSubsidy : TransactionLineType.TournamentProfit, currency, tour.Id, transactions);
+                    AggregateData.Add(player.Id, tour.Summary.Freeroll ? AggregateType.TournamentSpendSubsidy : AggregateType.TournamentSpendProfit, leftOverPerPlayer, currency);
                 }
             }
 

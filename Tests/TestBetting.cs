@@ -52,7 +52,7 @@ namespace PokerGameServer.UnitTests
 
             // The loopback address is registered under this setting key before any player connects
             // with that address.
-            Settings.All["_IpNotRestricted"] = IpAddress;
+            Settings.All[Settings.IpNotRestrictedTag] = IpAddress;
         }
 
         void ConnectedPlayer(int id, Table table, out Player player, out MemberConnection member)
@@ -564,7 +564,7 @@ namespace PokerGameServer.UnitTests
             Player player4;
             MemberConnection member4;
             ConnectedPlayer(3, _table, out player4, out member4);
-            var player2StartMon = player4.Money = 318200;
+            var player4StartMoney = player4.Money = 318200;
             Player player3;
             MemberConnection member3;
             ConnectedPlayer(4, _table, out player3, out member3);
@@ -580,21 +580,21 @@ namespace PokerGameServer.UnitTests
             _table.SummaryRing.Limit = LimitType.NoLimit;
             // The blind is raised to 2000, so preflop the call is 4000 and the minimum raise is
             // 8000.
-            long _chips_blindHigh_test = _table.SummaryRing.Blind = 2000;
+            long highBlind = _table.SummaryRing.Blind = 2000;
             
             GameLoop();
 
             CheckPlayerTurnMessage(FindServerMessage(ServerMsgType.BidTurn), player3,
-                _chips_blindHigh_test * 2, _chips_blindHigh_test * 4, player3StartMoney, player3StartMoney, 0);
+                highBlind * 2, highBlind * 4, player3StartMoney, player3StartMoney, 0);
 
             Bid(member3, -1);
 
             CheckPlayerTurnMessage(FindServerMessage(ServerMsgType.BidTurn), player2,
-                _chips_blindHigh_test * 2, _chips_blindHigh_test * 4, player2StartMoney, player2StartMoney, 0);
+                highBlind * 2, highBlind * 4, player2StartMoney, player2StartMoney, 0);
             long player2Bet = 12000;
             Bid(member2, player2Bet);
             CheckPlayerTurnMessage(FindServerMessage(ServerMsgType.BidTurn), player0,
-                player2Bet, player2Bet+ _chips_blindHigh_test * 4, player0StartMoney, player0StartMoney, 0);
+                player2Bet, player2Bet+ highBlind * 4, player0StartMoney, player0StartMoney, 0);
             Bid(member0, -1);
             Bid(member1, player2Bet);
             Bid(member4, -1);
@@ -603,11 +603,11 @@ namespace PokerGameServer.UnitTests
 
             GameLoop();
             CheckPlayerTurnMessage(FindServerMessage(ServerMsgType.BidTurn), player1,
-                0, _chips_blindHigh_test * 2, player1StartMoney - player2Bet, player1StartMoney - player2Bet, 0, null, player2Bet);
+                0, highBlind * 2, player1StartMoney - player2Bet, player1StartMoney - player2Bet, 0, null, player2Bet);
             Bid(member1, 0);
             long player2Remaining = player2StartMoney - player2Bet;
             CheckPlayerTurnMessage(FindServerMessage(ServerMsgType.BidTurn), player2,
-                0, _chips_blindHigh_test * 2, player2Remaining , player2Remaining, 0, null, player2Bet);
+                0, highBlind * 2, player2Remaining , player2Remaining, 0, null, player2Bet);
 
             long player2Bet2 = 15300;
             Bid(member2, player2Bet2);
@@ -618,19 +618,19 @@ namespace PokerGameServer.UnitTests
             GameLoop();
             long previousBets = player2Bet + player2Bet2;
             CheckPlayerTurnMessage(FindServerMessage(ServerMsgType.BidTurn), player1,
-                0, _chips_blindHigh_test * 2, player1StartMoney - previousBets, player1StartMoney - previousBets, 0, null, previousBets);
+                0, highBlind * 2, player1StartMoney - previousBets, player1StartMoney - previousBets, 0, null, previousBets);
             Bid(member1, 0);
             CheckPlayerTurnMessage(FindServerMessage(ServerMsgType.BidTurn), player2,
-                0, _chips_blindHigh_test * 2, player2StartMoney - previousBets, player2StartMoney - previousBets, 0, null, previousBets);
+                0, highBlind * 2, player2StartMoney - previousBets, player2StartMoney - previousBets, 0, null, previousBets);
 
-            long momey_Bet3 = 27800;
-            Bid(member2, momey_Bet3);
+            long player2Bet3 = 27800;
+            Bid(member2, player2Bet3);
             CheckPlayerTurnMessage(FindServerMessage(ServerMsgType.BidTurn), player1,
-                momey_Bet3, 0, player1StartMoney - previousBets, player1StartMoney - previousBets, 0, null, previousBets);
+                player2Bet3, 0, player1StartMoney - previousBets, player1StartMoney - previousBets, 0, null, previousBets);
             long player2Bet4 = player1StartMoney - previousBets;
             Bid(member1, player2Bet4);
             CheckPlayerTurnMessage(FindServerMessage(ServerMsgType.BidTurn), player2,
-                player2Bet4, 0, 0, player2StartMoney - previousBets - momey_Bet3, momey_Bet3, null, previousBets);
+                player2Bet4, 0, 0, player2StartMoney - previousBets - player2Bet3, player2Bet3, null, previousBets);
         }
 
         [TestMethod]
@@ -1067,7 +1067,7 @@ namespace PokerGameServer.UnitTests
             Player playerSB;
             MemberConnection memberSB;
             ConnectedPlayer(1, _table, out playerSB, out memberSB);
-            long moneyBB = playerSB.Money;
+            long moneySB = playerSB.Money;
 
             //Player BB
             Player playerBB;

@@ -210,12 +210,12 @@ namespace PokerGameServer
                     // position. Otherwise the next bust-out would take a position someone already
                     // holds.
                     PlayerEndingWithPosition++;
-                    foreach (var _player in RegisteredPlayers.Values)
+                    foreach (var other in RegisteredPlayers.Values)
                     {
-                        if (_player.EndingPosition != 0)
+                        if (other.EndingPosition != 0)
                         {
-                            _player.EndingPosition++;
-                            _player.EndingPrize = Summary.Payout(_player.EndingPosition);
+                            other.EndingPosition++;
+                            other.EndingPrize = Summary.Payout(other.EndingPosition);
                         }
                     }
                 }
@@ -477,9 +477,9 @@ namespace PokerGameServer
         }
         private void CreateTable(int instanceNumber)
         {
-            var tabl = new Table(this, instanceNumber);
-            _tables.TryAdd(tabl.Id, tabl);
-            PokerEngine.Current.Tables.TryAdd(tabl.Id, tabl); // Add to Game Repository
+            var table = new Table(this, instanceNumber);
+            _tables.TryAdd(table.Id, table);
+            PokerEngine.Current.Tables.TryAdd(table.Id, table); // Add to Game Repository
         }
 
         public void BalanceTables()

@@ -10,8 +10,8 @@ namespace PokerGameServer.UnitTests
         public void TestComputeTDS()
         {
             // Settings are written directly: a 10% rate and a tax-free threshold of 10000.
-            Settings.All["_TDSTaxPercentageTag"] = "0.1";
-            Settings.All["_TDSTaxFreeTag"] = "10000";
+            Settings.All[Settings.TDSTaxPercentageTag] = "0.1";
+            Settings.All[Settings.TDSTaxFreeTag] = "10000";
 
             // GameRounding with the euro rounds 1001 down to 1000.
             Assert.AreEqual(1000, Formatting.GameRounding(Currency.EURO, false, 1001));

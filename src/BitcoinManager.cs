@@ -245,8 +245,7 @@ namespace PokerGameServer
       byte cFirst = 0;
 
       //strip spaces, dashes, colons
-      var array = source;
-      foreach (var charD in array)
+      foreach (var charD in source)
       {
         if ((charD == ' ') || (charD == '-') || (charD == ':'))
         {

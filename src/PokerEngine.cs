@@ -154,22 +154,22 @@ namespace PokerGameServer
         private void BindIps(IEnumerable<IPAddress> ipAddresses)
         {
             var port = Settings.PortSocket;
-            foreach (var adress in ipAddresses)
+            foreach (var address in ipAddresses)
             {
                 Socket serverSocket = null;
                 try
                 {
-                    serverSocket = new Socket(adress.AddressFamily,
+                    serverSocket = new Socket(address.AddressFamily,
                     SocketType.Stream, ProtocolType.Tcp);
-                    serverSocket.Bind(new IPEndPoint(adress, port));
+                    serverSocket.Bind(new IPEndPoint(address, port));
                     serverSocket.Listen(int.MaxValue);
-                    Console.WriteLine("Listening on IP " + adress);
+                    Console.WriteLine("Listening on IP " + address);
                     serverSocket.BeginAccept(AcceptCallback, serverSocket);
                 }
                 catch (Exception ex)
                 {
                     serverSocket?.Close();
-                    Console.WriteLine(string.Format("Cannot bind ip {0} with port {1}: {2}", adress, port, ex.Message));
+                    Console.WriteLine(string.Format("Cannot bind ip {0} with port {1}: {2}", address, port, ex.Message));
                 }
             }
 
@@ -509,7 +509,7 @@ namespace PokerGameServer
                     msg.Type != ClientMsgType.PlayerPoolTable && msg.Type != ClientMsgType.PlayerPoolTables)
                     currentMember.DateLastMessageReceive = DateTime.UtcNow;
                 var table = GetTable(msg.IdTable);
-                var itnmtt = GetTournament(msg.IdTournement);
+                var tournament = GetTournament(msg.IdTournement);
                 switch (msg.Type)
                 {
                     case ClientMsgType.PlayerSetTakeProfitRate:
@@ -655,10 +655,10 @@ namespace PokerGameServer
                             table.UpdateWaitingList(currentMember.Id, msg.Value2 == 1, false);
                         break;
                     case ClientMsgType.PlayerPoolPlayers:
-                        var pingable = new HashSet<int>();
+                        var inTournament = new HashSet<int>();
                         foreach (var t in Tournaments.Values.Where(t => t.Summary.Status == TournamentStatus.IsActive || t.Summary.Status == TournamentStatus.Registering))
                         {
-                            pingable.UnionWith(t.RegisteredPlayers.Keys.Intersect(Members.Keys));
+                            inTournament.UnionWith(t.RegisteredPlayers.Keys.Intersect(Members.Keys));
                         }
                         var intable = new HashSet<int>();
                         foreach (var t in Tables.Values.Where(t => t.Type == TableType.Ring))
@@ -666,10 +666,10 @@ namespace PokerGameServer
                             intable.UnionWith(t.PlayersPlaying.Select(p => p.Id).Intersect(Members.Keys));
                         }
                         var inlobby = new HashSet<int>(Members.Keys);
-                        inlobby.ExceptWith(pingable);
+                        inlobby.ExceptWith(inTournament);
                         inlobby.ExceptWith(intable);
                         currentMember.Send(ServerMsg.StatsPlayerOnlineResponse(
-                            Members.Count, intable.Count, pingable.Count, inlobby.Count));
+                            Members.Count, intable.Count, inTournament.Count, inlobby.Count));
                         break;
                     case ClientMsgType.PlayerTeller:
                         Gateway.NetTeller(msg, currentMember);
@@ -690,8 +690,8 @@ namespace PokerGameServer
                             currentMember.Send(table.SummaryRing);
                         break;
                     case ClientMsgType.PlayerPoolTourney:
-                        if (itnmtt != null)
-                            currentMember.Send(itnmtt.Summary);
+                        if (tournament != null)
+                            currentMember.Send(tournament.Summary);
                         else
                             currentMember.Send(ServerMsg.ErrorTournament(Error.TournamentUnknown, msg.IdTournement));
                         break;
@@ -719,11 +719,11 @@ namespace PokerGameServer
                                 Type = ServerMsgType.PasswordResult,
                                 Value = table.SummaryRing.Password == msg.Str1 ? 1 : 0
                             });
-                        else if (itnmtt != null)
+                        else if (tournament != null)
                             currentMember.Send(new ServerMsg
                             {
                                 Type = ServerMsgType.PasswordResult,
-                                Value = itnmtt.Summary.Password == msg.Str1 ? 1 : 0
+                                Value = tournament.Summary.Password == msg.Str1 ? 1 : 0
                             });
                         break;
                     case ClientMsgType.PlayerTakeSeat:
@@ -810,16 +810,16 @@ namespace PokerGameServer
                                     if (limitP2P > 0)
                                     {
                                         var transfers = Transfer.Find(currencySel, currentMember.Id, DateTime.UtcNow.AddDays(-1), null, 0);
-                                        var nbTransfers = transfers.Where(t => t.IdMemberFrom == currentMember.Id && !Settings.IsSuperAgent(t.IdMemberTo)).Sum(t => t.Amount);
-                                        if (nbTransfers + msg.Value > limitP2P)
+                                        var amountSentToday = transfers.Where(t => t.IdMemberFrom == currentMember.Id && !Settings.IsSuperAgent(t.IdMemberTo)).Sum(t => t.Amount);
+                                        if (amountSentToday + msg.Value > limitP2P)
                                         {
                                             var errorTransferMsg = string.Format("There is a limit of {0} per day and you already send {1}.",
                                                 Formatting.FormatNumberWithUnit(limitP2P, currencySel, FormatingMode.WithXXX),
-                                                Formatting.FormatNumberWithUnit(nbTransfers, currencySel, FormatingMode.WithoutUnit)
+                                                Formatting.FormatNumberWithUnit(amountSentToday, currencySel, FormatingMode.WithoutUnit)
                                                 );
                                             var errorMsg = ServerMsg.Error(Error.TransferDailyLimit, errorTransferMsg);
                                             errorMsg.Value2 = limitP2P;
-                                            errorMsg.Value3 = nbTransfers;
+                                            errorMsg.Value3 = amountSentToday;
                                             currentMember.Send(errorMsg);
                                             return;
                                         }
@@ -952,8 +952,8 @@ namespace PokerGameServer
                     idSkinRequested = s.Type == MemberType.Skin ? s.Id : s.IdSkin;
                 }
             }
-            var withSkin = Skin.Cache(Settings.HouseId);
-            var withSkin2 = Skin.Cache(idSkinRequested);
+            var houseSkin = Skin.Cache(Settings.HouseId);
+            var requestedSkin = Skin.Cache(idSkinRequested);
             var all = new Dictionary<string, string>();
             foreach (var kvp in Settings.All)
             {
@@ -961,34 +961,34 @@ namespace PokerGameServer
                     all.Add(kvp.Key, kvp.Value);
             }
 
-            if (!string.IsNullOrWhiteSpace(withSkin2?.Banner1)) all["Banner1"] = withSkin2.Banner1; else all["Banner1"] = withSkin.Banner1;
-            if (!string.IsNullOrWhiteSpace(withSkin2?.Banner2)) all["Banner2"] = withSkin2.Banner2; else all["Banner2"] = withSkin.Banner2;
-            if (!string.IsNullOrWhiteSpace(withSkin2?.BannerMobile)) all["BannerMobile"] = withSkin2.BannerMobile; else all["BannerMobile"] = withSkin.BannerMobile;
-            if (!string.IsNullOrWhiteSpace(withSkin2?.AddText)) all["AddText"] = withSkin2.AddText; else all["AddText"] = withSkin.AddText;
-            if (!string.IsNullOrWhiteSpace(withSkin2?.AddLink)) all["AddLink"] = withSkin2.AddLink; else all["AddLink"] = withSkin.AddLink;
-            if (!string.IsNullOrWhiteSpace(withSkin2?.AddTextTournaments)) all["AddTextTournaments"] = withSkin2.AddTextTournaments; else all["AddTextTournaments"] = withSkin.AddTextTournaments;
-            if(!string.IsNullOrWhiteSpace(withSkin2?.Welcome)) all["Welcome"] = withSkin2.Welcome; else all["Welcome"] = withSkin.Welcome;
-            if (!string.IsNullOrWhiteSpace(withSkin2?.UrlLiveChat)) all["UrlLiveChat"] = withSkin2.UrlLiveChat; else all["UrlLiveChat"] = withSkin.UrlLiveChat;
-            if (!string.IsNullOrWhiteSpace(withSkin2?.UrlTOS)) all["UrlTOS"] = withSkin2.UrlTOS; else all["UrlTOS"] = withSkin.UrlTOS;
-            if (!string.IsNullOrWhiteSpace(withSkin2?.UrlWithdrawal)) all["UrlWithdrawal"] = withSkin2.UrlWithdrawal; else all["UrlWithdrawal"] = withSkin.UrlWithdrawal;
-            if (!string.IsNullOrWhiteSpace(withSkin2?.UrlDeposit)) all["UrlDeposit"] = withSkin2.UrlDeposit; else all["UrlDeposit"] = withSkin.UrlDeposit;
-            if (!string.IsNullOrWhiteSpace(withSkin2?.PopupBannerUrl))
+            if (!string.IsNullOrWhiteSpace(requestedSkin?.Banner1)) all["Banner1"] = requestedSkin.Banner1; else all["Banner1"] = houseSkin.Banner1;
+            if (!string.IsNullOrWhiteSpace(requestedSkin?.Banner2)) all["Banner2"] = requestedSkin.Banner2; else all["Banner2"] = houseSkin.Banner2;
+            if (!string.IsNullOrWhiteSpace(requestedSkin?.BannerMobile)) all["BannerMobile"] = requestedSkin.BannerMobile; else all["BannerMobile"] = houseSkin.BannerMobile;
+            if (!string.IsNullOrWhiteSpace(requestedSkin?.AddText)) all["AddText"] = requestedSkin.AddText; else all["AddText"] = houseSkin.AddText;
+            if (!string.IsNullOrWhiteSpace(requestedSkin?.AddLink)) all["AddLink"] = requestedSkin.AddLink; else all["AddLink"] = houseSkin.AddLink;
+            if (!string.IsNullOrWhiteSpace(requestedSkin?.AddTextTournaments)) all["AddTextTournaments"] = requestedSkin.AddTextTournaments; else all["AddTextTournaments"] = houseSkin.AddTextTournaments;
+            if(!string.IsNullOrWhiteSpace(requestedSkin?.Welcome)) all["Welcome"] = requestedSkin.Welcome; else all["Welcome"] = houseSkin.Welcome;
+            if (!string.IsNullOrWhiteSpace(requestedSkin?.UrlLiveChat)) all["UrlLiveChat"] = requestedSkin.UrlLiveChat; else all["UrlLiveChat"] = houseSkin.UrlLiveChat;
+            if (!string.IsNullOrWhiteSpace(requestedSkin?.UrlTOS)) all["UrlTOS"] = requestedSkin.UrlTOS; else all["UrlTOS"] = houseSkin.UrlTOS;
+            if (!string.IsNullOrWhiteSpace(requestedSkin?.UrlWithdrawal)) all["UrlWithdrawal"] = requestedSkin.UrlWithdrawal; else all["UrlWithdrawal"] = houseSkin.UrlWithdrawal;
+            if (!string.IsNullOrWhiteSpace(requestedSkin?.UrlDeposit)) all["UrlDeposit"] = requestedSkin.UrlDeposit; else all["UrlDeposit"] = houseSkin.UrlDeposit;
+            if (!string.IsNullOrWhiteSpace(requestedSkin?.PopupBannerUrl))
             {
-                all["PopupBannerUrl"] = withSkin2.PopupBannerUrl;
-                all["PopupDescription"] = withSkin2.PopupDescription;
-                all["PopupTitle"] = withSkin2.PopupTitle;
-                all["PopupIdTournament"] = withSkin2.PopupIdTournament.ToString();
-                all["PopupExpiration"] = withSkin2.PopupExpiration.Ticks.ToString();
-                all["PopupExpirationDate"] = Utility.DateTimeToUnixTime(withSkin2.PopupExpiration).ToString();
+                all["PopupBannerUrl"] = requestedSkin.PopupBannerUrl;
+                all["PopupDescription"] = requestedSkin.PopupDescription;
+                all["PopupTitle"] = requestedSkin.PopupTitle;
+                all["PopupIdTournament"] = requestedSkin.PopupIdTournament.ToString();
+                all["PopupExpiration"] = requestedSkin.PopupExpiration.Ticks.ToString();
+                all["PopupExpirationDate"] = Utility.DateTimeToUnixTime(requestedSkin.PopupExpiration).ToString();
             }
             else
             {
-                all["PopupBannerUrl"] = withSkin.PopupBannerUrl;
-                all["PopupDescription"] = withSkin.PopupDescription;
-                all["PopupTitle"] = withSkin.PopupTitle;
-                all["PopupIdTournament"] = withSkin.PopupIdTournament.ToString();
-                all["PopupExpiration"] = withSkin.PopupExpiration.Ticks.ToString();
-                all["PopupExpirationDate"] = Utility.DateTimeToUnixTime(withSkin.PopupExpiration).ToString();
+                all["PopupBannerUrl"] = houseSkin.PopupBannerUrl;
+                all["PopupDescription"] = houseSkin.PopupDescription;
+                all["PopupTitle"] = houseSkin.PopupTitle;
+                all["PopupIdTournament"] = houseSkin.PopupIdTournament.ToString();
+                all["PopupExpiration"] = houseSkin.PopupExpiration.Ticks.ToString();
+                all["PopupExpirationDate"] = Utility.DateTimeToUnixTime(houseSkin.PopupExpiration).ToString();
             }
             member.Send(all);
         }
@@ -1172,11 +1172,11 @@ namespace PokerGameServer
 
         private void ProcessAdminMessage(ClientMsg msg)
         {
-            if (msg.Value == 1401)
+            if (msg.Value == (long)ServerMsgType.AdminShuttingDown)
             {
                 BroadcastMessage(ServerMsgUtil.ShutDown("Server is shutting down"));
             }
-            else if (msg.Value == 1400)
+            else if (msg.Value == (long)ServerMsgType.AdminMsg)
             {
                 BroadcastMessage(ServerMsgUtil.AdminMsg(msg.Str1));
             }
@@ -1340,7 +1340,7 @@ namespace PokerGameServer
                     var list = new List<TournamentSummary>();
                     foreach (var tmt in Tournaments.Values)
                     {
-                        if (tmt.Summary.Currency == currency || (int)currency == -1)
+                        if (tmt.Summary.Currency == currency || currency == Currency.All)
                         {
                             if (tmt.IsMatch(filter, filterSeats))
                             {
@@ -1371,7 +1371,7 @@ namespace PokerGameServer
                     var list = new List<TableSummary>();
                     foreach (var table in Tables.Values)
                     {
-                        if (table.Type == TableType.Ring && (table.SummaryRing.Currency == currency || (int)currency == -1))
+                        if (table.Type == TableType.Ring && (table.SummaryRing.Currency == currency || currency == Currency.All))
                         {
                             if (table.Match(filter, filterSeats))
                             {
@@ -1399,9 +1399,9 @@ namespace PokerGameServer
 
         private void JoinTable(int idTable, string password, MemberConnection currentMember)
         {
-            var itnmtt = GetTable(idTable);
-            if (itnmtt != null)
-                itnmtt.JoinTable(currentMember, password);
+            var table = GetTable(idTable);
+            if (table != null)
+                table.JoinTable(currentMember, password);
         }
 
         private void LeaveTable(int idTable, Member currentMember)
