@@ -220,7 +220,7 @@ namespace PokerGameServer
         RefundTournamentTicket = RefundUnregisterSelfClickUnregister,
         SitIn = BuyInChips,
 
-        // Names AggregateData uses (as TransactionType) in its transaction links.
+        // Names AggregateData uses in its transaction links.
         CostFreeRoll = TournamentFreeRoll,
         TourGuaranteedCost = TournamentGuaranteed,
         GiftValueBuyIn = GiftDepositBonus,

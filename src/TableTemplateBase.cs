@@ -84,19 +84,19 @@ namespace PokerGameServer
       // and Insert and Update write back exactly 15 or 18, so the flag survives a round trip.
       var ttp = TimeToPlay = (int)dr["ttp"]; //in sec
       IsFast = ttp <= LegacyTimeToPlayFast;
-      Fee = (long)Sql.DbNullToInt64(dr["EntryFee"]);
+      Fee = Sql.DbNullToInt64(dr["EntryFee"]);
       Freeroll = (bool)dr["Freeroll"];
       InitialBuyFree = Sql.DbNullToBool(dr["InitialBuyFree"]);
       Color = Sql.DbNullToInt(dr["Color"]);
-      MinPlayers = (int)Sql.DbNullToInt(dr["MinPlayers"]);
-      MaxPlayers = (int)Sql.DbNullToInt(dr["MaxPlayers"]);
+      MinPlayers = Sql.DbNullToInt(dr["MinPlayers"]);
+      MaxPlayers = Sql.DbNullToInt(dr["MaxPlayers"]);
       // A sit-and-go with no stored size defaults to 10 seats. The seeded rows from
       // CreateSitnGoTables never set MaxPlayers and rely on this.
       if (MaxPlayers == 0 && Type == TableType.SitNGo)
         MaxPlayers = 10;
       Day = (DayOfWeek)Sql.DbNullToInt(dr["DayOfWeek"]);
       DateOnce = Sql.DbNullToDateTime(dr["DateOnce"]);
-      Time = (TimeSpan)Sql.DbNullToTimeSpan(dr["Time"]);
+      Time = Sql.DbNullToTimeSpan(dr["Time"]);
 
       ReBuyNb = (int)dr["ReBuyNb"];
       ReBuyPeriod = (int)dr["ReBuyPeriod"];
@@ -104,7 +104,7 @@ namespace PokerGameServer
       AddOnNb = (int)dr["AddOnNb"];
       AddOnPeriod = (int)dr["AddOnPeriod"];
       PrizeNbWinners = Sql.DbNullToInt(dr["PrizeNbWinners"]);
-      PrizeGuaranteed = (long)Sql.DbNullToInt64(dr["PrizeGaranties"]);
+      PrizeGuaranteed = Sql.DbNullToInt64(dr["PrizeGaranties"]);
       TimeBeforeRegistration = (int)dr["TimeBeforeRegistration"];
       LateRegistrationPeriod = Sql.DbNullToInt(dr["LateRegistrationPeriod"]);
       TimeBeforeShow = (int)dr["TimeBeforeShow"];

@@ -114,8 +114,7 @@ namespace PokerGameServer
       byte[] salted = Encoding.UTF8.GetBytes(strData + PasswordSalt);
       //get your sha512!
       SHA512Managed sha = new SHA512Managed();
-      byte[] hashedBytes = sha.ComputeHash(salted);
-      return hashedBytes;
+      return sha.ComputeHash(salted);
     }
   }
 }

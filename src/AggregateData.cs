@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Threading.Tasks;
-using TransactionType = PokerGameServer.TransactionLineType;
 
 namespace PokerGameServer
 {
@@ -90,7 +89,7 @@ namespace PokerGameServer
 				where.Add("type = @pType");
 				cmd.Parameters.Add("@pType", SqlDbType.Int).Value = (int) type;
 				// Counts such as logins and new members ignore the currency filter.
-				if (currency != null && !CurrencyIndependant(type))
+				if (currency != null && !CurrencyIndependent(type))
 				{
 					where.Add("currency = @pCurrency");
 					cmd.Parameters.Add("@pCurrency", SqlDbType.Int).Value = (int) currency;
@@ -121,7 +120,7 @@ namespace PokerGameServer
 			return results;
 		}
 
-		private static bool CurrencyIndependant(AggregateType type)
+		private static bool CurrencyIndependent(AggregateType type)
 		{
 			return type == AggregateType.LoginNb || type == AggregateType.NewMemberNb;
 		}
@@ -166,9 +165,9 @@ namespace PokerGameServer
 				case AggregateType.TourHandPlayerNb:
 					return "/hands-played/?type=2";
 				case AggregateType.TourFreeRollCost:
-					return "/transactions/?transType=" + (int) TransactionType.CostFreeRoll;
+					return "/transactions/?transType=" + (int) TransactionLineType.CostFreeRoll;
 				case AggregateType.TourGuaranteedCost:
-					return "/transactions/?transType=" + (int) TransactionType.TourGuaranteedCost;
+					return "/transactions/?transType=" + (int) TransactionLineType.TourGuaranteedCost;
 				case AggregateType.TourNb:
 				case AggregateType.TourFeesPaid:
 				case AggregateType.TourBuyInAmt:
@@ -180,17 +179,17 @@ namespace PokerGameServer
 					return "/income/";
 				case AggregateType.TokenValueReceived:
 				case AggregateType.TokenValueRedeemCost:
-					return "/transactions/?transType=" + (int) TransactionType.TokenValueBuyOut;
+					return "/transactions/?transType=" + (int) TransactionLineType.TokenValueBuyOut;
 				case AggregateType.TokenValueRedeemed:
-					return "/transactions/?transType=" + (int) TransactionType.TokenValueBuyIn;
+					return "/transactions/?transType=" + (int) TransactionLineType.TokenValueBuyIn;
 				case AggregateType.GiftValueReceived:
 				case AggregateType.GiftValueRedeemCost:
 				case AggregateType.GiftValueRedeemed:
-					return "/transactions/?transType=" + (int) TransactionType.GiftValueBuyIn;
+					return "/transactions/?transType=" + (int) TransactionLineType.GiftValueBuyIn;
 				case AggregateType.GiftRakeBackReceived:
 				case AggregateType.GiftRakeBackRedeemCost:
 				case AggregateType.GiftRakeBackRedeemed:
-					return "/transactions/?transType=" + (int) TransactionType.GiftRakeBackBuyIn;
+					return "/transactions/?transType=" + (int) TransactionLineType.GiftRakeBackBuyIn;
 				default:
 					return null;
 			}
@@ -321,9 +320,9 @@ namespace PokerGameServer
 					where.Add(string.Format("({0})",
 						string.Join(" or ", types.Select(t => " type = " + (int) t))));
 
-				// With type 0, CurrencyIndependant is false, so a given currency is always applied
+				// With type 0, CurrencyIndependent is false, so a given currency is always applied
 				// in the list form.
-				if (currency != null && !CurrencyIndependant(type))
+				if (currency != null && !CurrencyIndependent(type))
 				{
 					where.Add("currency = @pCurrency");
 					cmd.Parameters.Add("@pCurrency", SqlDbType.Int).Value = (int) currency;
@@ -355,8 +354,8 @@ namespace PokerGameServer
 					cmd.CommandText = "select sum(amount)";
 				cmd.CommandText += " from AggregateData (nolock) where " + string.Join(" and ",
 					where);
-				// A sum over no rows is DBNull, so it goes through DbNullToInt64 before the cast.
-				return (long) cmd.ExecuteScalar().DbNullToInt64();
+				// A sum over no rows is DBNull, so it goes through DbNullToInt64.
+				return cmd.ExecuteScalar().DbNullToInt64();
 			}
 		}
 

@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Newtonsoft.Json;
-using EHandStage = PokerGameServer.GameStatus;
 
 namespace PokerGameServer
 {
@@ -73,14 +72,14 @@ namespace PokerGameServer
             FirstRaiseTooHigh = false;
             RaiseAndFold = false;
             // Read the log files
-            var f = Util.GetLogHand(handNumber);
+            var logFile = Util.GetLogHand(handNumber);
             // A missing or unopenable log leaves the score at 0 and saves nothing.
-            if (!File.Exists(f))
+            if (!File.Exists(logFile))
                 return;
             IEnumerable<string> lines;
             try
             {
-                lines = File.ReadLines(f, Encoding.UTF8);
+                lines = File.ReadLines(logFile, Encoding.UTF8);
             }
             catch (IOException)
             {
@@ -111,7 +110,7 @@ namespace PokerGameServer
                         break;
                     case ServerMsgType.CommunityCard:
                         // note when cards are played on the table
-                        if (msg.Value == (int) EHandStage.Flop)
+                        if (msg.Value == (int) GameStatus.Flop)
                             NoFlop = false;
                         break;
                     case ServerMsgType.Showdown:

@@ -120,7 +120,7 @@ select @id";
                 var command = new SqlCommand("select * from Accounts (nolock) where idMember = @pIdMember", con);
                 command.Parameters.Add("@pIdMember", SqlDbType.Int).Value = idMember;
                 // Currency -1 means all currencies, the same as passing null.
-                if (currency.HasValue && currency != (Currency)(-1))
+                if (currency.HasValue && currency != Currency.All)
                 {
                     command.CommandText += " and currency = @pCurrency ";
                     command.Parameters.Add("@pCurrency", SqlDbType.Int).Value = (int)currency.Value;

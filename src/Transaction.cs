@@ -38,8 +38,7 @@ namespace PokerGameServer
                 SqlCommand cmd = new SqlCommand("select top 1 affiliate from [AffiliateReferer] where ip = @pId", conn);
                 cmd.Parameters.Add("@pId", System.Data.SqlDbType.VarChar).Value = ipAddress;
 
-                string result = Sql.DbNullToString(cmd.ExecuteScalar());
-                return result;
+                return Sql.DbNullToString(cmd.ExecuteScalar());
             }
         }
 
@@ -336,9 +335,9 @@ namespace PokerGameServer
 
             // The transfer record is written before the ledger lines are posted. Its id becomes
             // the trust reference.
-            var idTransfert = PokerGameServer.Transfer.AddTransfer(from.Id, to.Id, amount, currency, note);
+            var idTransfer = PokerGameServer.Transfer.AddTransfer(from.Id, to.Id, amount, currency, note);
 
-            Process(lst, currency, TransactionLineType.Transfer, idTransfert);
+            Process(lst, currency, TransactionLineType.Transfer, idTransfer);
             // The balance returned is the sender's, read after posting.
             long balance = from.Balance(currency);
             // aggregate data should record master/agent transfer
@@ -588,7 +587,7 @@ namespace PokerGameServer
                 // PointExchangeRateValue, times the skin percentage, and then truncated. The
                 // integer division runs before the percentage is applied, so small amounts can
                 // round down to zero points.
-                points.Amount = (long)((((((long)amount * Settings.PointExchangeRatePoints)) / Settings.PointExchangeRateValue) * skin.PointRakeBackPercentage));
+                points.Amount = (long)(((((amount * Settings.PointExchangeRatePoints)) / Settings.PointExchangeRateValue) * skin.PointRakeBackPercentage));
                 points.IdTrust = me.IdTrust;
                 points.IdMember = me.Id;
                 points.Type = typePoints;
@@ -682,7 +681,7 @@ namespace PokerGameServer
                     {
                         // html5 clients get a second aggregate whose id is the receive aggregate
                         // plus 1000. This only applies to rake and tournament fee receives.
-                        AggregateData.Add(p.Member.Id, (AggregateType)(((int)receiveAggregate) + 1000), p.AmountReceive, currency); 
+                        AggregateData.Add(p.Member.Id, (AggregateType)(((int)receiveAggregate) + AggregateData.OffsetForHtml5AggregateDataType), p.AmountReceive, currency); 
                     }
                 }
                 // only referrers will give-back to their affiliate
@@ -742,7 +741,7 @@ namespace PokerGameServer
             }
 
             // do the trust
-            var soldeTrust = new Dictionary<int, long>();
+            var trustBalances = new Dictionary<int, long>();
             // Trust balances move only when the lines touch more than one trust; when every line
             // has the same trust, that trust gains and loses the same amount and no trust transfer
             // is made.
@@ -755,7 +754,7 @@ namespace PokerGameServer
                 {
                     var amountTrust = lst.Where(l => l.IdTrust == idTrust).Sum(l => l.Amount);
                     if (amountTrust != 0)
-                        soldeTrust.Add(idTrust, amountTrust);
+                        trustBalances.Add(idTrust, amountTrust);
                 }
             }
 
@@ -763,9 +762,9 @@ namespace PokerGameServer
             lock (LockTransaction)
             {
                 // credit all the trusts
-                foreach (int idTrust in soldeTrust.Keys)
+                foreach (int idTrust in trustBalances.Keys)
                 {
-                    var amount = soldeTrust[idTrust];
+                    var amount = trustBalances[idTrust];
                     Trust.TransferMoney(idTrust, currency, amount, type, reference);
                 }
                 // Trust transfers and line posting run under one process-wide lock, so two

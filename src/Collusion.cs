@@ -78,17 +78,17 @@ namespace PokerGameServer
                 var dr = comm.ExecuteReader();
                 while (dr.Read())
                 {
-                    var cd = new Collusion();
-                    cd.Name = Sql.DbNullToString(dr["Name"]);
-                    cd.Id = Sql.DbNullToInt(dr["Id"]);
+                    var collusion = new Collusion();
+                    collusion.Name = Sql.DbNullToString(dr["Name"]);
+                    collusion.Id = Sql.DbNullToInt(dr["Id"]);
 
-                    var clIdPlayers = Sql.DbNullToString(dr["IdPlayers"]);
+                    var idPlayers = Sql.DbNullToString(dr["IdPlayers"]);
                     // Rows with an empty player list are skipped and never returned. A non-numeric
                     // entry makes int.Parse throw.
-                    if (!string.IsNullOrWhiteSpace(clIdPlayers))
+                    if (!string.IsNullOrWhiteSpace(idPlayers))
                     {
-                        cd.Players = new HashSet<int>(clIdPlayers.Split(",".ToArray()).Select(int.Parse));
-                        res.Add(cd);
+                        collusion.Players = new HashSet<int>(idPlayers.Split(",".ToArray()).Select(int.Parse));
+                        res.Add(collusion);
                     }
 
                 }
@@ -149,9 +149,9 @@ namespace PokerGameServer
             // holding 9.
             foreach (var collusion in FindCached())
             {
-                var presentOk = collusion.Players.Intersect(listOfPlayertoTest);
-                var presentFailCheck = collusion.Players.Intersect(playerAlreadyPresentWithTheirParents);
-                if (presentOk.Any() && presentFailCheck.Any())
+                var newcomersInGroup = collusion.Players.Intersect(listOfPlayertoTest);
+                var seatedInGroup = collusion.Players.Intersect(playerAlreadyPresentWithTheirParents);
+                if (newcomersInGroup.Any() && seatedInGroup.Any())
                 {
                     return false;
                 }

@@ -22,7 +22,7 @@ namespace PokerGameServer
         public const string ReqIdTag = "ReqId";
         public const string DataTag = "Data";
 
-        private class RcpResult
+        private class RpcResult
         {
             public JObject Result { get; set; }
             public string Error { get; set; }
@@ -46,7 +46,7 @@ namespace PokerGameServer
 
         private WebSocket4Net.WebSocket _ws;
         public int WsState { get { return _ws == null?-1: (int)_ws.State; } }
-        private readonly ConcurrentDictionary<string, RcpResult> _rpcPending = new ConcurrentDictionary<string, RcpResult>();
+        private readonly ConcurrentDictionary<string, RpcResult> _rpcPending = new ConcurrentDictionary<string, RpcResult>();
         private readonly object _wsLock = new object();
 
         public string LastError;
@@ -81,13 +81,13 @@ namespace PokerGameServer
             // Adds to the caller's dictionary, so passing the same dictionary twice throws on the
             // duplicate "type" key.
             parameters.Add("type", type.ToString());
-            RcpResult rpcResult = null;
+            RpcResult rpcResult = null;
             string reqId = null;
             if (sync)
             {
                 reqId = Guid.NewGuid().ToString();
                 parameters.Add(ReqIdTag, reqId);
-                rpcResult = new RcpResult();
+                rpcResult = new RpcResult();
                 // Registered before sending so a fast reply can still find its waiter; removed
                 // once the reply came or the wait ended.
                 _rpcPending.TryAdd(reqId, rpcResult);
@@ -149,7 +149,7 @@ namespace PokerGameServer
             // ReqId is matched case-insensitively; messages without it are ignored.
             if (result.TryGetValue(ReqIdTag, StringComparison.CurrentCultureIgnoreCase, out JToken reqId))
             {
-                if (_rpcPending.TryGetValue(reqId.Value<string>(), out RcpResult request))
+                if (_rpcPending.TryGetValue(reqId.Value<string>(), out RpcResult request))
                 {
                     request.Result = result;
                     request.Waiter.Set();

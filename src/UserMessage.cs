@@ -35,19 +35,19 @@ namespace PokerGameServer
             if (HttpContext.Current.Session == null) return;
 
             // Messages build up in session until Write renders and clears them.
-            List<UserMessage> lcm = ((List<UserMessage>)HttpContext.Current.Session["MessageBarControl"]);
-            if (lcm == null)
+            List<UserMessage> messages = ((List<UserMessage>)HttpContext.Current.Session["MessageBarControl"]);
+            if (messages == null)
             {
-                lcm = new List<UserMessage>();
-                HttpContext.Current.Session["MessageBarControl"] = lcm;
+                messages = new List<UserMessage>();
+                HttpContext.Current.Session["MessageBarControl"] = messages;
             }
-            UserMessage lc = new UserMessage();
-            lc.Category = viCategory;
-            lc.Text = vsMessage;
-            lc.Title = vsMessageTitle;
-            lc.Link = link;
-            lc.LinkText = linkText;
-            lcm.Add(lc);
+            UserMessage message = new UserMessage();
+            message.Category = viCategory;
+            message.Text = vsMessage;
+            message.Title = vsMessageTitle;
+            message.Link = link;
+            message.LinkText = linkText;
+            messages.Add(message);
         }
 
 
@@ -57,13 +57,13 @@ namespace PokerGameServer
         /// </summary>
         public static string Write()
         {
-            List<UserMessage> l = (List<UserMessage>)HttpContext.Current.Session["MessageBarControl"];
-            if (l != null)
+            List<UserMessage> messages = (List<UserMessage>)HttpContext.Current.Session["MessageBarControl"];
+            if (messages != null)
             {
                 StringBuilder sb = new StringBuilder();
-                foreach (var k in l)
+                foreach (var message in messages)
                 {
-                    sb.Append(UserMessage.WriteSingleMessage(k));
+                    sb.Append(UserMessage.WriteSingleMessage(message));
                 }
                 ClearMessage();
                 return sb.ToString();

@@ -12,27 +12,27 @@ namespace PokerGameServer
             return input.Replace(" ", "").Replace("[", "").Replace("]", "").Replace("%", "");
         }
 
-        static string _sqlConnectionSring;
+        static string _sqlConnectionString;
 
         public static string SqlConnectionString
         {
             get
             {
-                if (_sqlConnectionSring == null)
+                if (_sqlConnectionString == null)
                 {
                     var connection = ConfigurationManager.ConnectionStrings["SqlServer"];
                     if (connection == null)
                     {
-                        _sqlConnectionSring = "server=localhost;database=top;Integrated Security=True";
+                        _sqlConnectionString = "server=localhost;database=top;Integrated Security=True";
                         Console.WriteLine("No connection string found, using default");
                     }
                     else
-                        _sqlConnectionSring = connection.ConnectionString;
+                        _sqlConnectionString = connection.ConnectionString;
                 }
 
-                return _sqlConnectionSring;
+                return _sqlConnectionString;
             }
-            set { _sqlConnectionSring = value; }
+            set { _sqlConnectionString = value; }
         }
 
         public static SqlConnection GetConnection()
@@ -230,12 +230,12 @@ namespace PokerGameServer
 
         public static void WaitForSqlReady()
         {
-            DateTime msgTimeout = DateTime.UtcNow;
+            DateTime startTime = DateTime.UtcNow;
             while (true)
             {
                 Console.WriteLine("Connecting to the database...");
 
-                if (DateTime.UtcNow > msgTimeout.AddHours(1))
+                if (DateTime.UtcNow > startTime.AddHours(1))
                 {
                     ExceptionLog.Log("Cannot connect to SQL in the last hour... critical failure!", new Exception(), false);
                     return;

@@ -101,7 +101,7 @@ namespace PokerGameServer
                 // uncommitted rows.
                 cmd.CommandText = "select top 2000 * from transfers (nolock) where " + string.Join(" and ", filters) + " order by id desc";
 
-                var listeAccounts = new List<Transfer>();
+                var transfers = new List<Transfer>();
 
                 using (var dr = cmd.ExecuteReader())
                 {
@@ -109,11 +109,11 @@ namespace PokerGameServer
                     {
                         var p = new Transfer();
                         p.Hydrate(dr);
-                        listeAccounts.Add(p);
+                        transfers.Add(p);
                     }
                 }
 
-                return listeAccounts;
+                return transfers;
             }
         }
 
@@ -230,7 +230,7 @@ namespace PokerGameServer
         /// floored at zero. Example: reserve 30000, players 100000, MaxRatio 20 gives 30000 - 20000
         /// = 10000.
         /// </summary>
-        public long WithdrawalAvailableAmt { get { var longx = this.CashReserveAmt - (Math.Max(this.WithdrawalThresholdAmt, Formatting.ParseNumber(MinBalance, Currency))); if (longx < 0) longx = 0; return longx; } }
+        public long WithdrawalAvailableAmt { get { var available = this.CashReserveAmt - (Math.Max(this.WithdrawalThresholdAmt, Formatting.ParseNumber(MinBalance, Currency))); if (available < 0) available = 0; return available; } }
 
         /// <summary>
         /// Min amount in trust before the txHM trust can work normally.
@@ -323,13 +323,13 @@ namespace PokerGameServer
         #endregion
 
 
-        private bool _extentedStatsInit;
+        private bool _extendedStatsInit;
         // should be moved to hydrate if the forecast is no longer required
-        private void EnsureExtentedStatsAreLoaded() // history of transactions
+        private void EnsureExtendedStatsAreLoaded() // history of transactions
         {
             // Runs only once per instance; the flag is set only after the chip account has loaded,
             // so a failure lets a later call try again.
-            if (this._extentedStatsInit) return;
+            if (this._extendedStatsInit) return;
             using (var conn = Sql.GetConnection())
             {
                 SqlCommand cmd = new SqlCommand(@"select datatype, sum(amountTransfer) amt from trusttransfers where idTrust = @pId and currency = @pCurrency group by datatype", conn);
@@ -365,7 +365,7 @@ namespace PokerGameServer
             this.ChipAccount = children.FirstOrDefault(m => m.Type == MemberType.Skin);
             this.LoadChipAccountBalance();
 
-            this._extentedStatsInit = true;
+            this._extendedStatsInit = true;
         }
 
         private void LoadChipAccountBalance()
@@ -394,7 +394,7 @@ namespace PokerGameServer
                         // Currency must be set before the stats load, because their query and the
                         // chip balance filter on it.
                         trust.Currency = currency;
-                        trust.EnsureExtentedStatsAreLoaded();
+                        trust.EnsureExtendedStatsAreLoaded();
                         return trust;
                     }
 
