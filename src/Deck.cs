@@ -10,9 +10,9 @@ namespace PokerGameServer
     public Deck()
     {
       List<Card> cards = new List<Card>(52);
-      foreach (CardSuit suite in Enum.GetValues(typeof(CardSuit)))
+      foreach (CardSuit suit in Enum.GetValues(typeof(CardSuit)))
         for (int val = 2; val <= 14; val++)
-          cards.Add(new Card(val, suite));
+          cards.Add(new Card(val, suit));
 
       while (cards.Count > 0)
       {

@@ -739,7 +739,7 @@ namespace PokerGameServer
                 SummaryRing.Started = true;
             }
             LogToTable("Game start on {0} {1}", ToString(), Type);
-            if (IsTournament) GameLoopSetWaitTimout(TimeSpan.FromSeconds(30), "wait before start tournament");
+            if (IsTournament) GameLoopSetWaitTimeout(TimeSpan.FromSeconds(30), "wait before start tournament");
             SeatDealer = -1;
         }
 
@@ -1418,7 +1418,7 @@ namespace PokerGameServer
             {
                 foreach (Player p in playersThatCanRebuy) p.ReloadBy = 0;   // If last hand was to do a Reload
                 _lstPlayersCanTakeRebuyWait = playersThatCanRebuy.Select(p => p.Id).ToList();
-                GameLoopSetWaitTimout(TimeSpan.FromSeconds(NbSecToRebuyWhenOutOfMoney), "set the timeout for bidding");
+                GameLoopSetWaitTimeout(TimeSpan.FromSeconds(NbSecToRebuyWhenOutOfMoney), "set the timeout for bidding");
                 BroadcastMessage(new ServerMsg(ServerMsgType.PlayerOutOfMoney, 0, 0, 0)
                                      {
                                          Value = _timeoutPause.Value.Ticks, Value2 = NbSecToRebuyWhenOutOfMoney, // Ticks, seconds,
@@ -1588,7 +1588,7 @@ namespace PokerGameServer
                 }
             }
 
-            if (timer) GameLoopSetWaitTimout(TimeSpan.FromSeconds(TimePlayerRevealCards), "Player show it's card");
+            if (timer) GameLoopSetWaitTimeout(TimeSpan.FromSeconds(TimePlayerRevealCards), "Player show it's card");
             else
             {
                 GameLoopClearWaitTime("player answered the muck option");
@@ -1805,16 +1805,15 @@ namespace PokerGameServer
                 player.HasFold = true;
 
                 int nbWithoutFold = 0;
-                Player p2 = null;
+                Player lastPlayer = null;
                 foreach (Player p in PlayersPlaying.Where(p => !p.HasFold))
                 {
                     nbWithoutFold++;
-                    p2 = p;
+                    lastPlayer = p;
                 }
 
-                // p2 is the last non-folded player, and only that player is asked whether to show
-                // cards. The game loop then waits TimePlayerShowCard seconds for the answer
-                // through Muck.
+                // Only the last non-folded player is asked whether to show cards. The game loop then
+                // waits TimePlayerShowCard seconds for the answer through Muck.
                 if (nbWithoutFold <= 1)
                 {
                     IsBiddingPhaseOver = true;
@@ -1824,10 +1823,10 @@ namespace PokerGameServer
                     Thread.Sleep(TimeSpan.FromSeconds(1));
                     _winnerRevealCard = false;
                     Status = GameStatus.HandEnd;
-                    if (p2 != null)
+                    if (lastPlayer != null)
                     {
-                        SendMessageToMember(p2.Id, ServerMsg.AskShowCard(p2.Id, (int)TimePlayerShowCard));
-                        GameLoopSetWaitTimout(TimeSpan.FromSeconds(TimePlayerShowCard), "Ask player to show cards");
+                        SendMessageToMember(lastPlayer.Id, ServerMsg.AskShowCard(lastPlayer.Id, (int)TimePlayerShowCard));
+                        GameLoopSetWaitTimeout(TimeSpan.FromSeconds(TimePlayerShowCard), "Ask player to show cards");
                     }
                 }
             }
@@ -1982,11 +1981,11 @@ namespace PokerGameServer
             // auto-checks or folds for them in IsBiddingOver.
             if (p.Status == PlayerStatus.SittingOut || p.Status == PlayerStatus.Inactive || p.HasTimeout)
             {
-                GameLoopSetWaitTimout(TimeSpan.Zero, $"let's not wait {p} for the sitout/disconnected guy");
+                GameLoopSetWaitTimeout(TimeSpan.Zero, $"let's not wait {p} for the sitout/disconnected guy");
             }
             else
             {
-                GameLoopSetWaitTimout(TimeSpan.FromSeconds(TimeToPlay), $"{p} to play");
+                GameLoopSetWaitTimeout(TimeSpan.FromSeconds(TimeToPlay), $"{p} to play");
             }
 
             return msg;
@@ -2077,7 +2076,7 @@ namespace PokerGameServer
                 // timed-out players are acted for at once, without their timebank.
                 if (p != null && _usingTimebank == DateTime.MinValue && p.TimeBank > 0 && p.Status != PlayerStatus.SittingOut && p.Status != PlayerStatus.Inactive && !p.HasTimeout)
                 {
-                    GameLoopSetWaitTimout(TimeSpan.FromSeconds(p.TimeBank), "Timebank for " + p);
+                    GameLoopSetWaitTimeout(TimeSpan.FromSeconds(p.TimeBank), "Timebank for " + p);
                     _usingTimebank = DateTime.UtcNow;
                     BroadcastMessage(new ServerMsg { Type = ServerMsgType.UsingTimebank, IdTable = Id, IdPlayer = p.Id, Value = p.TimeBank });
                     return false;
@@ -2166,16 +2165,16 @@ namespace PokerGameServer
 
                 // Special case, return money to one of the bigger stack
                 IOrderedEnumerable<Player> orderedPlayer = PlayersPlaying.OrderByDescending(e => e.MoneyBid);
-                Player oMax1 = orderedPlayer.First();
-                Player oMax2 = orderedPlayer.Skip(1).First();
-                if (oMax2.MoneyBid < oMax1.MoneyBid)
+                Player topBidder = orderedPlayer.First();
+                Player secondBidder = orderedPlayer.Skip(1).First();
+                if (secondBidder.MoneyBid < topBidder.MoneyBid)
                 {
                     // Bad luck, the biggest bid can't be split so we give it back to the player with the biggest stake
-                    HighestBid = oMax2.MoneyBid; // Remove this here because this player maybe went all in.
-                    long toReturn = oMax1.MoneyBid - oMax2.MoneyBid;
-                    oMax1.MoneyBid -= toReturn;
-                    oMax1.Money += toReturn;
-                    msgs.Add(ServerMsg.ReturnBackMoney(oMax1.Id, toReturn, oMax1.Money));
+                    HighestBid = secondBidder.MoneyBid; // Remove this here because this player maybe went all in.
+                    long toReturn = topBidder.MoneyBid - secondBidder.MoneyBid;
+                    topBidder.MoneyBid -= toReturn;
+                    topBidder.Money += toReturn;
+                    msgs.Add(ServerMsg.ReturnBackMoney(topBidder.Id, toReturn, topBidder.Money));
                     _isAllBiddingPhaseOver = true; // End the game since there is nobody to play with.
                     _indexCurrentPlayerTurn = -1;
                 }
@@ -2873,7 +2872,7 @@ namespace PokerGameServer
             // starting two loops for one table.
             if (NbSeatsWithPlayer > 1 && _threadGameLoop == null) lock (_lockCreateGameLoopThread) if (_threadGameLoop == null)
                     {
-                        _threadGameLoop = new Thread(Threadloop);
+                        _threadGameLoop = new Thread(ThreadLoop);
                         _threadGameLoop.Name = ThreadNamePrefix + Id;
                         _threadGameLoop.IsBackground = true;
                         _threadGameLoop.Start();
@@ -2893,7 +2892,7 @@ namespace PokerGameServer
         /// about 100 immediate steps, then waits on _locker until pulsed or until the pending pause
         /// expires. The wait lasts between 1 and 10 seconds.
         /// </summary>
-        void Threadloop()
+        void ThreadLoop()
         {
             while (true)
             {
@@ -2947,7 +2946,7 @@ namespace PokerGameServer
             Thread.Sleep(waitTime);
         }
 
-        void GameLoopSetWaitTimout(TimeSpan timetoWait, string reason)
+        void GameLoopSetWaitTimeout(TimeSpan timetoWait, string reason)
         {
             _timeoutPause = DateTime.UtcNow.Add(timetoWait);
         }
