@@ -214,15 +214,6 @@ namespace PokerGameServer.UnitTests
                 blockchain.AddTransaction("tx2", address, 1000);
                 blockchain.AddTransaction("tx3", "nobody" + address, 5000);
                 Settings.All["_BlockchainUrl"] = url;
-                new Thread(BitcoinManager.StartWatchThread) { IsBackground = true }.Start();
-                Assert.IsTrue(WaitFor(() => Directory.GetFiles(deposits).Length == 0), "every file moved");
-                Assert.AreEqual(150000, member.Balance(Currency.Bitcoin));
-
-                // A file arriving later is seen by the watcher.
-                blockchain.AddTransaction("tx5", address, 20000);
-                Thread.Sleep(2000);
-                file("later.txt", "tx5", 20000, address);
-                Assert.IsTrue(WaitFor(() => member.Balance(Currency.Bitcoin) == 170000), "the later deposit is credited");
 
                 // A file still held open by its writer is read once the writer has closed it.
                 blockchain.AddTransaction("tx6", address, 30000);
@@ -230,10 +221,18 @@ namespace PokerGameServer.UnitTests
                 {
                     writer.Write("transaction_hash: tx6\n");
                     writer.Flush();
+                    new Thread(BitcoinManager.StartWatchThread) { IsBackground = true }.Start();
                     Thread.Sleep(2000);
                     writer.Write(string.Format("value: 30000\naddress: {0}\n", address));
                 }
-                Assert.IsTrue(WaitFor(() => member.Balance(Currency.Bitcoin) == 200000), "credited once the writer has closed the file");
+                Assert.IsTrue(WaitFor(() => Directory.GetFiles(deposits).Length == 0), "every file moved");
+                Assert.IsTrue(WaitFor(() => member.Balance(Currency.Bitcoin) == 180000), "the open file credited once the writer has closed it");
+
+                // A file arriving later is seen by the watcher.
+                blockchain.AddTransaction("tx5", address, 20000);
+                Thread.Sleep(2000);
+                file("later.txt", "tx5", 20000, address);
+                Assert.IsTrue(WaitFor(() => member.Balance(Currency.Bitcoin) == 200000), "the later deposit is credited");
             }
             Assert.AreEqual(4, Directory.GetFiles(Path.Combine(deposits, "processed")).Length);
             Assert.IsTrue(File.Exists(Path.Combine(deposits, "forgedtx", "forged.txt")));
